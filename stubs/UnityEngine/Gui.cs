@@ -1,5 +1,5 @@
 // Stand-in for Unity's immediate-mode GUI, screen and legacy input (UnityEngine is not available
-// here): nothing is drawn; the text drawn in a frame is recorded so a host program can print it.
+// here): nothing is drawn; GUI.Drawn is cleared each frame, to hold the text drawn in it.
 using System.Collections.Generic;
 
 namespace UnityEngine
