@@ -71,6 +71,8 @@ namespace UnityEngine
         public Component GetComponent(Type t) => owner.GetComponent(t);
         public T GetComponentInChildren<T>() => owner.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool inactive) => owner.GetComponentInChildren<T>(inactive);
+        public Component GetComponentInChildren(Type t) => owner.GetComponentInChildren(t);
+        public Component GetComponentInChildren(Type t, bool inactive) => owner.GetComponentInChildren(t, inactive);
         public T[] GetComponentsInChildren<T>() => owner.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool inactive) => owner.GetComponentsInChildren<T>(inactive);
         public T GetComponentInParent<T>() => owner.GetComponentInParent<T>();
@@ -122,6 +124,10 @@ namespace UnityEngine
         public bool TryGetComponent<T>(out T c) { c = GetComponent<T>(); return c != null; }
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool inactive) => GetComponentsInChildren<T>(inactive).FirstOrDefault();
+        public Component GetComponentInChildren(Type t) => GetComponentInChildren(t, false);
+        public Component GetComponentInChildren(Type t, bool inactive) => GetComponentsInChildren<Component>(inactive).FirstOrDefault(c => t.IsInstanceOfType(c));
+        /// <summary>The scene the object is in (a live object is always in the loaded scene).</summary>
+        public UnityEngine.SceneManagement.Scene scene => Alive ? UnityEngine.SceneManagement.SceneManager.GetActiveScene() : default;
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool inactive)
         {
@@ -324,6 +330,7 @@ namespace UnityEngine
             Time.Advance(dt);
             foreach (var b in Live()) if (!b.started) { b.started = true; Send(b, "Start"); }
             foreach (var b in Live()) if (b.Alive) Send(b, "Update");
+            UnityEngine.AI.NavMeshAgent.TickAll();
             foreach (var co in coroutines.ToArray()) if (!co.done && Time.time >= co.waitUntil) Step(co);
             coroutines.RemoveAll(c => c.done);
             foreach (var b in Live()) if (b.Alive) Send(b, "LateUpdate");
@@ -441,7 +448,8 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         public string name { get; set; }
-        public bool isLoaded => true;
+        public bool isLoaded => IsValid();
+        public bool IsValid() => name != null;
     }
     public enum LoadSceneMode { Single, Additive }
     public static class SceneManager

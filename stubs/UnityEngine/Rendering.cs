@@ -55,6 +55,9 @@ namespace UnityEngine
         public void SetColors(List<Color> c) => colors = c.ToArray();
         public void SetTriangles(int[] t, int sub) { if (sub >= subs.Length) subMeshCount = sub + 1; subs[sub] = new List<int>(t); }
         public void SetTriangles(List<int> t, int sub) => SetTriangles(t.ToArray(), sub);
+        public void SetTriangles(int[] t, int sub, bool calculateBounds) { SetTriangles(t, sub); if (calculateBounds) RecalculateBounds(); }
+        public void SetTriangles(List<int> t, int sub, bool calculateBounds) => SetTriangles(t.ToArray(), sub, calculateBounds);
+        public void SetTriangles(int[] t, int sub, bool calculateBounds, int baseVertex) { var s = new int[t.Length]; for (int i = 0; i < t.Length; i++) s[i] = t[i] + baseVertex; SetTriangles(s, sub, calculateBounds); }
         public void SetIndices(int[] t, MeshTopology top, int sub) => SetTriangles(t, sub);
         public int[] GetTriangles(int sub) => subs[sub].ToArray();
         public int[] GetIndices(int sub) => GetTriangles(sub);
@@ -155,8 +158,8 @@ namespace UnityEngine
     /// <summary>PNG decoding for Texture2D (8-bit grey, RGB, grey-alpha and RGBA, non-interlaced).</summary>
     public static class ImageConversion
     {
-        public static bool LoadImage(Texture2D tex, byte[] data) => LoadImage(tex, data, false);
-        public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable)
+        public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
+        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
         {
             try
             {
@@ -255,6 +258,16 @@ namespace UnityEngine
         public float fieldOfView { get; set; } = 60f;
         public int cullingMask { get; set; } = -1;
         public float nearClipPlane { get; set; } = 0.1f;
+        public float farClipPlane { get; set; } = 1000f;
+        public float depth { get; set; }
+        public float aspect => Screen.height > 0 ? (float)Screen.width / Screen.height : 1f;
+        public int pixelWidth => Screen.width;
+        public int pixelHeight => Screen.height;
+        public Vector3 WorldToViewportPoint(Vector3 p)
+        {
+            var s = WorldToScreenPoint(p);
+            return new Vector3(s.x / Mathf.Max(1, Screen.width), s.y / Mathf.Max(1, Screen.height), s.z);
+        }
         public Vector3 WorldToScreenPoint(Vector3 p)
         {
             var l = transform.InverseTransformPoint(p);
@@ -290,6 +303,14 @@ namespace UnityEngine
         public void Play(string state) => values["@state"] = state;
         public void Play(string state, int layer, float t) => Play(state);
         public void CrossFade(string state, float d) => Play(state);
+        /// <summary>Layer names of the controller; index 0 is the base layer.</summary>
+        public List<string> layerNames { get; } = new List<string> { "Base Layer" };
+        readonly Dictionary<int, float> layerWeights = new Dictionary<int, float>();
+        public int layerCount => layerNames.Count;
+        public int GetLayerIndex(string layerName) => layerNames.IndexOf(layerName);
+        public string GetLayerName(int index) => index >= 0 && index < layerNames.Count ? layerNames[index] : null;
+        public void SetLayerWeight(int index, float w) => layerWeights[index] = w;
+        public float GetLayerWeight(int index) => layerWeights.TryGetValue(index, out var w) ? w : (index == 0 ? 1f : 0f);
     }
 
     public class AudioClip : Object
@@ -322,6 +343,10 @@ namespace UnityEngine
         public void Stop() => isPlaying = false;
         public void PlayOneShot(AudioClip c) { LastPlayed = c; }
         public void PlayOneShot(AudioClip c, float v) { LastPlayed = c; }
+        /// <summary>Clips played with PlayClipAtPoint, in order (nothing is heard).</summary>
+        public static readonly List<AudioClip> PlayedAtPoint = new List<AudioClip>();
+        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
+        public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume) { if (clip != null) PlayedAtPoint.Add(clip); }
     }
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }
 
