@@ -7,3 +7,9 @@ namespace Unity.Netcode
     public class NetworkObject : MonoBehaviour { }
     public class NetworkManager : MonoBehaviour { }
 }
+namespace Unity.Netcode
+{
+    public struct FastBufferWriter { }
+    public struct FastBufferReader { }
+}
+namespace Unity.Collections { public enum Allocator { Invalid = 0, None = 1, Temp = 2, TempJob = 3, Persistent = 4 } }
