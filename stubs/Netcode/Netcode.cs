@@ -1,15 +1,207 @@
 // Stand-in for Unity Netcode for GameObjects (Unity.Netcode), which is not available here.
+// Network managers in one process reach each other by client id: a named message sent by one is
+// handed, with its bytes, to the handler that the receiving manager registered under that name.
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+using System.Text;
 using UnityEngine;
 
 namespace Unity.Netcode
 {
-    public class NetworkBehaviour : MonoBehaviour { }
-    public class NetworkObject : MonoBehaviour { }
-    public class NetworkManager : MonoBehaviour { }
+    public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+
+    public class NetworkBehaviour : MonoBehaviour
+    {
+        public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
+        public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0UL;
+        public NetworkManager NetworkManager => NetworkManager.Singleton;
+        public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
+        public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
+        public bool IsOwner => NetworkObject != null && NetworkManager != null && NetworkObject.OwnerClientId == NetworkManager.LocalClientId;
+    }
+
+    public class NetworkObject : MonoBehaviour
+    {
+        static ulong nextId = 1;
+        public ulong NetworkObjectId { get; private set; }
+        public ulong OwnerClientId { get; set; }
+        public bool IsSpawned { get; private set; }
+
+        public void Spawn(bool destroyWithScene = false)
+        {
+            if (IsSpawned) return;
+            NetworkObjectId = nextId++;
+            IsSpawned = true;
+            NetworkSpawnManager.Spawned[NetworkObjectId] = this;
+        }
+
+        public void Despawn(bool destroy = true)
+        {
+            if (!IsSpawned) return;
+            IsSpawned = false;
+            NetworkSpawnManager.Spawned.Remove(NetworkObjectId);
+            if (destroy) Destroy(gameObject);
+        }
+    }
+
+    public class NetworkSpawnManager
+    {
+        internal static readonly Dictionary<ulong, NetworkObject> Spawned = new Dictionary<ulong, NetworkObject>();
+        public Dictionary<ulong, NetworkObject> SpawnedObjects => Spawned;
+    }
+
+    public class NetworkManager : MonoBehaviour
+    {
+        public const ulong ServerClientId = 0UL;
+        internal static readonly Dictionary<ulong, NetworkManager> Running = new Dictionary<ulong, NetworkManager>();
+
+        /// <summary>The manager of the side that is running now (a host program with two sides switches it).</summary>
+        public static NetworkManager Singleton { get; set; }
+
+        public ulong LocalClientId { get; private set; }
+        public bool IsServer { get; private set; }
+        public bool IsHost => IsServer;
+        public bool IsClient => IsListening;
+        public bool IsListening { get; private set; }
+        public CustomMessagingManager CustomMessagingManager { get; private set; }
+        public NetworkSpawnManager SpawnManager { get; } = new NetworkSpawnManager();
+
+        /// <summary>The ids of the running managers; read on the server.</summary>
+        public IReadOnlyList<ulong> ConnectedClientsIds => new List<ulong>(Running.Keys);
+
+        public bool StartHost() => Begin(ServerClientId, true);
+
+        public bool StartClient()
+        {
+            ulong id = 1;
+            while (Running.ContainsKey(id)) id++;
+            return Begin(id, false);
+        }
+
+        bool Begin(ulong id, bool server)
+        {
+            if (IsListening || Running.ContainsKey(id)) return false;
+            LocalClientId = id;
+            IsServer = server;
+            IsListening = true;
+            CustomMessagingManager = new CustomMessagingManager(this);
+            Running[id] = this;
+            if (Singleton == null) Singleton = this;
+            return true;
+        }
+
+        public void Shutdown()
+        {
+            if (!IsListening) return;
+            Running.Remove(LocalClientId);
+            IsListening = false;
+            CustomMessagingManager = null;
+            if (Singleton == this) Singleton = null;
+        }
+    }
+
+    public class CustomMessagingManager
+    {
+        public delegate void HandleNamedMessageDelegate(ulong senderClientId, FastBufferReader messagePayload);
+
+        readonly NetworkManager owner;
+        readonly Dictionary<string, HandleNamedMessageDelegate> handlers = new Dictionary<string, HandleNamedMessageDelegate>();
+
+        internal CustomMessagingManager(NetworkManager owner) { this.owner = owner; }
+
+        public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) { handlers[name] = callback; }
+
+        public void UnregisterNamedMessageHandler(string name) { handlers.Remove(name); }
+
+        /// <summary>Hands a copy of the written bytes to the receiver's handler, with this side's id as sender.</summary>
+        public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
+        {
+            if (!NetworkManager.Running.TryGetValue(clientId, out var target) || target.CustomMessagingManager == null) return;
+            if (!target.CustomMessagingManager.handlers.TryGetValue(messageName, out var handler)) return;
+            var previous = NetworkManager.Singleton;
+            NetworkManager.Singleton = target;
+            try { handler(owner.LocalClientId, new FastBufferReader(messageStream.ToArray())); }
+            finally { NetworkManager.Singleton = previous; }
+        }
+    }
+
+    /// <summary>Growing byte buffer; copies of the struct share it, as the real one shares its handle.</summary>
+    public struct FastBufferWriter : IDisposable
+    {
+        sealed class Buffer { public byte[] Data; public int Length; }
+        readonly Buffer buffer;
+
+        public FastBufferWriter(int size, Unity.Collections.Allocator allocator)
+        {
+            buffer = new Buffer { Data = new byte[Math.Max(size, 16)] };
+        }
+
+        public int Length => buffer.Length;
+
+        void Put(ReadOnlySpan<byte> bytes)
+        {
+            if (buffer.Length + bytes.Length > buffer.Data.Length)
+                Array.Resize(ref buffer.Data, Math.Max(buffer.Data.Length * 2, buffer.Length + bytes.Length));
+            bytes.CopyTo(buffer.Data.AsSpan(buffer.Length));
+            buffer.Length += bytes.Length;
+        }
+
+        public void WriteValueSafe<T>(in T value) where T : unmanaged
+        {
+            T copy = value;
+            Put(MemoryMarshal.AsBytes(MemoryMarshal.CreateSpan(ref copy, 1)));
+        }
+
+        /// <summary>A uint character count, then the characters (one byte each, or two).</summary>
+        public void WriteValueSafe(string s, bool oneByteChars = false)
+        {
+            s ??= "";
+            WriteValueSafe((uint)s.Length);
+            if (oneByteChars) foreach (char c in s) WriteValueSafe((byte)c);
+            else foreach (char c in s) WriteValueSafe(c);
+        }
+
+        public byte[] ToArray() => buffer.Data.AsSpan(0, buffer.Length).ToArray();
+
+        public void Dispose() { }
+    }
+
+    /// <summary>Reads back what a FastBufferWriter wrote; copies of the struct share the read position.</summary>
+    public struct FastBufferReader
+    {
+        sealed class Cursor { public byte[] Data; public int Position; }
+        readonly Cursor cursor;
+
+        public FastBufferReader(byte[] data) { cursor = new Cursor { Data = data }; }
+
+        public int Length => cursor.Data.Length;
+        public int Position => cursor.Position;
+
+        public void ReadValueSafe<T>(out T value) where T : unmanaged
+        {
+            int size = System.Runtime.CompilerServices.Unsafe.SizeOf<T>();
+            if (cursor.Position + size > cursor.Data.Length)
+                throw new OverflowException("Reading past the end of the buffer");
+            value = MemoryMarshal.Read<T>(cursor.Data.AsSpan(cursor.Position, size));
+            cursor.Position += size;
+        }
+
+        public void ReadValueSafe(out string s, bool oneByteChars = false)
+        {
+            ReadValueSafe(out uint length);
+            var sb = new StringBuilder((int)Math.Min(length, 4096u));
+            for (uint i = 0; i < length; i++)
+            {
+                if (oneByteChars) { ReadValueSafe(out byte b); sb.Append((char)b); }
+                else { ReadValueSafe(out char c); sb.Append(c); }
+            }
+            s = sb.ToString();
+        }
+    }
 }
-namespace Unity.Netcode
+
+namespace Unity.Collections
 {
-    public struct FastBufferWriter { }
-    public struct FastBufferReader { }
+    public enum Allocator { Invalid = 0, None = 1, Temp = 2, TempJob = 3, Persistent = 4 }
 }
-namespace Unity.Collections { public enum Allocator { Invalid = 0, None = 1, Temp = 2, TempJob = 3, Persistent = 4 } }
