@@ -3,5 +3,22 @@ using UnityEngine;
 
 namespace GameNetcodeStuff
 {
-    public class PlayerControllerB : MonoBehaviour { }
+    public class PlayerControllerB : MonoBehaviour
+    {
+        public ulong actualClientId;
+        public ulong playerSteamId;
+        public string playerUsername = "Player";
+        public bool isPlayerDead, isPlayerControlled = true, isTypingChat, inTerminalMenu;
+        public bool isInsideFactory, isInElevator, isInHangarShipRoom;
+        public bool twoHanded;
+        public float carryWeight = 1f;
+        public int currentItemSlot;
+        public GrabbableObject[] ItemSlots = new GrabbableObject[4];
+        public GrabbableObject currentlyHeldObjectServer;
+        public Camera gameplayCamera;
+        public SkinnedMeshRenderer thisPlayerModel, thisPlayerModelArms;
+        public Animator playerBodyAnimator;
+        public Transform localItemHolder, serverItemHolder;
+        public QuickMenuManager quickMenuManager;
+    }
 }
