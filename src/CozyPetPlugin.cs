@@ -1044,7 +1044,7 @@ namespace CozyPet
         private void OnApplicationQuit()
         {
             // Removes only the patches made under this plugin's Harmony id.
-            harmony?.UnpatchSelf();
+            harmony?.UnpatchAll(harmony.Id);
         }
     }
 }

@@ -84,6 +84,21 @@ namespace CozyPet
             }
         }
 
+        /// <summary>The mouse wheel's movement this frame (positive is up); 0 without a mouse.</summary>
+        internal static float Scroll()
+        {
+            InitMouse();
+            try
+            {
+                object m = mouseCurrent?.GetValue(null, null);
+                if (m == null || mouseScroll == null) return 0f;
+                object ctl = mouseScroll.GetValue(m, null);
+                object v = ctl?.GetType().GetMethod("ReadValue", System.Type.EmptyTypes)?.Invoke(ctl, null);
+                return v is UnityEngine.Vector2 d ? d.y : 0f;
+            }
+            catch { return 0f; }
+        }
+
         /// <summary>True on the frame the left mouse button goes down.</summary>
         internal static bool LeftClick()
         {

@@ -136,7 +136,7 @@ namespace CozyPet
             if (carrierMats[ki] == null && carrierCols != null)
             {
                 carrierMats[ki] = new UnityEngine.Material[carrierCols.Length];
-                for (int i = 0; i < carrierCols.Length; i++) carrierMats[ki][i] = PetMaterials.Make("CozyPet_Carrier_" + it.Kind + "_" + i, CarrierColor(it.Kind, i), null, carrierSmooth[i] * 0.6f);
+                for (int i = 0; i < carrierCols.Length; i++) carrierMats[ki][i] = PetMaterials.Make("CozyPet_Carrier_" + it.Kind + "_" + i, CarrierColor(it.Kind, i), null, carrierSmooth[i] * 0.6f, 0f, UnityEngine.Color.black);
             }
             // Runs on every call, so an instance whose renderer lost the shared set gets it back
             // even when the pet is already present.
@@ -162,7 +162,7 @@ namespace CozyPet
                 pet.Root.transform.SetParent(carrierPet.transform, false);
                 // Plays the model's "LieDown" animation; the 1.9 value is passed to GlbScene as
                 // given.
-                pet.Animate("LieDown", 1.9f);
+                pet.Animate("LieDown", 1.9f, false);
                 // Every child takes the carrier renderer's layer, so the pet is drawn and culled
                 // on the same layer as the carrier that holds it.
                 foreach (var tr in carrierPet.GetComponentsInChildren<UnityEngine.Transform>(true)) tr.gameObject.layer = mr.gameObject.layer;
@@ -384,7 +384,7 @@ namespace CozyPet
             {
                 // A white tint lets the texture show in its own colours, and 0.35 is passed as the
                 // smoothness-like value, as CarrierVisual does with its scaled GLB values.
-                materials[ki] = PetMaterials.Make("CozyPet_Item_" + it.Kind, UnityEngine.Color.white, textures[ki], 0.35f);
+                materials[ki] = PetMaterials.Make("CozyPet_Item_" + it.Kind, UnityEngine.Color.white, textures[ki], 0.35f, 0f, UnityEngine.Color.black);
             }
             var mr = it.GetComponentInChildren<UnityEngine.MeshRenderer>();
             // The material is reassigned only when it differs, so repeated calls leave an

@@ -640,7 +640,7 @@ namespace CozyPet
             var sleeper = SleeperOn(c);
             if (sleeper != null)
             {
-                SendRequest(Req.Wake, 0, sleeper.Id, null);
+                SendRequest(Req.Claim, 0, sleeper.Id, null);
                 return;
             }
 

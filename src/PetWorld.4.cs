@@ -251,7 +251,7 @@ internal sealed partial class PetWorld : MonoBehaviour
     {
         // Any of these states also resets the accumulated wait, so a pet that is carried or
         // resting starts counting from zero afterwards.
-        if (!p.Inside || p.Resting || p.Fainted || p.CarriedBy != ulong.MaxValue || p.Action != Act.None || Time.time < p.BackoffUntil)
+        if (!p.Inside || p.Resting || p.Fainted || p.CarriedBy != ulong.MaxValue || p.Action != 0 || Time.time < p.BackoffUntil)
         {
             p.LockedWait = 0f;
             return;

@@ -197,7 +197,7 @@ namespace CozyPet
             CozyPetPlugin.Log.LogInfo("[CozyPet] Pet #" + p.Id + " is now called '" + p.DisplayName + "'");
             // The Happy clip plays for 2.2 s only when the pet is idle and not being carried, so a
             // renamed pet is not pulled out of another action.
-            if (p.Action == A.Idle && p.Carried == null)
+            if (p.Action == 0 && p.Carried == null)
             {
                 p.ForcedClip = "Happy";
                 p.ForcedUntil = Time.time + 2.2f;

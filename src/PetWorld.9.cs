@@ -46,12 +46,12 @@ internal sealed partial class PetWorld : MonoBehaviour
             if (pet.Fainted)
             {
                 if (pet.CarriedBy == ulong.MaxValue && CanPickUpPet())
-                    SendRequest(Req.Pickup, petId: pet.Id);
+                    SendRequest(Req.Carry, petId: pet.Id);
             }
             else if (pet.Resting)
-                SendRequest(Req.Nap, petId: pet.Id);
+                SendRequest(Req.Claim, petId: pet.Id);
             else
-                SendRequest(Req.Pet, petId: pet.Id);
+                SendRequest(Req.Touch, petId: pet.Id);
         };
     }
 

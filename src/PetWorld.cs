@@ -254,7 +254,7 @@ namespace CozyPet
             if (p == null) return;
             // Force is clamped to 1..HitDamage (1..10) so it fits the byte argument, and a client
             // cannot report more than 10.
-            SendRequest(Req.PetHit, (byte)Mathf.Clamp(force, 1, HitDamage), p.Id);
+            SendRequest(Req.Hit, (byte)Mathf.Clamp(force, 1, HitDamage), p.Id);
         }
 
         void HandleHit(Pet p, ulong sender, byte force)
@@ -273,7 +273,7 @@ namespace CozyPet
             CozyPetPlugin.Log.LogInfo("[CozyPet] Pet #" + p.Id + " was hit by client " + sender + " (-" + dmg + " HP, now " + p.Hp + ")");
 
             // An idle pet plays the hit clip, then sulks for a moment.
-            if (p.Action == PetAction.None)
+            if (p.Action == 0)
             {
                 p.ForcedClip = "Hit";
                 // The forced clip lasts the model's Hit clip length, or 0.6 s when there is no
@@ -473,14 +473,14 @@ namespace CozyPet
             if (pl.twoHanded || (pl.currentlyHeldObjectServer != null
                 && pl.currentlyHeldObjectServer.itemProperties != null && pl.currentlyHeldObjectServer.itemProperties.twoHanded))
             {
-                ShowTip(Tip.HandsFull);
+                ShowTip(Tip.HandsFull, 0);
                 return false;
             }
             // A pickup also needs an empty slot selected; the slot switch may change the player's
             // current slot as a side effect.
             if (!SwitchToFreeSlot(pl))
             {
-                ShowTip(Tip.HandsFull);
+                ShowTip(Tip.HandsFull, 0);
                 return false;
             }
             return true;
@@ -645,7 +645,7 @@ namespace CozyPet
             var cushion = inShip ? CushionFor(p) : null;
             if (cushion != null)
             {
-                LieDown(p, cushion, midair: false);
+                LieDown(p, cushion, walk: false);
                 CozyPetPlugin.Log.LogInfo("[CozyPet] Fainted pet #" + p.Id + " was laid on its " + cushion.Kind + ".");
                 if (!died) SendTip(sender, Tip.LaidOnCushion, 0, p);
             }
@@ -707,7 +707,7 @@ namespace CozyPet
             // behind the elevator, with any item it holds dropped first.
             if (!survivorAtTakeoff && elevator != null)
             {
-                if (p.Carried != null) BroadcastDrop(p, p.Carried, FloorUnder(p), playSound: false);
+                if (p.Carried != null) BroadcastDrop(p, p.Carried, FloorUnder(p), inShip: false);
                 p.Go.transform.SetParent(elevator, true);
                 p.Go.transform.position = Ground(elevator.position + elevator.forward * -1.5f, elevator.position.y + 1f);
                 p.Inside = false;
@@ -734,7 +734,7 @@ namespace CozyPet
                 CozyPetPlugin.Log.LogInfo("[CozyPet] Fainted pet #" + p.Id + " (" + p.DisplayName + ") was left on the moon and is gone.");
                 SendTip(p.Owner, Tip.PetLost, 0, p);
                 // Any item the pet holds is dropped before the pet is destroyed and removed.
-                if (p.Carried != null) BroadcastDrop(p, p.Carried, FloorUnder(p), playSound: false);
+                if (p.Carried != null) BroadcastDrop(p, p.Carried, FloorUnder(p), inShip: false);
                 p.Destroy();
                 pets.Remove(p.Id);
             }
