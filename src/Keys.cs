@@ -93,7 +93,10 @@ namespace CozyPet
                 object m = mouseCurrent?.GetValue(null, null);
                 if (m == null || mouseScroll == null) return 0f;
                 object ctl = mouseScroll.GetValue(m, null);
-                object v = ctl?.GetType().GetMethod("ReadValue", System.Type.EmptyTypes)?.Invoke(ctl, null);
+                if (ctl == null) return 0f;
+                // Resolved from the first control seen and then reused, as LeftClick does.
+                if (readValue == null) readValue = ctl.GetType().GetMethod("ReadValue", System.Type.EmptyTypes);
+                object v = readValue?.Invoke(ctl, null);
                 return v is UnityEngine.Vector2 d ? d.y : 0f;
             }
             catch { return 0f; }

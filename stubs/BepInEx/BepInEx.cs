@@ -15,7 +15,6 @@ namespace BepInEx
     public class PluginInfo
     {
         public string Location { get; set; }
-        public object Instance { get; set; }
     }
 
     public class BaseUnityPlugin : MonoBehaviour
@@ -30,7 +29,7 @@ namespace BepInEx
             string guid = meta != null ? meta.GUID : GetType().Name;
             Logger = new ManualLogSource(meta != null ? meta.Name : GetType().Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, guid + ".cfg"), true);
-            Info = new PluginInfo { Location = GetType().Assembly.Location, Instance = this };
+            Info = new PluginInfo { Location = GetType().Assembly.Location };
             Bootstrap.Chainloader.PluginInfos[guid] = Info;
         }
     }

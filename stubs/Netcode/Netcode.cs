@@ -15,10 +15,7 @@ namespace Unity.Netcode
     {
         public NetworkObject NetworkObject => GetComponentInParent<NetworkObject>();
         public ulong NetworkObjectId => NetworkObject != null ? NetworkObject.NetworkObjectId : 0UL;
-        public NetworkManager NetworkManager => NetworkManager.Singleton;
-        public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
-        public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
-        public bool IsOwner => NetworkObject != null && NetworkManager != null && NetworkObject.OwnerClientId == NetworkManager.LocalClientId;
+        public bool IsOwner => NetworkObject != null && NetworkManager.Singleton != null && NetworkObject.OwnerClientId == NetworkManager.Singleton.LocalClientId;
     }
 
     public class NetworkObject : MonoBehaviour
@@ -61,8 +58,6 @@ namespace Unity.Netcode
 
         public ulong LocalClientId { get; private set; }
         public bool IsServer { get; private set; }
-        public bool IsHost => IsServer;
-        public bool IsClient => IsListening;
         public bool IsListening { get; private set; }
         public CustomMessagingManager CustomMessagingManager { get; private set; }
         public NetworkSpawnManager SpawnManager { get; } = new NetworkSpawnManager();
@@ -137,8 +132,6 @@ namespace Unity.Netcode
             buffer = new Buffer { Data = new byte[Math.Max(size, 16)] };
         }
 
-        public int Length => buffer.Length;
-
         void Put(ReadOnlySpan<byte> bytes)
         {
             if (buffer.Length + bytes.Length > buffer.Data.Length)
@@ -174,9 +167,6 @@ namespace Unity.Netcode
         readonly Cursor cursor;
 
         public FastBufferReader(byte[] data) { cursor = new Cursor { Data = data }; }
-
-        public int Length => cursor.Data.Length;
-        public int Position => cursor.Position;
 
         public void ReadValueSafe<T>(out T value) where T : unmanaged
         {
