@@ -10,6 +10,7 @@ using UnityEngine.Events;
 public class Item : ScriptableObject
 {
     public string itemName;
+    public int creditsWorth;
     public GameObject spawnPrefab;
     public bool twoHanded;
     public bool twoHandedAnimation;
@@ -20,6 +21,13 @@ public class Item : ScriptableObject
     public AudioClip grabSFX, dropSFX, pocketSFX;
     public Vector3 positionOffset;
     public Vector3 rotationOffset;
+    public bool canBeGrabbedBeforeGameStart, itemSpawnsOnGround, allowDroppingAheadOfPlayer, isConductiveMetal, requiresBattery, holdButtonUse, syncUseFunction;
+    public int highestSalePercentage;
+    public Vector3 restingRotation;
+    public Mesh[] meshVariants;
+    public Material[] materialVariants;
+    public string[] toolTips;
+    public Sprite itemIcon;
 }
 
 public class AllItemsList : ScriptableObject
@@ -41,6 +49,14 @@ public class GrabbableObject : NetworkBehaviour
     public Vector3 startFallingPosition, targetFloorPosition;
 
     public virtual void ItemActivate(bool used, bool buttonDown = true) { }
+
+    /// <summary>A held item follows its holder's hand, moved by the item's offsets.</summary>
+    public virtual void LateUpdate()
+    {
+        if (parentObject == null) return;
+        transform.rotation = parentObject.rotation * Quaternion.Euler(itemProperties.rotationOffset);
+        transform.position = parentObject.position + parentObject.rotation * itemProperties.positionOffset;
+    }
 }
 
 public class EnemyType : ScriptableObject
@@ -105,6 +121,11 @@ public class TerminalNode : ScriptableObject
     public string displayText;
     public bool clearPreviousText;
     public int maxCharactersToType;
+    // A purchase page: the item (index in buyableItemsList) or unlockable (index in the ship's
+    // unlockables) it sells, its price, and whether it only asks for confirmation.
+    public int buyItemIndex = -1, shipUnlockableID = -1, itemCost;
+    public bool isConfirmationNode;
+    public CompatibleNoun[] terminalOptions;
 }
 
 public class CompatibleNoun
@@ -128,10 +149,120 @@ public class TerminalNodesList : ScriptableObject
     public TerminalKeyword[] allKeywords = new TerminalKeyword[0];
 }
 
+/// <summary>
+/// The ship terminal: a typed line (the last textAdded characters of the screen text) is parsed
+/// into a node by its keywords, and the node is loaded: a purchase page charges the credits and
+/// orders the item or unlocks the furniture, and its text replaces or extends the screen.
+/// </summary>
 public class Terminal : NetworkBehaviour
 {
     public TerminalNodesList terminalNodes;
     public int groupCredits;
+    public TMPro.TMP_InputField screenText;
+    public string currentText = "";
+    public int textAdded;
+    public bool modifyingText;
+    public int playerDefinedAmount = 1;
+    public Item[] buyableItemsList = new Item[0];
+    public List<int> orderedItemsFromTerminal = new List<int>();
+    public TerminalNode currentNode;
+
+    private void Awake() { }
+
+    private void Start() { currentText = screenText.text; textAdded = 0; }
+
+    /// <summary>Enter pressed: the typed line is parsed and its node loaded.</summary>
+    public void OnSubmit()
+    {
+        if (textAdded <= 0) return;
+        LoadNewNode(ParsePlayerSentence());
+    }
+
+    private TerminalNode ParsePlayerSentence()
+    {
+        string typed = screenText.text.Substring(screenText.text.Length - textAdded).ToLowerInvariant();
+        var words = new List<string>(typed.Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries));
+        if (words.Count == 0) return Text("");
+        if (currentNode != null && currentNode.terminalOptions != null)
+            foreach (var option in currentNode.terminalOptions)
+                if (option.noun != null && option.noun.word.StartsWith(words[0])) return option.result;
+        int amount = 1;
+        TerminalKeyword verb = null;
+        foreach (var w in words)
+        {
+            if (int.TryParse(w, out int n)) { amount = Mathf.Clamp(n, 0, 10); continue; }
+            TerminalKeyword kw = System.Array.Find(terminalNodes.allKeywords, k => k != null && k.word == w);
+            if (kw == null) continue;
+            if (kw.isVerb) { verb = verb ?? kw; continue; }
+            if (verb == null && kw.specialKeywordResult != null) return kw.specialKeywordResult;
+            var withVerb = verb ?? kw.defaultVerb;
+            if (withVerb == null || withVerb.compatibleNouns == null) continue;
+            foreach (var cn in withVerb.compatibleNouns)
+                if (cn.noun == kw)
+                {
+                    int at = words.IndexOf(w) + 1;
+                    if (at < words.Count && int.TryParse(words[at], out int after)) amount = Mathf.Clamp(after, 0, 10);
+                    playerDefinedAmount = amount;
+                    return cn.result;
+                }
+        }
+        return Text(verb != null ? "Nothing here goes with that word." : "That word is not known.");
+    }
+
+    private static TerminalNode Text(string text)
+    {
+        var node = ScriptableObject.CreateInstance<TerminalNode>();
+        node.displayText = "\n" + text + "\n\n";
+        node.clearPreviousText = true;
+        return node;
+    }
+
+    public void LoadNewNode(TerminalNode node)
+    {
+        modifyingText = true;
+        if (node.buyItemIndex != -1 || node.shipUnlockableID != -1)
+        {
+            int amount = node.buyItemIndex != -1 ? playerDefinedAmount : 1;
+            int total = node.itemCost * amount;
+            bool owned = node.shipUnlockableID != -1 && StartOfRound.Instance.unlockablesList.unlockables[node.shipUnlockableID].hasBeenUnlockedByPlayer;
+            if (owned) node = Text("You already have this item.");
+            else if (groupCredits < total) node = Text("You could not afford these items!\nYour balance is $" + groupCredits + ". Total cost of these items is $" + total + ".");
+            else if (!node.isConfirmationNode)
+            {
+                groupCredits -= total;
+                if (node.buyItemIndex != -1)
+                {
+                    for (int i = 0; i < amount; i++) orderedItemsFromTerminal.Add(node.buyItemIndex);
+                    BuyItemsServerRpc(orderedItemsFromTerminal.ToArray(), groupCredits);
+                }
+                else StartOfRound.Instance.BuyShipUnlockableServerRpc(node.shipUnlockableID, groupCredits);
+            }
+        }
+        currentNode = node;
+        string text = TextPostProcess(node.displayText, node);
+        screenText.text = node.clearPreviousText ? text : screenText.text + text;
+        currentText = screenText.text;
+        textAdded = 0;
+        modifyingText = false;
+    }
+
+    private string TextPostProcess(string modifiedDisplayText, TerminalNode node)
+    {
+        var list = new System.Text.StringBuilder();
+        foreach (var item in buyableItemsList)
+            list.Append("\n* ").Append(item.itemName).Append("  //  Price: $").Append(item.creditsWorth);
+        return modifiedDisplayText.Replace("[buyableItemsList]", list.ToString())
+            .Replace("[playerCredits]", "$" + groupCredits)
+            .Replace("[variableAmount]", playerDefinedAmount.ToString())
+            .Replace("[totalCost]", "$" + node.itemCost * playerDefinedAmount);
+    }
+
+    /// <summary>The order goes on the next delivery; the new balance is the group's.</summary>
+    public void BuyItemsServerRpc(int[] boughtItems, int newGroupCredits)
+    {
+        orderedItemsFromTerminal = new List<int>(boughtItems);
+        groupCredits = newGroupCredits;
+    }
 }
 
 public class UnlockableItem
@@ -166,6 +297,32 @@ public class StartOfRound : NetworkBehaviour
     public int collidersAndRoomMaskAndDefault = -1;
     public SelectableLevel currentLevel;
     public Camera activeCamera;
+
+    private void Awake() { Instance = this; }
+
+    private void Update() { }
+
+    /// <summary>Unlocks the furniture and puts it in the ship; the new balance is the group's.</summary>
+    public void BuyShipUnlockableServerRpc(int unlockableID, int newGroupCredits)
+    {
+        var unlockable = unlockablesList.unlockables[unlockableID];
+        unlockable.hasBeenUnlockedByPlayer = true;
+        if (unlockable.spawnPrefab)
+        {
+            var placed = Object.Instantiate(unlockable.prefabObject);
+            placed.transform.position = elevatorTransform != null ? elevatorTransform.position : Vector3.zero;
+            placed.SetActive(true);
+            placed.GetComponent<NetworkObject>()?.Spawn();
+        }
+        var terminal = Object.FindObjectOfType<Terminal>();
+        if (terminal != null) terminal.groupCredits = newGroupCredits;
+    }
+
+    /// <summary>After a lost game: the bought furniture is taken away.</summary>
+    public void ResetShip()
+    {
+        foreach (var unlockable in unlockablesList.unlockables) unlockable.hasBeenUnlockedByPlayer = false;
+    }
 }
 
 public class GameNetworkManager : MonoBehaviour
@@ -173,11 +330,20 @@ public class GameNetworkManager : MonoBehaviour
     public static GameNetworkManager Instance { get; set; }
     public PlayerControllerB localPlayerController;
     public string currentSaveFileName = "LCSaveFile1";
+
+    private void Awake() { Instance = this; }
+
+    private void Update() { }
+
+    /// <summary>The host's own save data is not modelled; plug-ins hook the moment of saving.</summary>
+    public void SaveGame() { }
 }
 
 public class QuickMenuManager : MonoBehaviour
 {
     public bool isMenuOpen;
+
+    private void Update() { }
 }
 
 public class IngamePlayerSettings : MonoBehaviour
@@ -185,8 +351,20 @@ public class IngamePlayerSettings : MonoBehaviour
     public static IngamePlayerSettings Instance { get; set; }
 }
 
-public class DeleteFileButton : MonoBehaviour { }
-public class PlaceableShipObject : MonoBehaviour { }
+public class DeleteFileButton : MonoBehaviour
+{
+    public int fileToDelete;
+
+    /// <summary>Deletes save file fileToDelete + 1 from the game's data folder.</summary>
+    public void DeleteFile() { System.IO.File.Delete(System.IO.Path.Combine(Application.persistentDataPath, "LCSaveFile" + (fileToDelete + 1))); }
+}
+public class PlaceableShipObject : MonoBehaviour
+{
+    public AutoParentToShip parentObject;
+    public Transform mainTransform;
+    public MeshFilter mainMesh;
+    public Collider placeObjectCollider;
+}
 public class AutoParentToShip : MonoBehaviour { }
 
 namespace DunGen { public class Dungeon : MonoBehaviour { } }

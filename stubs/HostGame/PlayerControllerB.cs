@@ -20,5 +20,16 @@ namespace GameNetcodeStuff
         public Animator playerBodyAnimator;
         public Transform localItemHolder, serverItemHolder;
         public QuickMenuManager quickMenuManager;
+        public bool performingEmote;
+
+        private void Update() { }
+
+        private void ScrollMouse_performed(float scroll) { currentItemSlot = (currentItemSlot + (scroll > 0f ? ItemSlots.Length - 1 : 1)) % ItemSlots.Length; }
+
+        private void ActivateItem_performed() { currentlyHeldObjectServer?.ItemActivate(true, true); }
+
+        private void ActivateItem_canceled() { currentlyHeldObjectServer?.ItemActivate(false, false); }
+
+        public void PerformEmote(int emoteID) { performingEmote = true; }
     }
 }

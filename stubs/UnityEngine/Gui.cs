@@ -1,6 +1,7 @@
 // Stand-in for Unity's immediate-mode GUI, screen and legacy input (UnityEngine is not available
 // here): nothing is drawn; GUI.Drawn is cleared each frame, to hold the text drawn in it.
 // Buttons report false unless GUI.ClickNext names the text of the button to press this frame.
+// Also TextMeshPro's input field (TMPro), holding only its text.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -359,5 +360,14 @@ namespace UnityEngine
             down.Clear(); up.Clear(); inputString = ""; mouseScrollDelta = Vector2.zero;
             UnityEngine.InputSystem.InputDevice.EndFrameAll();
         }
+    }
+}
+
+namespace TMPro
+{
+    /// <summary>TextMeshPro's input field: only its text.</summary>
+    public class TMP_InputField : UnityEngine.MonoBehaviour
+    {
+        public string text { get; set; } = "";
     }
 }

@@ -107,7 +107,11 @@ namespace UnityEngine
         {
             if (active == value) return;
             active = value;
-            foreach (var b in GetComponentsInChildren<Behaviour>(true)) if (b.enabled) PlayerLoop.Send(b, value ? "OnEnable" : "OnDisable");
+            foreach (var b in GetComponentsInChildren<Behaviour>(true))
+            {
+                if (value && b is MonoBehaviour mb) PlayerLoop.Wake(mb);
+                if (b.enabled) PlayerLoop.Send(b, value ? "OnEnable" : "OnDisable");
+            }
         }
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type t)
@@ -115,7 +119,7 @@ namespace UnityEngine
             var c = (Component)Activator.CreateInstance(t, true);
             c.owner = this;
             components.Add(c);
-            if (c is MonoBehaviour mb && activeInHierarchy) { PlayerLoop.Send(mb, "Awake"); if (mb.enabled) PlayerLoop.Send(mb, "OnEnable"); }
+            if (c is MonoBehaviour mb && activeInHierarchy) { PlayerLoop.Wake(mb); if (mb.enabled) PlayerLoop.Send(mb, "OnEnable"); }
             return c;
         }
         public T GetComponent<T>() { foreach (var c in components) if (c is T t && c.Alive) return t; return default; }
@@ -175,7 +179,11 @@ namespace UnityEngine
                 n.owner = copy; n.destroyed = false; copy.components.Add(n);
             }
             foreach (var ch in transform.children) ((GameObject)ch.gameObject.CloneObject()).transform.SetParent(copy.transform, false);
-            foreach (var c in copy.components.OfType<MonoBehaviour>().ToArray()) PlayerLoop.Send(c, "Awake");
+            foreach (var c in copy.components.OfType<MonoBehaviour>().ToArray())
+            {
+                c.awoken = c.started = false;
+                if (copy.activeInHierarchy) PlayerLoop.Wake(c);
+            }
             return copy;
         }
         static IEnumerable<FieldInfo> AllFields(Type t)
@@ -281,7 +289,7 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        internal bool started;
+        internal bool awoken, started;
         public bool useGUILayout { get; set; } = true;
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -319,6 +327,14 @@ namespace UnityEngine
             if (m == null) return;
             try { m.Invoke(b, null); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+        }
+
+        /// <summary>Awake runs once, when the behaviour is first on an active object.</summary>
+        internal static void Wake(MonoBehaviour b)
+        {
+            if (b.awoken) return;
+            b.awoken = true;
+            Send(b, "Awake");
         }
 
         static IEnumerable<MonoBehaviour> Live() =>
