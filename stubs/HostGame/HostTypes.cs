@@ -1,6 +1,7 @@
 // Stand-in for the host game's types (the host game is not available here): the fields and
 // methods the plug-in reads and patches, with plain values.
 using System.Collections.Generic;
+using System.Linq;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -169,7 +170,7 @@ public class Terminal : NetworkBehaviour
 
     private void Awake() { }
 
-    private void Start() { currentText = screenText.text; textAdded = 0; }
+    private void Start() { currentText = screenText.text; }
 
     /// <summary>Enter pressed: the typed line is parsed and its node loaded.</summary>
     public void OnSubmit()
@@ -188,8 +189,9 @@ public class Terminal : NetworkBehaviour
                 if (option.noun != null && option.noun.word.StartsWith(words[0])) return option.result;
         int amount = 1;
         TerminalKeyword verb = null;
-        foreach (var w in words)
+        for (int i = 0; i < words.Count; i++)
         {
+            string w = words[i];
             if (int.TryParse(w, out int n)) { amount = Mathf.Clamp(n, 0, 10); continue; }
             TerminalKeyword kw = System.Array.Find(terminalNodes.allKeywords, k => k != null && k.word == w);
             if (kw == null) continue;
@@ -200,8 +202,7 @@ public class Terminal : NetworkBehaviour
             foreach (var cn in withVerb.compatibleNouns)
                 if (cn.noun == kw)
                 {
-                    int at = words.IndexOf(w) + 1;
-                    if (at < words.Count && int.TryParse(words[at], out int after)) amount = Mathf.Clamp(after, 0, 10);
+                    if (i + 1 < words.Count && int.TryParse(words[i + 1], out int after)) amount = Mathf.Clamp(after, 0, 10);
                     playerDefinedAmount = amount;
                     return cn.result;
                 }
@@ -229,13 +230,8 @@ public class Terminal : NetworkBehaviour
             else if (groupCredits < total) node = Text("You could not afford these items!\nYour balance is $" + groupCredits + ". Total cost of these items is $" + total + ".");
             else if (!node.isConfirmationNode)
             {
-                groupCredits -= total;
-                if (node.buyItemIndex != -1)
-                {
-                    for (int i = 0; i < amount; i++) orderedItemsFromTerminal.Add(node.buyItemIndex);
-                    BuyItemsServerRpc(orderedItemsFromTerminal.ToArray(), groupCredits);
-                }
-                else StartOfRound.Instance.BuyShipUnlockableServerRpc(node.shipUnlockableID, groupCredits);
+                if (node.buyItemIndex != -1) BuyItemsServerRpc(Enumerable.Repeat(node.buyItemIndex, amount).ToArray(), groupCredits - total);
+                else StartOfRound.Instance.BuyShipUnlockableServerRpc(node.shipUnlockableID, groupCredits - total);
             }
         }
         currentNode = node;
@@ -257,10 +253,10 @@ public class Terminal : NetworkBehaviour
             .Replace("[totalCost]", "$" + node.itemCost * playerDefinedAmount);
     }
 
-    /// <summary>The order goes on the next delivery; the new balance is the group's.</summary>
+    /// <summary>The bought items join the next delivery; the new balance is the group's.</summary>
     public void BuyItemsServerRpc(int[] boughtItems, int newGroupCredits)
     {
-        orderedItemsFromTerminal = new List<int>(boughtItems);
+        orderedItemsFromTerminal.AddRange(boughtItems);
         groupCredits = newGroupCredits;
     }
 }

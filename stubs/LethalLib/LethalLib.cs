@@ -110,15 +110,16 @@ namespace LethalLib.Modules
         static void AddPages(List<TerminalKeyword> keywords, TerminalKeyword buy, TerminalKeyword info, TerminalKeyword confirm, TerminalKeyword deny,
             string name, TerminalNode itemInfo, int price, int itemIndex, int unlockableId, ref TerminalNode buyNode1, ref TerminalNode buyNode2)
         {
+            string id = name.Replace(" ", "");
             var noun = ScriptableObject.CreateInstance<TerminalKeyword>();
-            noun.name = name.Replace(" ", "");
+            noun.name = id;
             noun.word = name.ToLowerInvariant();
             noun.defaultVerb = buy;
             keywords.Add(noun);
             if (buyNode2 == null)
-                buyNode2 = Page(name.Replace(" ", "") + "BuyNode2", "Ordered [variableAmount] " + name + ". Your new balance is [playerCredits].");
+                buyNode2 = Page(id + "BuyNode2", "Ordered [variableAmount] " + name + ". Your new balance is [playerCredits].");
             if (buyNode1 == null)
-                buyNode1 = Page(name.Replace(" ", "") + "BuyNode1", "You have requested to order " + name + ". Amount: [variableAmount].\nTotal cost of items: [totalCost].\n\nPlease CONFIRM or DENY.");
+                buyNode1 = Page(id + "BuyNode1", "You have requested to order " + name + ". Amount: [variableAmount].\nTotal cost of items: [totalCost].\n\nPlease CONFIRM or DENY.");
             foreach (var node in new[] { buyNode1, buyNode2 })
             {
                 node.buyItemIndex = itemIndex;

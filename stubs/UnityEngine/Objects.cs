@@ -109,7 +109,7 @@ namespace UnityEngine
             active = value;
             foreach (var b in GetComponentsInChildren<Behaviour>(true))
             {
-                if (value && b is MonoBehaviour mb) PlayerLoop.Wake(mb);
+                if (value && b is MonoBehaviour mb && mb.gameObject.activeInHierarchy) PlayerLoop.Wake(mb);
                 if (b.enabled) PlayerLoop.Send(b, value ? "OnEnable" : "OnDisable");
             }
         }
