@@ -314,6 +314,23 @@ public class StartOfRound : NetworkBehaviour
         if (terminal != null) terminal.groupCredits = newGroupCredits;
     }
 
+    /// <summary>The lever: the ship lands, and the items ordered at the terminal are delivered beside it.</summary>
+    public void StartGame()
+    {
+        inShipPhase = false;
+        shipHasLanded = true;
+        var terminal = Object.FindObjectOfType<Terminal>();
+        if (terminal == null) return;
+        foreach (int index in terminal.orderedItemsFromTerminal)
+        {
+            var delivered = Object.Instantiate(terminal.buyableItemsList[index].spawnPrefab);
+            delivered.transform.position = elevatorTransform != null ? elevatorTransform.position : Vector3.zero;
+            delivered.SetActive(true);
+            delivered.GetComponent<NetworkObject>()?.Spawn();
+        }
+        terminal.orderedItemsFromTerminal.Clear();
+    }
+
     /// <summary>After a lost game: the bought furniture is taken away.</summary>
     public void ResetShip()
     {
