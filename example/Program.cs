@@ -2,8 +2,8 @@
 // loader does (a game object with the plug-in component, whose Awake runs), sets up the stand-in
 // host (network host, ship round, local player, terminal with its words), ticks frames, and reads
 // typed lines. A plain line is typed at the terminal; "key F9" presses a key; "tick 50" runs 50
-// frames; "land" pulls the ship's lever. After each line it prints what the terminal shows and the HUD's text; the log prints as
-// it is written.
+// frames; "land" pulls the ship's lever. After each line it prints what the terminal shows and the
+// HUD's text; the log prints as it is written.
 using System;
 using System.IO;
 using BepInEx;

@@ -303,13 +303,7 @@ public class StartOfRound : NetworkBehaviour
     {
         var unlockable = unlockablesList.unlockables[unlockableID];
         unlockable.hasBeenUnlockedByPlayer = true;
-        if (unlockable.spawnPrefab)
-        {
-            var placed = Object.Instantiate(unlockable.prefabObject);
-            placed.transform.position = elevatorTransform != null ? elevatorTransform.position : Vector3.zero;
-            placed.SetActive(true);
-            placed.GetComponent<NetworkObject>()?.Spawn();
-        }
+        if (unlockable.spawnPrefab) SpawnBesideShip(unlockable.prefabObject);
         var terminal = Object.FindObjectOfType<Terminal>();
         if (terminal != null) terminal.groupCredits = newGroupCredits;
     }
@@ -321,14 +315,16 @@ public class StartOfRound : NetworkBehaviour
         shipHasLanded = true;
         var terminal = Object.FindObjectOfType<Terminal>();
         if (terminal == null) return;
-        foreach (int index in terminal.orderedItemsFromTerminal)
-        {
-            var delivered = Object.Instantiate(terminal.buyableItemsList[index].spawnPrefab);
-            delivered.transform.position = elevatorTransform != null ? elevatorTransform.position : Vector3.zero;
-            delivered.SetActive(true);
-            delivered.GetComponent<NetworkObject>()?.Spawn();
-        }
+        foreach (int index in terminal.orderedItemsFromTerminal) SpawnBesideShip(terminal.buyableItemsList[index].spawnPrefab);
         terminal.orderedItemsFromTerminal.Clear();
+    }
+
+    private void SpawnBesideShip(GameObject prefab)
+    {
+        var spawned = Object.Instantiate(prefab);
+        spawned.transform.position = elevatorTransform != null ? elevatorTransform.position : Vector3.zero;
+        spawned.SetActive(true);
+        spawned.GetComponent<NetworkObject>()?.Spawn();
     }
 
     /// <summary>After a lost game: the bought furniture is taken away.</summary>
