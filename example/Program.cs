@@ -1,7 +1,8 @@
 // The loader's and the host game's part, and no more: loads the CozyPet plug-in as a BepInEx-style
 // loader does (a game object with the plug-in component, whose Awake runs), sets up the stand-in
 // host (network host, ship round, local player, terminal with its words), ticks frames, and reads
-// typed lines. A plain line is typed at the terminal; "key F9" presses a key; "tick 50" runs 50
+// typed lines. A plain line is typed at the terminal; "key F9" presses a key ("key E" grabs the
+// nearest item, "click" uses the held one); "tick 50" runs 50
 // frames; "land" pulls the ship's lever. After each line it prints what the terminal shows and the
 // HUD's text; the log prints as it is written.
 using System;
@@ -105,6 +106,7 @@ namespace CozyPet.Example
                 line = line.Trim();
                 if (line.StartsWith("key ")) host.Key(line.Substring(4));
                 else if (line.StartsWith("tick ")) host.Frames(int.Parse(line.Substring(5)));
+                else if (line == "click") { Mouse.PressLeft(); host.Frames(1); }
                 else if (line == "land") { host.Round.StartGame(); host.Frames(1); }
                 else Console.WriteLine("[terminal]" + host.Type(line));
                 foreach (string drawn in System.Linq.Enumerable.Distinct(GUI.Drawn)) Console.WriteLine("[hud] " + drawn);

@@ -1,5 +1,7 @@
-// Stand-in for the host game's player controller (the host game is not available here).
+// Stand-in for the host game's player controller (the host game is not available here): the
+// interact key (E) grabs the nearest loose item within reach, the left mouse button uses the held one.
 using UnityEngine;
+using UnityEngine.InputSystem;
 
 namespace GameNetcodeStuff
 {
@@ -22,7 +24,35 @@ namespace GameNetcodeStuff
         public QuickMenuManager quickMenuManager;
         public bool performingEmote;
 
-        private void Update() { }
+        public float grabDistance = 3f;
+
+        private void Update()
+        {
+            if (Keyboard.current.eKey.wasPressedThisFrame) BeginGrabObject();
+            if (Mouse.current.leftButton.wasPressedThisFrame) ActivateItem_performed();
+        }
+
+        private void BeginGrabObject()
+        {
+            GrabbableObject nearest = null;
+            foreach (var item in Object.FindObjectsOfType<GrabbableObject>())
+                if (item.grabbable && !item.isHeld && Vector3.Distance(item.transform.position, transform.position) <= grabDistance
+                    && (nearest == null || Vector3.Distance(item.transform.position, transform.position) < Vector3.Distance(nearest.transform.position, transform.position)))
+                    nearest = item;
+            if (nearest == null || ItemSlots[currentItemSlot] != null) return;
+            ItemSlots[currentItemSlot] = currentlyHeldObjectServer = nearest;
+            nearest.playerHeldBy = this;
+            nearest.isHeld = true;
+            nearest.parentObject = localItemHolder != null ? localItemHolder : transform;
+        }
+
+        public void DespawnHeldObject()
+        {
+            if (currentlyHeldObjectServer == null) return;
+            ItemSlots[currentItemSlot] = null;
+            Object.Destroy(currentlyHeldObjectServer.gameObject);
+            currentlyHeldObjectServer = null;
+        }
 
         private void ScrollMouse_performed(float scroll) { currentItemSlot = (currentItemSlot + (scroll > 0f ? ItemSlots.Length - 1 : 1)) % ItemSlots.Length; }
 

@@ -1,0 +1,65 @@
+using System.Linq;
+using CozyPet;
+using CozyPet.Example;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+[Collection("host")]
+public class PetWorldTests
+{
+    readonly Host host;
+
+    public PetWorldTests(HostFixture fixture)
+    {
+        host = fixture.Host;
+        host.Terminal.groupCredits = 1000;
+        CozyPetPlugin.Language.Value = "English";
+        CozyPetPlugin.TestKeys.Value = true;
+        host.Type("deny");
+        host.Key("F11");
+        foreach (var loose in Object.FindObjectsOfType<PetSupplyItem>()) Object.Destroy(loose.gameObject);
+        host.Frames(40);
+    }
+
+    // Buys an item at the terminal, lands, and picks it up (E).
+    PetSupplyItem BuyAndGrab(string item)
+    {
+        host.Type("buy " + item);
+        host.Type("confirm");
+        host.Round.StartGame();
+        host.Frames(1);
+        host.Key("E");
+        return (PetSupplyItem)host.Player.currentlyHeldObjectServer;
+    }
+
+    void Use()
+    {
+        Mouse.PressLeft();
+        host.Frames(40);
+    }
+
+    [Fact]
+    public void OpeningABoughtCarrierGivesThatPetAndUsesUpTheCarrier()
+    {
+        var carrier = BuyAndGrab("cat carrier");
+        Assert.Equal(SupplyKind.CatCarrier, carrier.Kind);
+        Use();
+        var pet = Assert.Single(PetWorld.Active.MyPetsList());
+        Assert.Equal(PetSpecies.Cat, pet.Species);
+        Assert.Null(host.Player.currentlyHeldObjectServer);
+        Assert.True(carrier == null);
+    }
+
+    [Fact]
+    public void CarrierIsKeptWhenTheShipHasItsMostPets()
+    {
+        host.Key("F9");
+        host.Key("F10");
+        Assert.Equal(2, PetWorld.Active.MyPetsList().Count);
+        var carrier = BuyAndGrab("dog carrier");
+        Use();
+        Assert.Equal(2, PetWorld.Active.MyPetsList().Count);
+        Assert.Same(carrier, host.Player.currentlyHeldObjectServer);
+    }
+}
