@@ -2,7 +2,7 @@
 // loader does (a game object with the plug-in component, whose Awake runs), sets up the stand-in
 // host (network host, ship round, local player, terminal with its words), ticks frames, and reads
 // typed lines. A plain line is typed at the terminal; "key F9" presses a key ("key E" grabs the
-// nearest item, "click" uses the held one); "tick 50" runs 50
+// nearest item, "click" uses the held one); "walk 10 0" walks the player to x 10, z 0; "pets" lists the pets; "tick 50" runs 50
 // frames; "land" pulls the ship's lever. After each line it prints what the terminal shows and the
 // HUD's text; the log prints as it is written.
 using System;
@@ -91,6 +91,17 @@ namespace CozyPet.Example
             return Terminal.screenText.text;
         }
 
+        /// <summary>Walks the local player in a straight line to (x, z) at 4 m/s, a frame at a time.</summary>
+        public void Walk(float x, float z)
+        {
+            var to = new Vector3(x, Player.transform.position.y, z);
+            while (Player.transform.position != to)
+            {
+                Player.transform.position = Vector3.MoveTowards(Player.transform.position, to, 4f * 0.02f);
+                Frames(1);
+            }
+        }
+
         public void Key(string name)
         {
             Keyboard.Press(name);
@@ -106,6 +117,10 @@ namespace CozyPet.Example
                 line = line.Trim();
                 if (line.StartsWith("key ")) host.Key(line.Substring(4));
                 else if (line.StartsWith("tick ")) host.Frames(int.Parse(line.Substring(5)));
+                else if (line.StartsWith("walk ")) { var xz = line.Split(' '); host.Walk(float.Parse(xz[1]), float.Parse(xz[2])); }
+                else if (line == "pets")
+                    foreach (var p in CozyPet.PetWorld.Active.MyPetsList())
+                        Console.WriteLine($"[pet] #{p.Id} {p.DisplayName} {p.Species} Lv.{p.Level} HP {p.Hp}/{p.MaxHp} hunger {p.Hunger:0} at {p.Go.transform.position} fainted={p.Fainted} resting={p.Resting}; player at {host.Player.transform.position}");
                 else if (line == "click") { Mouse.PressLeft(); host.Frames(1); }
                 else if (line == "land") { host.Round.StartGame(); host.Frames(1); }
                 else Console.WriteLine("[terminal]" + host.Type(line));

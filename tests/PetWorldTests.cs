@@ -17,6 +17,8 @@ public class PetWorldTests
         CozyPetPlugin.Language.Value = "English";
         CozyPetPlugin.TestKeys.Value = true;
         host.Type("deny");
+        host.Player.transform.position = Vector3.zero;
+        host.Round.StartGame();
         host.Key("F11");
         foreach (var loose in Object.FindObjectsOfType<PetSupplyItem>()) Object.Destroy(loose.gameObject);
         host.Frames(40);
@@ -61,5 +63,21 @@ public class PetWorldTests
         Use();
         Assert.Equal(2, PetWorld.Active.MyPetsList().Count);
         Assert.Same(carrier, host.Player.currentlyHeldObjectServer);
+    }
+
+    [Fact]
+    public void PetFollowsItsWalkingOwnerAndIsBroughtAboardInTheShipPhase()
+    {
+        host.Key("F9");
+        var dog = PetWorld.Active.MyPetsList()[0];
+        host.Walk(20f, 0f);
+        host.Frames(200);
+        float gap = Vector3.Distance(dog.Go.transform.position, host.Player.transform.position);
+        Assert.InRange(gap, 1f, CozyPetPlugin.FollowDistance.Value + 0.5f);
+
+        host.Round.inShipPhase = true;
+        host.Frames(1);
+        host.Round.inShipPhase = false;
+        Assert.Equal(new Vector3(0f, 0f, -1.5f), dog.Go.transform.position);
     }
 }
