@@ -9,8 +9,9 @@ namespace CozyPet
     /// <summary>Indexes PetItems.Items: food two + carrier two + cushion two.</summary>
     internal enum SupplyKind : byte { DogFood, CatFood, DogCarrier, CatCarrier, DogCushion, CatCushion }
 
-    /// <summary>Network commands are clamped to 0..3; GetItem is only a request.</summary>
-    internal enum PetCommand : byte { Follow, Stay, Collect, Fetch, GetItem }
+    /// <summary>In the command menu's order (its entry index is the command sent); network commands are
+    /// clamped to 0..3. GetItem is the collect request, sent with the point the player looks at.</summary>
+    internal enum PetCommand : byte { Follow, Stay, Fetch, Collect, GetItem = Collect }
 
     /// <summary>A pet's Bubble byte; 0 means no bubble.</summary>
     internal enum PetBubble : byte { None = 0, Heart, Food, Angry, Hurt }

@@ -80,4 +80,27 @@ public class PetWorldTests
         host.Round.inShipPhase = false;
         Assert.Equal(new Vector3(0f, 0f, -1.5f), dog.Go.transform.position);
     }
+
+    [Fact]
+    public void FetchingPetBringsLightScrapBackAndLeavesWhatIsTooHeavyForItsLevel()
+    {
+        host.Key("F9");
+        var dog = PetWorld.Active.MyPetsList()[0];
+        host.Key("T");
+        host.Key("3");
+        Assert.Equal(PetCommand.Fetch, dog.Command);
+        host.Frames(350);
+        Assert.Equal("Bell", dog.Carried.itemProperties.itemName);
+        Assert.InRange(Vector3.Distance(dog.Go.transform.position, host.Player.transform.position), 0f, 2.5f);
+
+        host.Key("E");
+        host.Frames(2);
+        Assert.Equal("Bell", host.Player.currentlyHeldObjectServer.itemProperties.itemName);
+        Assert.Null(dog.Carried);
+        Assert.Equal(30, dog.Xp);
+        host.Frames(300);
+        Assert.Null(dog.Carried);
+        Assert.Null(dog.Target);
+        host.Player.DespawnHeldObject();
+    }
 }

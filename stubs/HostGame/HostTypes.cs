@@ -308,11 +308,35 @@ public class StartOfRound : NetworkBehaviour
         if (terminal != null) terminal.groupCredits = newGroupCredits;
     }
 
-    /// <summary>The lever: the ship lands, and the items ordered at the terminal are delivered beside it.</summary>
+    /// <summary>The moon's scrap: name, weight, two-handed, value and where it lies from the ship.</summary>
+    public static readonly (string name, float weight, bool twoHanded, int value, Vector3 offset)[] MoonScrap =
+    {
+        ("Bell", 1.1f, false, 40, new Vector3(6f, 0f, 8f)),
+        ("Metal sheet", 1.3f, false, 25, new Vector3(-7f, 0f, 9f)),
+        ("Axle", 1.5f, true, 60, new Vector3(9f, 0f, -8f)),
+    };
+    readonly List<GrabbableObject> moonScrap = new List<GrabbableObject>();
+
+    /// <summary>The lever: the ship lands on a moon with its scrap lying about (what was left on the last
+    /// moon is gone), and the items ordered at the terminal are delivered beside it.</summary>
     public void StartGame()
     {
         inShipPhase = false;
         shipHasLanded = true;
+        foreach (var left in moonScrap) if (left != null && !left.isHeld && !left.isInShipRoom) Destroy(left.gameObject);
+        moonScrap.Clear();
+        Vector3 ship = elevatorTransform != null ? elevatorTransform.position : Vector3.zero;
+        foreach (var (name, weight, twoHanded, value, offset) in MoonScrap)
+        {
+            var props = ScriptableObject.CreateInstance<Item>();
+            props.itemName = name; props.isScrap = true; props.weight = weight; props.twoHanded = twoHanded;
+            var go = new GameObject(name);
+            go.transform.position = ship + offset;
+            var scrap = go.AddComponent<GrabbableObject>();
+            scrap.itemProperties = props; scrap.grabbable = true; scrap.scrapValue = value;
+            go.AddComponent<NetworkObject>().Spawn();
+            moonScrap.Add(scrap);
+        }
         var terminal = Object.FindObjectOfType<Terminal>();
         if (terminal == null) return;
         foreach (int index in terminal.orderedItemsFromTerminal) SpawnBesideShip(terminal.buyableItemsList[index].spawnPrefab);
