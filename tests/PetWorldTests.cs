@@ -103,4 +103,41 @@ public class PetWorldTests
         Assert.Null(dog.Target);
         host.Player.DespawnHeldObject();
     }
+
+    [Fact]
+    public void FeedingTheRightFoodFillsHungerWithAffectionOnceAndXpTwiceADay()
+    {
+        host.Key("F9");
+        var dog = PetWorld.Active.MyPetsList()[0];
+        string me = PetWorld.KeyOf(host.Player);
+        int affection = dog.AffectionOf(me);
+        var xp = new int[3];
+        for (int meal = 0; meal < 3; meal++)
+        {
+            dog.Hunger = 10f;
+            BuyAndGrab("dog food");
+            Use();
+            Assert.Equal(70f, dog.Hunger);
+            Assert.Null(host.Player.currentlyHeldObjectServer);
+            xp[meal] = dog.Xp;
+        }
+        Assert.Equal(affection + 3, dog.AffectionOf(me));
+        Assert.Equal(new[] { 15, 30, 30 }, xp);
+    }
+
+    [Fact]
+    public void WrongFoodUpsetsThePetAndStaysInHand()
+    {
+        host.Key("F9");
+        var dog = PetWorld.Active.MyPetsList()[0];
+        string me = PetWorld.KeyOf(host.Player);
+        dog.AddAffection(me, 50);
+        dog.Hunger = 10f;
+        var food = BuyAndGrab("cat food");
+        Use();
+        Assert.Equal(10f, dog.Hunger);
+        Assert.Equal(45, dog.AffectionOf(me));
+        Assert.Same(food, host.Player.currentlyHeldObjectServer);
+        host.Player.DespawnHeldObject();
+    }
 }
