@@ -2,7 +2,7 @@
 // loader does (a game object with the plug-in component, whose Awake runs), sets up the stand-in
 // host (network host, ship round, local player, terminal with its words), ticks frames, and reads
 // typed lines. A plain line is typed at the terminal; "key F9" presses a key ("key E" grabs the
-// nearest item, "click" uses the held one); "walk 10 0" walks the player to x 10, z 0; "pets" lists the pets; "tick 50" runs 50
+// nearest item, "click" uses the held one); "walk 10 0" walks the player to x 10, z 0; "pets" lists the pets; "enemy 5 5" puts a monster at x 5, z 5; "tick 50" runs 50
 // frames; "land" pulls the ship's lever. After each line it prints what the terminal shows and the
 // HUD's text; the log prints as it is written.
 using System;
@@ -102,6 +102,20 @@ namespace CozyPet.Example
             }
         }
 
+        /// <summary>A monster of the moon appears at (x, z), outside, with 3 HP.</summary>
+        public EnemyAI Enemy(float x, float z)
+        {
+            var body = new GameObject("Monster");
+            body.transform.position = new Vector3(x, 0f, z);
+            body.AddComponent<NetworkObject>().Spawn();
+            var enemy = body.AddComponent<EnemyAI>();
+            enemy.enemyType = ScriptableObject.CreateInstance<EnemyType>();
+            enemy.enemyType.enemyName = "Monster";
+            enemy.isOutside = true;
+            enemy.agent = body.AddComponent<UnityEngine.AI.NavMeshAgent>();
+            return enemy;
+        }
+
         public void Key(string name)
         {
             Keyboard.Press(name);
@@ -118,6 +132,7 @@ namespace CozyPet.Example
                 if (line.StartsWith("key ")) host.Key(line.Substring(4));
                 else if (line.StartsWith("tick ")) host.Frames(int.Parse(line.Substring(5)));
                 else if (line.StartsWith("walk ")) { var xz = line.Split(' '); host.Walk(float.Parse(xz[1]), float.Parse(xz[2])); }
+                else if (line.StartsWith("enemy ")) { var xz = line.Split(' '); host.Enemy(float.Parse(xz[1]), float.Parse(xz[2])); }
                 else if (line == "pets")
                     foreach (var p in CozyPet.PetWorld.Active.MyPetsList())
                         Console.WriteLine($"[pet] #{p.Id} {p.DisplayName} {p.Species} Lv.{p.Level} HP {p.Hp}/{p.MaxHp} hunger {p.Hunger:0} at {p.Go.transform.position} fainted={p.Fainted} resting={p.Resting} carrying={p.Carried?.itemProperties.itemName} action={p.Action} target={p.Target?.name}; player at {host.Player.transform.position}");

@@ -21,6 +21,7 @@ public class PetWorldTests
         host.Round.StartGame();
         host.Key("F11");
         foreach (var loose in Object.FindObjectsOfType<PetSupplyItem>()) Object.Destroy(loose.gameObject);
+        foreach (var monster in Object.FindObjectsOfType<EnemyAI>()) Object.Destroy(monster.gameObject);
         host.Frames(40);
     }
 
@@ -139,5 +140,41 @@ public class PetWorldTests
         Assert.Equal(45, dog.AffectionOf(me));
         Assert.Same(food, host.Player.currentlyHeldObjectServer);
         host.Player.DespawnHeldObject();
+    }
+
+    // Ticks until the condition holds, at most 30 s of frames.
+    bool Until(System.Func<bool> done)
+    {
+        for (int i = 0; i < 1500 && !done(); i++) host.Frames(1);
+        return done();
+    }
+
+    [Fact]
+    public void DogBitesAMonsterNearItsOwnerUntilItDies()
+    {
+        host.Key("F9");
+        var dog = PetWorld.Active.MyPetsList()[0];
+        dog.Level = 10;
+        var monster = host.Enemy(3f, 3f);
+        monster.enemyHP = 2;
+        Assert.True(Until(() => monster.isEnemyDead));
+        Assert.False(dog.Fainted);
+    }
+
+    [Fact]
+    public void HurtPetFaintsAtZeroHpAndLiesStill()
+    {
+        host.Key("F9");
+        var dog = PetWorld.Active.MyPetsList()[0];
+        dog.Hp = 8;
+        var monster = host.Enemy(2f, 2f);
+        monster.enemyType.canDie = false;
+        monster.agent.speed = 30f;
+        Assert.True(Until(() => dog.Fainted));
+        Assert.Equal(0, dog.Hp);
+        Assert.Equal(PetCommand.Stay, dog.Command);
+        Vector3 where = dog.Go.transform.position;
+        host.Frames(100);
+        Assert.Equal(where, dog.Go.transform.position);
     }
 }

@@ -75,6 +75,16 @@ public class EnemyAI : NetworkBehaviour
     public Transform eye;
     public Animator creatureAnimator;
     public AudioSource creatureSFX, creatureVoice;
+    public int enemyHP = 3;
+    public PlayerControllerB targetPlayer;
+
+    /// <summary>A hit takes force from its HP; at none left, an enemy that can die dies.</summary>
+    public virtual void HitEnemyOnLocalClient(int force = 1, Vector3 hitDirection = default, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
+    {
+        if (isEnemyDead) return;
+        enemyHP -= force;
+        if (enemyHP <= 0 && (enemyType == null || enemyType.canDie)) isEnemyDead = true;
+    }
 
     public bool SetDestinationToPosition(Vector3 position, bool checkForPath = false)
     {
