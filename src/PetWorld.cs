@@ -437,7 +437,7 @@ namespace CozyPet
             if (on && !MenuOpen && !NamingOpen && Time.unscaledTime > carryStartedAt + WakeAt
                 && Keys.Pressed("g") && !pl.isTypingChat && !pl.inTerminalMenu)
             {
-                SendRequest(Req.Release, 0, held.Id);
+                SendRequest(Req.PutDown, 0, held.Id);
             }
 
             // With no transition, twoHanded is set again every frame while carrying, in case other

@@ -161,8 +161,8 @@ public class PetWorldTests
         Assert.False(dog.Fainted);
     }
 
-    [Fact]
-    public void HurtPetFaintsAtZeroHpAndLiesStill()
+    // A dog with 8 HP that a quick monster (that cannot die) knocks out; the monster then leaves.
+    Pet FaintedDog()
     {
         host.Key("F9");
         var dog = PetWorld.Active.MyPetsList()[0];
@@ -171,10 +171,38 @@ public class PetWorldTests
         monster.enemyType.canDie = false;
         monster.agent.speed = 30f;
         Assert.True(Until(() => dog.Fainted));
+        Object.Destroy(monster.gameObject);
+        return dog;
+    }
+
+    [Fact]
+    public void HurtPetFaintsAtZeroHpAndLiesStill()
+    {
+        var dog = FaintedDog();
         Assert.Equal(0, dog.Hp);
         Assert.Equal(PetCommand.Stay, dog.Command);
         Vector3 where = dog.Go.transform.position;
         host.Frames(100);
         Assert.Equal(where, dog.Go.transform.position);
+    }
+
+    [Fact]
+    public void FaintedPetIsPickedUpWithInteractCarriedAndPutDownWithG()
+    {
+        var dog = FaintedDog();
+        Vector3 at = dog.Go.transform.position;
+        host.Walk(at.x, at.z - 1f);
+        host.Key("E");
+        host.Frames(2);
+        Assert.Equal(host.Player.actualClientId, dog.CarriedBy);
+        host.Walk(0f, -3f);
+        Assert.InRange(Vector3.Distance(dog.Go.transform.position, host.Player.transform.position), 0f, 1.5f);
+
+        host.Frames(100);
+        host.Key("G");
+        host.Frames(2);
+        Assert.Equal(Pet.NoCarrier, dog.CarriedBy);
+        Assert.True(dog.Fainted);
+        Assert.Single(PetWorld.Active.MyPetsList());
     }
 }

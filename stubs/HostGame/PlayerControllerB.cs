@@ -1,5 +1,6 @@
 // Stand-in for the host game's player controller (the host game is not available here): the
-// interact key (E) grabs the nearest loose item within reach, the left mouse button uses the held one.
+// interact key (E) grabs the nearest loose item within reach (or else uses the nearest interactable
+// trigger), the left mouse button uses the held one.
 using UnityEngine;
 using UnityEngine.InputSystem;
 
@@ -39,11 +40,23 @@ namespace GameNetcodeStuff
                 if (item.grabbable && !item.isHeld && Vector3.Distance(item.transform.position, transform.position) <= grabDistance
                     && (nearest == null || Vector3.Distance(item.transform.position, transform.position) < Vector3.Distance(nearest.transform.position, transform.position)))
                     nearest = item;
-            if (nearest == null || ItemSlots[currentItemSlot] != null) return;
+            if (nearest == null) { Interact(); return; }
+            if (ItemSlots[currentItemSlot] != null) return;
             ItemSlots[currentItemSlot] = currentlyHeldObjectServer = nearest;
             nearest.playerHeldBy = this;
             nearest.isHeld = true;
             nearest.parentObject = localItemHolder != null ? localItemHolder : transform;
+        }
+
+        /// <summary>With no item in reach, the interact key uses the nearest interactable trigger.</summary>
+        private void Interact()
+        {
+            InteractTrigger nearest = null;
+            foreach (var trigger in Object.FindObjectsOfType<InteractTrigger>())
+                if (trigger.interactable && Vector3.Distance(trigger.transform.position, transform.position) <= grabDistance
+                    && (nearest == null || Vector3.Distance(trigger.transform.position, transform.position) < Vector3.Distance(nearest.transform.position, transform.position)))
+                    nearest = trigger;
+            nearest?.onInteract.Invoke(this);
         }
 
         public void DespawnHeldObject()
