@@ -167,9 +167,26 @@ namespace UnityEngine
             transform.SetParent(null);
             all.Remove(this);
         }
+        /// <summary>Like Unity, references inside the copied hierarchy point at the copies.</summary>
         internal override Object CloneObject()
         {
+            var map = new Dictionary<Object, Object>();
+            var copy = CloneTree(map);
+            foreach (var n in map.Values.OfType<Component>())
+                if (!(n is Transform))
+                    foreach (var f in AllFields(n.GetType()))
+                        if (f.GetValue(n) is Object o && map.TryGetValue(o, out var mapped)) f.SetValue(n, mapped);
+            foreach (var c in map.Values.OfType<MonoBehaviour>().ToArray())
+            {
+                c.awoken = c.started = false;
+                if (c.gameObject.activeInHierarchy) PlayerLoop.Wake(c);
+            }
+            return copy;
+        }
+        GameObject CloneTree(Dictionary<Object, Object> map)
+        {
             var copy = new GameObject(name) { layer = layer, tag = tag, active = active };
+            map[this] = copy; map[transform] = copy.transform;
             copy.transform.localPosition = transform.localPosition; copy.transform.localRotation = transform.localRotation; copy.transform.localScale = transform.localScale;
             foreach (var c in components)
             {
@@ -177,13 +194,9 @@ namespace UnityEngine
                 var n = (Component)Activator.CreateInstance(c.GetType(), true);
                 foreach (var f in AllFields(c.GetType())) f.SetValue(n, f.GetValue(c));
                 n.owner = copy; n.destroyed = false; copy.components.Add(n);
+                map[c] = n;
             }
-            foreach (var ch in transform.children) ((GameObject)ch.gameObject.CloneObject()).transform.SetParent(copy.transform, false);
-            foreach (var c in copy.components.OfType<MonoBehaviour>().ToArray())
-            {
-                c.awoken = c.started = false;
-                if (copy.activeInHierarchy) PlayerLoop.Wake(c);
-            }
+            foreach (var ch in transform.children) ch.gameObject.CloneTree(map).transform.SetParent(copy.transform, false);
             return copy;
         }
         static IEnumerable<FieldInfo> AllFields(Type t)
