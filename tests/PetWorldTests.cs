@@ -22,6 +22,7 @@ public class PetWorldTests
         host.Key("F11");
         foreach (var loose in Object.FindObjectsOfType<PetSupplyItem>()) Object.Destroy(loose.gameObject);
         foreach (var monster in Object.FindObjectsOfType<EnemyAI>()) Object.Destroy(monster.gameObject);
+        foreach (var cushion in Object.FindObjectsOfType<PetCushionFurniture>()) Object.Destroy(cushion.gameObject);
         host.Frames(40);
     }
 
@@ -186,23 +187,52 @@ public class PetWorldTests
         Assert.Equal(where, dog.Go.transform.position);
     }
 
-    [Fact]
-    public void FaintedPetIsPickedUpWithInteractCarriedAndPutDownWithG()
+    // Walks to the fainted pet and picks it up (E).
+    void PickUp(Pet dog)
     {
-        var dog = FaintedDog();
         Vector3 at = dog.Go.transform.position;
         host.Walk(at.x, at.z - 1f);
         host.Key("E");
         host.Frames(2);
         Assert.Equal(host.Player.actualClientId, dog.CarriedBy);
-        host.Walk(0f, -3f);
-        Assert.InRange(Vector3.Distance(dog.Go.transform.position, host.Player.transform.position), 0f, 1.5f);
+    }
 
+    // Carries the held pet to (x, z) and puts it down (G).
+    void PutDownAt(Pet dog, float x, float z)
+    {
+        host.Walk(x, z);
+        Assert.InRange(Vector3.Distance(dog.Go.transform.position, host.Player.transform.position), 0f, 1.5f);
         host.Frames(100);
         host.Key("G");
         host.Frames(2);
         Assert.Equal(Pet.NoCarrier, dog.CarriedBy);
+    }
+
+    [Fact]
+    public void FaintedPetIsPickedUpWithInteractCarriedAndPutDownWithG()
+    {
+        var dog = FaintedDog();
+        PickUp(dog);
+        PutDownAt(dog, 0f, -3f);
         Assert.True(dog.Fainted);
+        Assert.False(dog.Resting);
         Assert.Single(PetWorld.Active.MyPetsList());
+    }
+
+    [Fact]
+    public void FaintedPetLaidOnItsCushionComesRoundAndHeals()
+    {
+        host.Frames(200);   // past the save check's first step, which clears unsaved cushions
+        var dog = FaintedDog();
+        PickUp(dog);
+        host.Type("buy dog cushion");
+        host.Type("confirm");
+        PutDownAt(dog, 0f, -1f);
+        Assert.True(dog.Resting);
+        Assert.True(Until(() => !dog.Fainted));
+        Assert.Equal(PetCommand.Stay, dog.Command);
+        Assert.InRange(dog.Hp, 9, 12);
+        Assert.True(Until(() => dog.Hp == dog.MaxHp));
+        Assert.True(dog.Resting);
     }
 }
