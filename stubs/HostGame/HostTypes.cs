@@ -407,6 +407,7 @@ public class PlaceableShipObject : MonoBehaviour
     public Transform mainTransform;
     public MeshFilter mainMesh;
     public Collider placeObjectCollider;
+    public int unlockableID;
 }
 public class AutoParentToShip : MonoBehaviour { }
 
