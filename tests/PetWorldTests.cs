@@ -235,4 +235,26 @@ public class PetWorldTests
         Assert.True(Until(() => dog.Hp == dog.MaxHp));
         Assert.True(dog.Resting);
     }
+
+    [Fact]
+    public void PetFollowsItsOwnerThroughTheEntranceAndOpensADoorOnTheWay()
+    {
+        host.Key("F9");
+        var dog = PetWorld.Active.MyPetsList()[0];
+        host.Walk(0f, 14.5f);
+        host.Key("E");
+        Assert.True(host.Player.isInsideFactory);
+        Assert.True(Until(() => dog.Inside));
+
+        var door = Object.FindObjectOfType<DoorLock>();
+        Vector3 beyond = door.transform.position + new Vector3(0f, 0f, 4f);
+        host.Walk(beyond.x, beyond.z);
+        Assert.True(Until(() => dog.Go.transform.position.z > door.transform.position.z + 1f));
+        Assert.True(door.isDoorOpened);
+
+        host.Walk(100f, 100.5f);
+        host.Key("E");
+        Assert.False(host.Player.isInsideFactory);
+        Assert.True(Until(() => !dog.Inside));
+    }
 }

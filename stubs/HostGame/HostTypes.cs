@@ -95,8 +95,41 @@ public class EnemyAI : NetworkBehaviour
 
 public interface IHittable { }
 
-public class DoorLock : NetworkBehaviour { }
-public class EntranceTeleport : NetworkBehaviour { }
+/// <summary>A facility door: closed until opened; enemies (and pets) open it as an enemy does.</summary>
+public class DoorLock : NetworkBehaviour
+{
+    public bool isDoorOpened, isLocked;
+    public NavMeshObstacle navMeshObstacle;
+
+    public void OpenDoorAsEnemyServerRpc()
+    {
+        if (isLocked || isDoorOpened) return;
+        isDoorOpened = true;
+        if (navMeshObstacle != null) navMeshObstacle.enabled = false;
+        foreach (var c in GetComponentsInChildren<Collider>()) if (!c.isTrigger) c.enabled = false;
+    }
+}
+
+/// <summary>A facility entrance; the one with the same id on the other side is its partner.</summary>
+public class EntranceTeleport : NetworkBehaviour
+{
+    public bool isEntranceToBuilding;
+    public int entranceId;
+    public Transform entrancePoint;
+
+    /// <summary>Takes the local player through to the partner entrance.</summary>
+    public void TeleportPlayer()
+    {
+        var player = GameNetworkManager.Instance.localPlayerController;
+        foreach (var other in FindObjectsOfType<EntranceTeleport>())
+        {
+            if (other.entranceId != entranceId || other.isEntranceToBuilding == isEntranceToBuilding) continue;
+            player.transform.position = other.entrancePoint.position + other.entrancePoint.forward * 1.2f;
+            player.isInsideFactory = isEntranceToBuilding;
+            return;
+        }
+    }
+}
 public class TerminalAccessibleObject : NetworkBehaviour { }
 
 public class AnimatedObjectTrigger : NetworkBehaviour
@@ -326,9 +359,40 @@ public class StartOfRound : NetworkBehaviour
         ("Axle", 1.5f, true, 60, new Vector3(9f, 0f, -8f)),
     };
     readonly List<GrabbableObject> moonScrap = new List<GrabbableObject>();
+    /// <summary>The moon's facility: its main entrance outside, 15 m ahead of the ship, leads to the
+    /// inside entrance at FacilityInside; a closed door stands 8 m into the building.</summary>
+    public static readonly Vector3 FacilityInside = new Vector3(100f, 0f, 100f);
+    EntranceTeleport mainEntrance;
 
-    /// <summary>The lever: the ship lands on a moon with its scrap lying about (what was left on the last
-    /// moon is gone), and the items ordered at the terminal are delivered beside it.</summary>
+    void BuildFacility(Vector3 ship)
+    {
+        mainEntrance = Entrance(ship + new Vector3(0f, 0f, 15f), 180f, true);
+        Entrance(ship + FacilityInside, 0f, false);
+        var door = new GameObject("Door");
+        door.transform.position = ship + FacilityInside + new Vector3(0f, 1.2f, 8f);
+        door.AddComponent<BoxCollider>().size = new Vector3(1.4f, 2.4f, 0.15f);
+        var obstacle = door.AddComponent<NavMeshObstacle>();
+        obstacle.shape = NavMeshObstacleShape.Box;
+        obstacle.size = new Vector3(1.4f, 2.4f, 0.15f);
+        door.AddComponent<DoorLock>().navMeshObstacle = obstacle;
+    }
+
+    static EntranceTeleport Entrance(Vector3 at, float yaw, bool outside)
+    {
+        var go = new GameObject(outside ? "EntranceTeleportA" : "EntranceTeleportA(Inside)");
+        go.transform.position = at;
+        go.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
+        var entrance = go.AddComponent<EntranceTeleport>();
+        entrance.isEntranceToBuilding = outside;
+        entrance.entrancePoint = go.transform;
+        var trigger = go.AddComponent<InteractTrigger>();
+        trigger.interactable = true;
+        trigger.onInteract.AddListener(_ => entrance.TeleportPlayer());
+        return entrance;
+    }
+
+    /// <summary>The lever: the ship lands on a moon with its facility and its scrap lying about (what
+    /// was left on the last moon is gone), and the items ordered at the terminal are delivered beside it.</summary>
     public void StartGame()
     {
         inShipPhase = false;
@@ -336,6 +400,7 @@ public class StartOfRound : NetworkBehaviour
         foreach (var left in moonScrap) if (left != null && !left.isHeld && !left.isInShipRoom) Destroy(left.gameObject);
         moonScrap.Clear();
         Vector3 ship = elevatorTransform != null ? elevatorTransform.position : Vector3.zero;
+        if (mainEntrance == null) BuildFacility(ship);
         foreach (var (name, weight, twoHanded, value, offset) in MoonScrap)
         {
             var props = ScriptableObject.CreateInstance<Item>();
