@@ -257,4 +257,27 @@ public class PetWorldTests
         Assert.False(host.Player.isInsideFactory);
         Assert.True(Until(() => !dog.Inside));
     }
+
+    [Fact]
+    public void TestKeysWorkOnlyWhenEnabledAndLevelAndAnimationKeysStepThrough()
+    {
+        CozyPetPlugin.TestKeys.Value = false;
+        host.Key("F9");
+        Assert.Empty(PetWorld.Active.MyPetsList());
+
+        CozyPetPlugin.TestKeys.Value = true;
+        host.Key("F9");
+        var dog = Assert.Single(PetWorld.Active.MyPetsList());
+        Assert.Equal(PetSpecies.Dog, dog.Species);
+        host.Key("F7");
+        Assert.Equal((2, 35, 100), (dog.Level, dog.MaxHp, dog.Xp));
+        for (int i = 0; i < 9; i++) host.Key("F7");
+        Assert.Equal((1, 30, 0), (dog.Level, dog.MaxHp, dog.Xp));
+        host.Key("F8");
+        Assert.Equal("Walk", dog.ForcedClip);
+        host.Key("F10");
+        Assert.Equal(2, PetWorld.Active.MyPetsList().Count);
+        host.Key("F11");
+        Assert.Empty(PetWorld.Active.MyPetsList());
+    }
 }

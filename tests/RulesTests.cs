@@ -23,4 +23,15 @@ public class RulesTests
         Assert.Equal("LoafSleep", fp.ClipFor(PetSpecies.Cat));
         Assert.Equal("Sleep", fp.ClipFor(PetSpecies.Dog));
     }
+
+    [Fact]
+    public void XpPassesSeveralLevelsAtOnceRefillsHpAndStopsAtTheTop()
+    {
+        var pet = new Pet { Hp = 5 };
+        Assert.Equal(2, pet.AddXp(300));
+        Assert.Equal((3, 40, 40), (pet.Level, pet.Hp, pet.MaxHp));
+        Assert.Equal(0, pet.AddXp(0));
+        Assert.Equal(7, pet.AddXp(99999));
+        Assert.Equal((10, 3200, 100), (pet.Level, pet.Xp, pet.MaxHp));
+    }
 }
