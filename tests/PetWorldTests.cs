@@ -280,4 +280,29 @@ public class PetWorldTests
         host.Key("F11");
         Assert.Empty(PetWorld.Active.MyPetsList());
     }
+
+    [Fact]
+    public void SelfTestRunsOnLandingWhenConfiguredAndLogsItsResults()
+    {
+        var log = new System.IO.StringWriter();
+        var console = BepInEx.Logging.ManualLogSource.Output;
+        BepInEx.Logging.ManualLogSource.Output = log;
+        try
+        {
+            host.Key("F9");
+            host.Key("F10");
+            CozyPetPlugin.SelfTest.Value = true;
+            host.Round.inShipPhase = true;
+            host.Frames(2);
+            host.Round.StartGame();
+            for (int i = 0; i < 10000 && !log.ToString().Contains("self test done"); i++) host.Frames(1);
+        }
+        finally
+        {
+            CozyPetPlugin.SelfTest.Value = false;
+            BepInEx.Logging.ManualLogSource.Output = console;
+        }
+        Assert.Contains("[CozyPet][TEST] PASS carry a fainted pet", log.ToString());
+        Assert.Matches(@"self test done: pass=\d+ fail=0", log.ToString());
+    }
 }
