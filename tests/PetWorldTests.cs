@@ -10,8 +10,11 @@ public class PetWorldTests
 {
     readonly Host host;
 
+    readonly HostFixture fixture;
+
     public PetWorldTests(HostFixture fixture)
     {
+        this.fixture = fixture;
         host = fixture.Host;
         host.Terminal.groupCredits = 1000;
         CozyPetPlugin.Language.Value = "English";
@@ -304,5 +307,41 @@ public class PetWorldTests
         }
         Assert.Contains("[CozyPet][TEST] PASS carry a fainted pet", log.ToString());
         Assert.Matches(@"self test done: pass=\d+ fail=0", log.ToString());
+    }
+
+    [Fact]
+    public void PoseEditorReadsTheCarryPoseFileAndSavesItBackWhileCarrying()
+    {
+        string file = System.IO.Path.Combine(fixture.ConfigFolder, "CozyPet_CarryPose.json");
+        CozyPetPlugin.PoseEditorEnabled.Value = true;
+        try
+        {
+            System.IO.File.WriteAllText(file, "{\"Dog\": {\"RightRaise\": 12.0}}");
+            CarryPoses.Load();
+            Assert.Equal(12f, CarryPoses.For(PetSpecies.Dog).RightRaise);
+            Assert.Equal(CarryPose.DefaultFor(PetSpecies.Cat, false).RightRaise, CarryPoses.For(PetSpecies.Cat).RightRaise);
+
+            host.Key("F9");
+            var dog = PetWorld.Active.MyPetsList()[0];
+            host.Key("F5");
+            GUI.ClickNext.Add("Test: faint my nearest pet and pick it up");
+            host.Frames(2);
+            Assert.True(dog.Fainted);
+            Assert.Equal(host.Player.actualClientId, dog.CarriedBy);
+            System.IO.File.Delete(file);
+            GUI.ClickNext.Add("Save");
+            host.Frames(2);
+            var saved = Newtonsoft.Json.Linq.JObject.Parse(System.IO.File.ReadAllText(file));
+            Assert.Equal(12f, (float)saved["Dog"]["RightRaise"]);
+            Assert.Equal(CarryPose.DefaultFor(PetSpecies.Dog, true).RightRaise, (float)saved["DogFp"]["RightRaise"]);
+            GUI.ClickNext.Add("Close");
+            host.Frames(2);
+        }
+        finally
+        {
+            CozyPetPlugin.PoseEditorEnabled.Value = false;
+            System.IO.File.Delete(file);
+            CarryPoses.Reset(PetSpecies.Dog, false);
+        }
     }
 }
