@@ -35,11 +35,7 @@ namespace GameNetcodeStuff
 
         private void BeginGrabObject()
         {
-            GrabbableObject nearest = null;
-            foreach (var item in Object.FindObjectsOfType<GrabbableObject>())
-                if (item.grabbable && !item.isHeld && Vector3.Distance(item.transform.position, transform.position) <= grabDistance
-                    && (nearest == null || Vector3.Distance(item.transform.position, transform.position) < Vector3.Distance(nearest.transform.position, transform.position)))
-                    nearest = item;
+            var nearest = Nearest<GrabbableObject>(item => item.grabbable && !item.isHeld);
             if (nearest == null) { Interact(); return; }
             if (ItemSlots[currentItemSlot] != null) return;
             ItemSlots[currentItemSlot] = currentlyHeldObjectServer = nearest;
@@ -49,14 +45,18 @@ namespace GameNetcodeStuff
         }
 
         /// <summary>With no item in reach, the interact key uses the nearest interactable trigger.</summary>
-        private void Interact()
+        private void Interact() { Nearest<InteractTrigger>(trigger => trigger.interactable)?.onInteract.Invoke(this); }
+
+        private T Nearest<T>(System.Func<T, bool> usable) where T : Component
         {
-            InteractTrigger nearest = null;
-            foreach (var trigger in Object.FindObjectsOfType<InteractTrigger>())
-                if (trigger.interactable && Vector3.Distance(trigger.transform.position, transform.position) <= grabDistance
-                    && (nearest == null || Vector3.Distance(trigger.transform.position, transform.position) < Vector3.Distance(nearest.transform.position, transform.position)))
-                    nearest = trigger;
-            nearest?.onInteract.Invoke(this);
+            T nearest = null;
+            float best = grabDistance;
+            foreach (var c in Object.FindObjectsOfType<T>())
+            {
+                float d = Vector3.Distance(c.transform.position, transform.position);
+                if (usable(c) && d <= best) { best = d; nearest = c; }
+            }
+            return nearest;
         }
 
         public void DespawnHeldObject()
