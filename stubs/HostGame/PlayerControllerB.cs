@@ -1,6 +1,6 @@
 // Stand-in for the host game's player controller (the host game is not available here): the
 // interact key (E) grabs the nearest loose item within reach (or else uses the nearest interactable
-// trigger), the left mouse button uses the held one.
+// trigger), the left mouse button uses the held one, the wheel switches item slots, 1 and 2 emote.
 using UnityEngine;
 using UnityEngine.InputSystem;
 
@@ -31,6 +31,10 @@ namespace GameNetcodeStuff
         {
             if (Keyboard.current.eKey.wasPressedThisFrame) BeginGrabObject();
             if (Mouse.current.leftButton.wasPressedThisFrame) ActivateItem_performed();
+            float scroll = Mouse.current.scroll.ReadValue().y;
+            if (scroll != 0f) ScrollMouse_performed(scroll);
+            if (Keyboard.current.digit1Key.wasPressedThisFrame) PerformEmote(1);
+            if (Keyboard.current.digit2Key.wasPressedThisFrame) PerformEmote(2);
         }
 
         private void BeginGrabObject()

@@ -1,6 +1,6 @@
 // Stand-in for Unity's new Input System (UnityEngine.InputSystem, not available here): the
 // Keyboard and Mouse devices with per-key controls. The host program presses a key with
-// Keyboard.Press("g") / Mouse.PressLeft(); wasPressedThisFrame holds until the frame ends.
+// Keyboard.Press("g") / Mouse.PressLeft() / Mouse.Scroll(1); a press holds until the frame ends.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -153,6 +153,8 @@ namespace UnityEngine.InputSystem
         public Mouse() { name = "Mouse"; }
         /// <summary>Presses the left button of the current mouse for this frame.</summary>
         public static void PressLeft() => current?.leftButton.Press();
+        /// <summary>Turns the current mouse's wheel for this frame (positive is up).</summary>
+        public static void Scroll(float y) { if (current != null) current.scroll.value = new Vector2(0f, y); }
         internal override void EndFrame() { leftButton.EndFrame(); rightButton.EndFrame(); middleButton.EndFrame(); scroll.value = Vector2.zero; }
     }
 }

@@ -1,0 +1,62 @@
+using CozyPet;
+using CozyPet.Example;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+
+[Collection("host")]
+public class HudTests
+{
+    readonly Host host;
+
+    public HudTests(HostFixture fixture)
+    {
+        host = fixture.Host;
+        host.Terminal.groupCredits = 1000;
+        CozyPetPlugin.Language.Value = "English";
+        CozyPetPlugin.TestKeys.Value = true;
+        host.Player.transform.position = Vector3.zero;
+        host.Round.StartGame();
+        host.Key("F11");
+        host.Frames(40);
+    }
+
+    [Fact]
+    public void CommandMenuPicksWithWheelAndClickAndHoldsBackTheGamesInput()
+    {
+        host.Key("F9");
+        var dog = PetWorld.Active.MyPetsList()[0];
+        host.Type("buy dog food");
+        host.Type("confirm");
+        host.Round.StartGame();
+        host.Frames(1);
+        host.Key("E");
+        var food = host.Player.currentlyHeldObjectServer;
+        int slot = host.Player.currentItemSlot;
+
+        host.Key("T");
+        Assert.True(PetWorld.MenuOpen);
+        Assert.Contains("[3]  Fetch to me", GUI.Drawn);
+        host.Player.PerformEmote(1);
+        Assert.False(host.Player.performingEmote);
+        Mouse.Scroll(-1f);
+        host.Frames(1);
+        Mouse.Scroll(-1f);
+        host.Frames(1);
+        Assert.Equal(slot, host.Player.currentItemSlot);
+        Mouse.PressLeft();
+        host.Frames(40);
+        Assert.False(PetWorld.MenuOpen);
+        Assert.Equal(PetCommand.Fetch, dog.Command);
+        Assert.Same(food, host.Player.currentlyHeldObjectServer);
+
+        host.Key("T");
+        host.Key("T");
+        Assert.False(PetWorld.MenuOpen);
+        Assert.Equal(PetCommand.Fetch, dog.Command);
+        host.Key("T");
+        host.Key("2");
+        Assert.Equal(PetCommand.Stay, dog.Command);
+        host.Player.DespawnHeldObject();
+    }
+}
