@@ -134,6 +134,7 @@ namespace CozyPet.Example
                 else if (line.StartsWith("walk ")) { var xz = line.Split(' '); host.Walk(float.Parse(xz[1]), float.Parse(xz[2])); }
                 else if (line.StartsWith("enemy ")) { var xz = line.Split(' '); host.Enemy(float.Parse(xz[1]), float.Parse(xz[2])); }
                 else if (line.StartsWith("press ")) { GUI.ClickNext.Add(line.Substring(6)); host.Frames(1); }
+                else if (line.StartsWith("text ")) { GUI.TypeNext = line.Substring(5); host.Frames(1); }
                 else if (line == "pets")
                     foreach (var p in CozyPet.PetWorld.Active.MyPetsList())
                         Console.WriteLine($"[pet] #{p.Id} {p.DisplayName} {p.Species} Lv.{p.Level} HP {p.Hp}/{p.MaxHp} hunger {p.Hunger:0} at {p.Go.transform.position} fainted={p.Fainted} resting={p.Resting} carrying={p.Carried?.itemProperties.itemName} action={p.Action} target={p.Target?.name}; player at {host.Player.transform.position}");

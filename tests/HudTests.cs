@@ -59,4 +59,31 @@ public class HudTests
         Assert.Equal(PetCommand.Stay, dog.Command);
         host.Player.DespawnHeldObject();
     }
+
+    void Rename(string typed, string key)
+    {
+        host.Key("T");
+        host.Key("5");
+        Assert.True(PetWorld.NamingOpen);
+        GUI.TypeNext = typed;
+        host.Frames(1);
+        host.Frames(20);
+        host.Key(key);
+        host.Frames(5);
+        Assert.False(PetWorld.NamingOpen);
+    }
+
+    [Fact]
+    public void NamingPanelCleansTheTypedNameCancelsOnEscapeAndEmptyMeansTheDefault()
+    {
+        host.Key("F9");
+        var dog = PetWorld.Active.MyPetsList()[0];
+        Rename("Mr Fluffy Pants", "enter");
+        Assert.Equal("Mr Fluffy", dog.Name);
+        Rename(new string('\b', 10), "escape");
+        Assert.Equal("Mr Fluffy", dog.Name);
+        Rename(new string('\b', 10), "enter");
+        Assert.Equal("", dog.Name);
+        Assert.Equal("Doggy", dog.DisplayName);
+    }
 }

@@ -1,6 +1,7 @@
 // Stand-in for Unity's immediate-mode GUI, screen and legacy input (UnityEngine is not available
 // here): nothing is drawn; GUI.Drawn is cleared each frame, to hold the text drawn in it.
-// Buttons report false unless GUI.ClickNext names the text of the button to press this frame.
+// Buttons report false unless GUI.ClickNext names the text of the button to press this frame;
+// GUI.TypeNext is typed into the focused text field.
 // Also TextMeshPro's input field (TMPro), holding only its text.
 using System.Collections.Generic;
 
@@ -215,10 +216,25 @@ namespace UnityEngine
         public static bool Toggle(Rect r, bool value, string text) { Record(text); return Clicked(text) ? !value : value; }
         public static bool Toggle(Rect r, bool value, string text, GUIStyle style) { Record(text); return Clicked(text) ? !value : value; }
         public static bool Toggle(Rect r, bool value, GUIContent c, GUIStyle style) { Record(c?.text); return Clicked(c?.text) ? !value : value; }
-        public static string TextField(Rect r, string text) { Consume(); return text; }
-        public static string TextField(Rect r, string text, int maxLength) { Consume(); return Clip(text, maxLength); }
-        public static string TextField(Rect r, string text, GUIStyle style) { Consume(); return text; }
-        public static string TextField(Rect r, string text, int maxLength, GUIStyle style) { Consume(); return Clip(text, maxLength); }
+        /// <summary>Text typed this frame; it goes into the focused text field ('\b' deletes a character).</summary>
+        public static string TypeNext = "";
+        static string Field(string text, int maxLength)
+        {
+            string name = nextName;
+            Consume();
+            if (TypeNext.Length > 0 && name != null && name == focused)
+            {
+                foreach (char c in TypeNext) text = c == '\b' ? (text.Length > 0 ? text.Substring(0, text.Length - 1) : text) : text + c;
+                TypeNext = "";
+            }
+            text = Clip(text, maxLength);
+            Record(text);
+            return text;
+        }
+        public static string TextField(Rect r, string text) => Field(text, 0);
+        public static string TextField(Rect r, string text, int maxLength) => Field(text, maxLength);
+        public static string TextField(Rect r, string text, GUIStyle style) => Field(text, 0);
+        public static string TextField(Rect r, string text, int maxLength, GUIStyle style) => Field(text, maxLength);
         public static string TextArea(Rect r, string text) { Consume(); return text; }
         public static string TextArea(Rect r, string text, GUIStyle style) { Consume(); return text; }
         static string Clip(string t, int max) => t != null && max > 0 && t.Length > max ? t.Substring(0, max) : t;

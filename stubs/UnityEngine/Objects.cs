@@ -368,6 +368,7 @@ namespace UnityEngine
             foreach (var b in Live()) if (b.Alive) Send(b, "OnGUI");
             Event.current = new Event { type = EventType.Repaint };
             foreach (var b in Live()) if (b.Alive) Send(b, "OnGUI");
+            GUI.TypeNext = "";
             Input.EndFrame();
             FlushDestroys();
         }
