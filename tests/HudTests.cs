@@ -86,4 +86,31 @@ public class HudTests
         Assert.Equal("", dog.Name);
         Assert.Equal("Doggy", dog.DisplayName);
     }
+
+    [Fact]
+    public void PetCardsShowNameLevelAndHpUnlessTurnedOffAndToastsTellWhatHappened()
+    {
+        host.Key("F10");
+        host.Frames(1);
+        Assert.Contains("A cat joined you!", GUI.Drawn);
+        Assert.Contains("Kitty", GUI.Drawn);
+        Assert.Contains("Lv.1", GUI.Drawn);
+        Assert.Contains("30 / 30", GUI.Drawn);
+        CozyPetPlugin.ShowHud.Value = false;
+        host.Frames(1);
+        Assert.DoesNotContain("Lv.1", GUI.Drawn);
+        CozyPetPlugin.ShowHud.Value = true;
+        host.Key("F7");
+        Assert.Contains("Lv.2", GUI.Drawn);
+    }
+
+    [Fact]
+    public void BitmapFontDrawsOnlyTextItHasEveryGlyphFor()
+    {
+        Assert.True(BitmapText.CanDraw("Save (Enter)"));
+        Assert.False(BitmapText.CanDraw("저장"));
+        Assert.Equal(60f, BitmapText.Measure("Rex"));
+        Assert.Equal("강아지가", BitmapText.Josa("강아지", "이", "가"));
+        Assert.Equal("곰이", BitmapText.Josa("곰", "이", "가"));
+    }
 }
