@@ -2,9 +2,12 @@
 // loader does (a game object with the plug-in component, whose Awake runs), sets up the stand-in
 // host (network host, ship round, local player, terminal with its words), ticks frames, and reads
 // typed lines. A plain line is typed at the terminal; "key F9" presses a key ("key E" grabs the
-// nearest item, "click" uses the held one, "scroll -1" turns the wheel); "walk 10 0" walks the player to x 10, z 0; "pets" lists the pets; "enemy 5 5" puts a monster at x 5, z 5; "tick 50" runs 50
-// frames; "land" pulls the ship's lever. After each line it prints what the terminal shows and the
-// HUD's text; the log prints as it is written.
+// nearest item, "click" uses the held one, "scroll -1" turns the wheel); "walk 10 0" walks the
+// player to x 10, z 0; "pets" lists the pets; "enemy 5 5" puts a monster at x 5, z 5; "press Close"
+// presses the on-screen button with that text; "text Rex" types into the focused field; "tick 50"
+// runs 50 frames; "land" pulls the ship's lever; "leave" pulls it again on the moon (the ship
+// takes off and the host saves). After each line it prints what the terminal shows and the HUD's
+// text; the log prints as it is written.
 using System;
 using System.IO;
 using BepInEx;
@@ -140,6 +143,7 @@ namespace CozyPet.Example
                         Console.WriteLine($"[pet] #{p.Id} {p.DisplayName} {p.Species} Lv.{p.Level} HP {p.Hp}/{p.MaxHp} hunger {p.Hunger:0} at {p.Go.transform.position} fainted={p.Fainted} resting={p.Resting} carrying={p.Carried?.itemProperties.itemName} action={p.Action} target={p.Target?.name}; player at {host.Player.transform.position}");
                 else if (line.StartsWith("scroll ")) { Mouse.Scroll(float.Parse(line.Substring(7))); host.Frames(1); }
                 else if (line == "click") { Mouse.PressLeft(); host.Frames(1); }
+                else if (line == "leave") { host.Round.ShipLeave(); host.Frames(300); }
                 else if (line == "land") { host.Round.StartGame(); host.Frames(1); }
                 else Console.WriteLine("[terminal]" + host.Type(line));
                 foreach (string drawn in System.Linq.Enumerable.Distinct(GUI.Drawn)) Console.WriteLine("[hud] " + drawn);

@@ -344,4 +344,16 @@ public class PetWorldTests
             CarryPoses.Reset(PetSpecies.Dog, false);
         }
     }
+
+    [Fact]
+    public void FaintedPetLeftOnTheMoonAtTakeoffIsLost()
+    {
+        var dog = FaintedDog();
+        PickUp(dog);
+        PutDownAt(dog, 20f, 0f);
+        host.Walk(0f, 0f);
+        host.Round.ShipLeave();
+        host.Frames(300);
+        Assert.Empty(PetWorld.Active.MyPetsList());
+    }
 }

@@ -337,9 +337,27 @@ public class StartOfRound : NetworkBehaviour
     public SelectableLevel currentLevel;
     public Camera activeCamera;
 
+    float leftAt;
+
     private void Awake() { Instance = this; }
 
-    private void Update() { }
+    /// <summary>The ship takes off 5 s after the lever is pulled to leave; in orbit the host saves.</summary>
+    private void Update()
+    {
+        if (!shipIsLeaving || Time.time < leftAt) return;
+        shipIsLeaving = false;
+        shipHasLanded = false;
+        inShipPhase = true;
+        GameNetworkManager.Instance.SaveGame();
+    }
+
+    /// <summary>The lever, pulled on a moon: the ship leaves.</summary>
+    public void ShipLeave()
+    {
+        if (!shipHasLanded || shipIsLeaving) return;
+        shipIsLeaving = true;
+        leftAt = Time.time + 5f;
+    }
 
     /// <summary>Unlocks the furniture and puts it in the ship; the new balance is the group's.</summary>
     public void BuyShipUnlockableServerRpc(int unlockableID, int newGroupCredits)
@@ -464,7 +482,11 @@ public class DeleteFileButton : MonoBehaviour
     public int fileToDelete;
 
     /// <summary>Deletes save file fileToDelete + 1 from the game's data folder.</summary>
-    public void DeleteFile() { System.IO.File.Delete(System.IO.Path.Combine(Application.persistentDataPath, "LCSaveFile" + (fileToDelete + 1))); }
+    public void DeleteFile()
+    {
+        string path = System.IO.Path.Combine(Application.persistentDataPath, "LCSaveFile" + (fileToDelete + 1));
+        if (System.IO.File.Exists(path)) System.IO.File.Delete(path);
+    }
 }
 public class PlaceableShipObject : MonoBehaviour
 {
