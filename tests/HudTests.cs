@@ -91,7 +91,8 @@ public class HudTests
     public void PetCardsShowNameLevelAndHpUnlessTurnedOffAndToastsTellWhatHappened()
     {
         host.Key("F10");
-        host.Frames(1);
+        // Toasts left from earlier tests show first, each for a few seconds.
+        for (int i = 0; i < 1000 && !GUI.Drawn.Contains("A cat joined you!"); i++) host.Frames(1);
         Assert.Contains("A cat joined you!", GUI.Drawn);
         Assert.Contains("Kitty", GUI.Drawn);
         Assert.Contains("Lv.1", GUI.Drawn);

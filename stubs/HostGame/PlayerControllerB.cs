@@ -29,6 +29,8 @@ namespace GameNetcodeStuff
 
         private void Update()
         {
+            // Only this machine's own player takes its input; the others move as the network says.
+            if (GameNetworkManager.Instance == null || GameNetworkManager.Instance.localPlayerController != this) return;
             if (Keyboard.current.eKey.wasPressedThisFrame) BeginGrabObject();
             if (Mouse.current.leftButton.wasPressedThisFrame) ActivateItem_performed();
             float scroll = Mouse.current.scroll.ReadValue().y;

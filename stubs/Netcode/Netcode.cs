@@ -1,6 +1,7 @@
 // Stand-in for Unity Netcode for GameObjects (Unity.Netcode), which is not available here.
-// Network managers in one process reach each other by client id: a named message sent by one is
-// handed, with its bytes, to the handler that the receiving manager registered under that name.
+// Network managers in one process - each game in its own load context - reach each other by client
+// id: a named message sent by one is queued with its bytes and, on the receiver's next frame, handed
+// to the handler that the receiving manager registered under that name.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -51,9 +52,22 @@ namespace Unity.Netcode
     public class NetworkManager : MonoBehaviour
     {
         public const ulong ServerClientId = 0UL;
-        internal static readonly Dictionary<ulong, NetworkManager> Running = new Dictionary<ulong, NetworkManager>();
 
-        /// <summary>The manager of the side that is running now (a host program with two sides switches it).</summary>
+        /// <summary>
+        /// The wire: each running manager's inbox by client id, kept process-wide (in AppContext) so
+        /// a game loaded in another load context of this process - a client - is reached too.
+        /// </summary>
+        internal static Dictionary<ulong, Queue<(ulong sender, string name, byte[] data)>> Wire
+        {
+            get
+            {
+                if (AppContext.GetData("Unity.Netcode.Wire") is not Dictionary<ulong, Queue<(ulong, string, byte[])>> wire)
+                    AppContext.SetData("Unity.Netcode.Wire", wire = new Dictionary<ulong, Queue<(ulong, string, byte[])>>());
+                return wire;
+            }
+        }
+
+        /// <summary>The manager of this game.</summary>
         public static NetworkManager Singleton { get; set; }
 
         public ulong LocalClientId { get; private set; }
@@ -63,33 +77,44 @@ namespace Unity.Netcode
         public NetworkSpawnManager SpawnManager { get; } = new NetworkSpawnManager();
 
         /// <summary>The ids of the running managers; read on the server.</summary>
-        public IReadOnlyList<ulong> ConnectedClientsIds => new List<ulong>(Running.Keys);
+        public IReadOnlyList<ulong> ConnectedClientsIds => new List<ulong>(Wire.Keys);
 
         public bool StartHost() => Begin(ServerClientId, true);
 
         public bool StartClient()
         {
             ulong id = 1;
-            while (Running.ContainsKey(id)) id++;
+            while (Wire.ContainsKey(id)) id++;
             return Begin(id, false);
         }
 
         bool Begin(ulong id, bool server)
         {
-            if (IsListening || Running.ContainsKey(id)) return false;
+            if (IsListening || Wire.ContainsKey(id)) return false;
             LocalClientId = id;
             IsServer = server;
             IsListening = true;
             CustomMessagingManager = new CustomMessagingManager(this);
-            Running[id] = this;
+            Wire[id] = new Queue<(ulong, string, byte[])>();
             if (Singleton == null) Singleton = this;
             return true;
+        }
+
+        /// <summary>Each frame the messages that came in are handed to their handlers, in order.</summary>
+        private void Update()
+        {
+            if (!IsListening || !Wire.TryGetValue(LocalClientId, out var inbox)) return;
+            while (inbox.Count > 0 && CustomMessagingManager != null)
+            {
+                var (sender, name, data) = inbox.Dequeue();
+                CustomMessagingManager.Handle(sender, name, data);
+            }
         }
 
         public void Shutdown()
         {
             if (!IsListening) return;
-            Running.Remove(LocalClientId);
+            Wire.Remove(LocalClientId);
             IsListening = false;
             CustomMessagingManager = null;
             if (Singleton == this) Singleton = null;
@@ -109,15 +134,16 @@ namespace Unity.Netcode
 
         public void UnregisterNamedMessageHandler(string name) { handlers.Remove(name); }
 
-        /// <summary>Hands a copy of the written bytes to the receiver's handler, with this side's id as sender.</summary>
+        /// <summary>Puts a copy of the written bytes in the receiver's inbox, with this side's id as sender.</summary>
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
         {
-            if (!NetworkManager.Running.TryGetValue(clientId, out var target) || target.CustomMessagingManager == null) return;
-            if (!target.CustomMessagingManager.handlers.TryGetValue(messageName, out var handler)) return;
-            var previous = NetworkManager.Singleton;
-            NetworkManager.Singleton = target;
-            try { handler(owner.LocalClientId, new FastBufferReader(messageStream.ToArray())); }
-            finally { NetworkManager.Singleton = previous; }
+            if (NetworkManager.Wire.TryGetValue(clientId, out var inbox))
+                inbox.Enqueue((owner.LocalClientId, messageName, messageStream.ToArray()));
+        }
+
+        internal void Handle(ulong sender, string name, byte[] data)
+        {
+            if (handlers.TryGetValue(name, out var handler)) handler(sender, new FastBufferReader(data));
         }
     }
 

@@ -1,0 +1,64 @@
+using System;
+using System.IO;
+using CozyPet;
+using CozyPet.Example;
+using UnityEngine;
+using Xunit;
+
+[Collection("host")]
+public class NetworkTests
+{
+    readonly Host host;
+
+    public NetworkTests(HostFixture fixture)
+    {
+        host = fixture.Host;
+        host.Type("deny");
+        host.Player.transform.position = Vector3.zero;
+        host.Round.StartGame();
+        host.Key("F11");
+        host.Frames(40);
+    }
+
+    // Runs a line on the client; returns what the client printed and logged.
+    string Client(string line)
+    {
+        var console = Console.Out;
+        var seen = new StringWriter();
+        Console.SetOut(seen);
+        try { host.Run("client " + line); }
+        finally { Console.SetOut(console); }
+        return seen.ToString();
+    }
+
+    [Fact]
+    public void AClientsRequestsAreHandledByTheHostAndTheHostsStateReachesTheClient()
+    {
+        host.Run("join");
+        try
+        {
+            Client("buy dog carrier");
+            Client("confirm");
+            Client("land");
+            Client("key E");
+            Client("click");
+            Assert.Contains("A dog joined you!", Client("tick 5"));
+            var dog = Assert.Single(PetWorld.Active.MyPetsList());
+            Assert.Equal(1UL, dog.Owner);
+            Assert.Contains($"#{dog.Id} Doggy Dog Lv.1 HP 30/30", Client("pets"));
+
+            Client("key T");
+            Client("key 2");
+            Client("tick 5");
+            Assert.Equal(PetCommand.Stay, dog.Command);
+            Assert.Contains("command=Stay owner=1", Client("pets"));
+
+            Client("delete pet 1");
+            Client("confirm");
+            Client("tick 5");
+            Assert.Empty(PetWorld.Active.MyPetsList());
+            Assert.DoesNotContain("[pet]", Client("pets"));
+        }
+        finally { host.Quit(); }
+    }
+}
