@@ -1,5 +1,7 @@
 using System.IO;
+using CozyPet;
 using CozyPet.Example;
+using UnityEngine;
 using Xunit;
 
 /// <summary>One host per test run: the plug-in's statics and Harmony patches live once per process.</summary>
@@ -12,6 +14,22 @@ public sealed class HostFixture
     {
         if (Directory.Exists(ConfigFolder)) Directory.Delete(ConfigFolder, true);
         Host = Host.Start(ConfigFolder);
+    }
+
+    /// <summary>
+    /// The ship lands with the test keys on, the player at the origin, the host's pets removed and
+    /// nothing left lying about from earlier tests.
+    /// </summary>
+    public void Land()
+    {
+        CozyPetPlugin.TestKeys.Value = true;
+        Host.Player.transform.position = Vector3.zero;
+        Host.Round.StartGame();
+        Host.Key("F11");
+        foreach (var loose in Object.FindObjectsOfType<PetSupplyItem>()) Object.Destroy(loose.gameObject);
+        foreach (var monster in Object.FindObjectsOfType<EnemyAI>()) Object.Destroy(monster.gameObject);
+        foreach (var cushion in Object.FindObjectsOfType<PetCushionFurniture>()) Object.Destroy(cushion.gameObject);
+        Host.Frames(40);
     }
 }
 

@@ -14,11 +14,7 @@ public class HudTests
         host = fixture.Host;
         host.Terminal.groupCredits = 1000;
         CozyPetPlugin.Language.Value = "English";
-        CozyPetPlugin.TestKeys.Value = true;
-        host.Player.transform.position = Vector3.zero;
-        host.Round.StartGame();
-        host.Key("F11");
-        host.Frames(40);
+        fixture.Land();
     }
 
     [Fact]

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using CozyPet;
 using CozyPet.Example;
-using UnityEngine;
 using Xunit;
 
 [Collection("host")]
@@ -14,10 +13,7 @@ public class NetworkTests
     {
         host = fixture.Host;
         host.Type("deny");
-        host.Player.transform.position = Vector3.zero;
-        host.Round.StartGame();
-        host.Key("F11");
-        host.Frames(40);
+        fixture.Land();
     }
 
     // Runs a line on the client; returns what the client printed and logged.

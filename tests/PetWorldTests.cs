@@ -18,15 +18,8 @@ public class PetWorldTests
         host = fixture.Host;
         host.Terminal.groupCredits = 1000;
         CozyPetPlugin.Language.Value = "English";
-        CozyPetPlugin.TestKeys.Value = true;
         host.Type("deny");
-        host.Player.transform.position = Vector3.zero;
-        host.Round.StartGame();
-        host.Key("F11");
-        foreach (var loose in Object.FindObjectsOfType<PetSupplyItem>()) Object.Destroy(loose.gameObject);
-        foreach (var monster in Object.FindObjectsOfType<EnemyAI>()) Object.Destroy(monster.gameObject);
-        foreach (var cushion in Object.FindObjectsOfType<PetCushionFurniture>()) Object.Destroy(cushion.gameObject);
-        host.Frames(40);
+        fixture.Land();
     }
 
     // Buys an item at the terminal, lands, and picks it up (E).

@@ -16,11 +16,7 @@ public class SaveTests
     {
         host = fixture.Host;
         folder = Path.Combine(fixture.ConfigFolder, "CozyPet");
-        CozyPetPlugin.TestKeys.Value = true;
-        host.Player.transform.position = Vector3.zero;
-        host.Round.StartGame();
-        host.Key("F11");
-        host.Frames(40);
+        fixture.Land();
     }
 
     JObject Saved(string slot) => JObject.Parse(File.ReadAllText(Path.Combine(folder, slot + ".json")));
