@@ -255,6 +255,24 @@ public class PetWorldTests
     }
 
     [Fact]
+    public void PetFollowingItsOwnerStaysBehindAClosedSteelDoor()
+    {
+        host.Key("F9");
+        var dog = PetWorld.Active.MyPetsList()[0];
+        host.Walk(0f, 14.5f);
+        host.Key("E");
+        Assert.True(Until(() => dog.Inside));
+
+        var door = Object.FindObjectOfType<TerminalAccessibleObject>();
+        host.Walk(door.transform.position.x + 4f, door.transform.position.z);
+        host.Frames(1000);
+        Assert.True(dog.Go.transform.position.x < door.transform.position.x);
+
+        host.Walk(100f, 100.5f);
+        host.Key("E");
+    }
+
+    [Fact]
     public void TestKeysWorkOnlyWhenEnabledAndLevelAndAnimationKeysStepThrough()
     {
         CozyPetPlugin.TestKeys.Value = false;

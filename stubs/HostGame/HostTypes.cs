@@ -130,7 +130,11 @@ public class EntranceTeleport : NetworkBehaviour
         }
     }
 }
-public class TerminalAccessibleObject : NetworkBehaviour { }
+/// <summary>A facility object the terminal controls; a big steel door stays shut until it is opened.</summary>
+public class TerminalAccessibleObject : NetworkBehaviour
+{
+    public bool isBigDoor, isDoorOpen;
+}
 
 public class AnimatedObjectTrigger : NetworkBehaviour
 {
@@ -378,7 +382,8 @@ public class StartOfRound : NetworkBehaviour
     };
     readonly List<GrabbableObject> moonScrap = new List<GrabbableObject>();
     /// <summary>The moon's facility: its main entrance outside, 15 m ahead of the ship, leads to the
-    /// inside entrance at FacilityInside; a closed door stands 8 m into the building.</summary>
+    /// inside entrance at FacilityInside; a closed door stands 8 m into the building and a closed
+    /// steel door 8 m to the right of the way in.</summary>
     public static readonly Vector3 FacilityInside = new Vector3(100f, 0f, 100f);
     EntranceTeleport mainEntrance;
 
@@ -393,6 +398,10 @@ public class StartOfRound : NetworkBehaviour
         obstacle.shape = NavMeshObstacleShape.Box;
         obstacle.size = new Vector3(1.4f, 2.4f, 0.15f);
         door.AddComponent<DoorLock>().navMeshObstacle = obstacle;
+        var steel = new GameObject("BigDoor");
+        steel.transform.position = ship + FacilityInside + new Vector3(8f, 1.5f, 1.2f);
+        steel.AddComponent<BoxCollider>().size = new Vector3(0.3f, 3f, 3f);
+        steel.AddComponent<TerminalAccessibleObject>().isBigDoor = true;
     }
 
     static EntranceTeleport Entrance(Vector3 at, float yaw, bool outside)
