@@ -6,9 +6,10 @@
 // player to x 10, z 0; "pets" lists the pets; "enemy 5 5" puts a monster at x 5, z 5; "press Close"
 // presses the on-screen button with that text; "text Rex" types into the focused field; "tick 50"
 // runs 50 frames; "land" pulls the ship's lever; "leave" pulls it again on the moon (the ship
-// takes off and the host saves); "join" starts a client in its own load context and "client pets"
-// runs a line on it. After each line it prints what the terminal shows and the HUD's text; the
-// log prints as it is written.
+// takes off and the host saves); "reset" resets the ship as after a lost game; "deletefile"
+// presses the main menu's delete button for save file 1; "join" starts a client in its own load
+// context and "client pets" runs a line on it. After each line it prints what the terminal shows
+// and the HUD's text; the log prints as it is written.
 using System;
 using System.IO;
 using System.Reflection;
@@ -230,6 +231,8 @@ namespace CozyPet.Example
             else if (line == "click") { Mouse.PressLeft(); Frames(1); }
             else if (line == "leave") { Round.ShipLeave(); Frames(300); }
             else if (line == "land") { Round.StartGame(); Frames(1); }
+            else if (line == "reset") { Round.ResetShip(); Frames(1); }
+            else if (line == "deletefile") new GameObject("DeleteFileButton").AddComponent<DeleteFileButton>().DeleteFile();
             else output.WriteLine("[terminal]" + Type(line));
             foreach (string drawn in System.Linq.Enumerable.Distinct(GUI.Drawn)) output.WriteLine("[hud] " + drawn);
         }
