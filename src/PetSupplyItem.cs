@@ -1,6 +1,6 @@
 /*
  * The grabbable shop item (pet food, carrier, cushion). PetItems adds one to each item prefab and
- * sets its Kind; using it while held hands it to the pet world.
+ * sets its Kind; its start sets up its looks, and using it while held hands it to the pet world.
  */
 using UnityEngine;
 
@@ -9,6 +9,12 @@ namespace CozyPet
     internal sealed class PetSupplyItem : GrabbableObject
     {
         public SupplyKind Kind;
+
+        public override void Start()
+        {
+            base.Start();
+            PetItems.EnsureVisual(this);
+        }
 
         public override void ItemActivate(bool used, bool buttonDown = true)
         {

@@ -52,6 +52,14 @@ public class PetWorldTests
     }
 
     [Fact]
+    public void DeliveredCarrierHasItsSleepingPetInside()
+    {
+        var carrier = BuyAndGrab("dog carrier");
+        Assert.NotNull(carrier.transform.Find("Model/CozyPet_CarrierPet"));
+        host.Player.DespawnHeldObject();
+    }
+
+    [Fact]
     public void CarrierIsKeptWhenTheShipHasItsMostPets()
     {
         host.Key("F9");

@@ -49,6 +49,8 @@ public class GrabbableObject : NetworkBehaviour
     public float fallTime = 1f;
     public Vector3 startFallingPosition, targetFloorPosition;
 
+    public virtual void Start() { }
+
     public virtual void ItemActivate(bool used, bool buttonDown = true) { }
 
     /// <summary>A held item follows its holder's hand, moved by the item's offsets.</summary>
