@@ -224,6 +224,16 @@ public class PetWorldTests
     }
 
     [Fact]
+    public void FaintedPetIsPickedUpWithAnItemInHandWhichStaysInItsSlot()
+    {
+        var dog = FaintedDog();
+        var food = BuyAndGrab("dog food");
+        PickUp(dog);
+        Assert.Null(host.Player.currentlyHeldObjectServer);
+        Assert.Contains(food, host.Player.ItemSlots);
+    }
+
+    [Fact]
     public void FaintedPetLaidOnItsCushionComesRoundAndHeals()
     {
         host.Frames(200);   // past the save check's first step, which clears unsaved cushions

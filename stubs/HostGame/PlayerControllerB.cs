@@ -73,6 +73,16 @@ namespace GameNetcodeStuff
             currentlyHeldObjectServer = null;
         }
 
+        /// <summary>Selects the slot; its item (or none) is the held one.</summary>
+        public void SwitchToItemSlot(int slot)
+        {
+            currentItemSlot = slot;
+            currentlyHeldObjectServer = ItemSlots[slot];
+        }
+
+        /// <summary>The other machines' copies of a player hold no items here, so the server has no switch to pass on.</summary>
+        public void SwitchItemSlotsServerRpc(bool forward) { }
+
         private void ScrollMouse_performed(float scroll) { currentItemSlot = (currentItemSlot + (scroll > 0f ? ItemSlots.Length - 1 : 1)) % ItemSlots.Length; }
 
         private void ActivateItem_performed() { currentlyHeldObjectServer?.ItemActivate(true, true); }
