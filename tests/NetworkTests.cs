@@ -57,4 +57,19 @@ public class NetworkTests
         }
         finally { host.Quit(); }
     }
+
+    [Fact]
+    public void ACushionBoughtOnTheHostIsSyncedToTheClientsCopy()
+    {
+        host.Round.ResetShip();   // a cushion bought in an earlier test is taken away
+        host.Frames(200);   // past the save check's first step, which clears unsaved cushions
+        host.Run("join");
+        try
+        {
+            host.Type("buy dog cushion");
+            host.Type("confirm");
+            Assert.Contains("Cushion sync: DogCushion matches the host.", Client("tick 100"));
+        }
+        finally { host.Quit(); }
+    }
 }

@@ -41,7 +41,8 @@ namespace LethalLib.Modules
         public static GameObject CreateNetworkPrefab(string name)
         {
             var prefab = new GameObject(name);
-            prefab.AddComponent<NetworkObject>();
+            prefab.AddComponent<NetworkObject>().PrefabName = name;
+            NetworkObject.Prefabs[name] = prefab;
             prefab.SetActive(false);
             Object.DontDestroyOnLoad(prefab);
             prefabs.Add(prefab);

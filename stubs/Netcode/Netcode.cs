@@ -1,7 +1,8 @@
 // Stand-in for Unity Netcode for GameObjects (Unity.Netcode), which is not available here.
 // Network managers in one process - each game in its own load context - reach each other by client
 // id: a named message sent by one is queued with its bytes and, on the receiver's next frame, handed
-// to the handler that the receiving manager registered under that name.
+// to the handler that the receiving manager registered under that name. The host's spawn and despawn
+// of a copy of a registered network prefab go to each joined client the same way.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -22,16 +23,32 @@ namespace Unity.Netcode
     public class NetworkObject : MonoBehaviour
     {
         static ulong nextId = 1;
+        internal const string SpawnMessage = "Netcode.Spawn", DespawnMessage = "Netcode.Despawn";
+        /// <summary>This game's network prefabs by name; a copy made from one keeps that name in PrefabName.</summary>
+        internal static readonly Dictionary<string, GameObject> Prefabs = new Dictionary<string, GameObject>();
+        internal string PrefabName;
         public ulong NetworkObjectId { get; private set; }
         public ulong OwnerClientId { get; set; }
         public bool IsSpawned { get; private set; }
 
+        /// <summary>On the host, a copy of a network prefab is spawned on each joined client too.</summary>
         public void Spawn(bool destroyWithScene = false)
         {
             if (IsSpawned) return;
-            NetworkObjectId = nextId++;
+            Register(nextId++);
+            using var w = new FastBufferWriter(64, Unity.Collections.Allocator.Temp);
+            w.WriteValueSafe(NetworkObjectId);
+            w.WriteValueSafe(PrefabName);
+            w.WriteValueSafe(transform.position);
+            w.WriteValueSafe(transform.rotation);
+            ToClients(SpawnMessage, w);
+        }
+
+        void Register(ulong id)
+        {
+            NetworkObjectId = id;
             IsSpawned = true;
-            NetworkSpawnManager.Spawned[NetworkObjectId] = this;
+            NetworkSpawnManager.Spawned[id] = this;
         }
 
         public void Despawn(bool destroy = true)
@@ -39,7 +56,39 @@ namespace Unity.Netcode
             if (!IsSpawned) return;
             IsSpawned = false;
             NetworkSpawnManager.Spawned.Remove(NetworkObjectId);
+            using var w = new FastBufferWriter(8, Unity.Collections.Allocator.Temp);
+            w.WriteValueSafe(NetworkObjectId);
+            ToClients(DespawnMessage, w);
             if (destroy) Destroy(gameObject);
+        }
+
+        /// <summary>Sent from the host only, and only for a copy of a network prefab.</summary>
+        void ToClients(string name, FastBufferWriter w)
+        {
+            var manager = NetworkManager.Singleton;
+            if (PrefabName == null || manager == null || !manager.IsServer) return;
+            foreach (ulong id in manager.ConnectedClientsIds)
+                if (id != manager.LocalClientId) manager.CustomMessagingManager.SendNamedMessage(name, id, w);
+        }
+
+        /// <summary>On a client: its own copy of the named prefab, at the host's pose, with the host's id.</summary>
+        internal static void SpawnCopy(ulong sender, FastBufferReader r)
+        {
+            r.ReadValueSafe(out ulong id);
+            r.ReadValueSafe(out string name);
+            r.ReadValueSafe(out Vector3 position);
+            r.ReadValueSafe(out Quaternion rotation);
+            if (!Prefabs.TryGetValue(name, out var prefab)) return;
+            var copy = Instantiate(prefab);
+            copy.transform.SetPositionAndRotation(position, rotation);
+            copy.SetActive(true);
+            copy.GetComponent<NetworkObject>().Register(id);
+        }
+
+        internal static void DespawnCopy(ulong sender, FastBufferReader r)
+        {
+            r.ReadValueSafe(out ulong id);
+            if (NetworkSpawnManager.Spawned.TryGetValue(id, out var copy)) copy.Despawn();
         }
     }
 
@@ -95,6 +144,11 @@ namespace Unity.Netcode
             IsServer = server;
             IsListening = true;
             CustomMessagingManager = new CustomMessagingManager(this);
+            if (!server)
+            {
+                CustomMessagingManager.RegisterNamedMessageHandler(NetworkObject.SpawnMessage, NetworkObject.SpawnCopy);
+                CustomMessagingManager.RegisterNamedMessageHandler(NetworkObject.DespawnMessage, NetworkObject.DespawnCopy);
+            }
             Wire[id] = new Queue<(ulong, string, byte[])>();
             if (Singleton == null) Singleton = this;
             return true;
