@@ -4,12 +4,13 @@
 // typed lines. A plain line is typed at the terminal; "key F9" presses a key ("key E" grabs the
 // nearest item, "click" uses the held one, "scroll -1" turns the wheel); "walk 10 0" walks the
 // player to x 10, z 0; "pets" lists the pets; "enemy 5 5" puts a monster at x 5, z 5; "press Close"
-// presses the on-screen button with that text; "text Rex" types into the focused field; "tick 50"
-// runs 50 frames; "land" pulls the ship's lever; "leave" pulls it again on the moon (the ship
-// takes off and the host saves); "reset" resets the ship as after a lost game; "deletefile"
-// presses the main menu's delete button for save file 1; "join" starts a client in its own load
-// context and "client pets" runs a line on it. After each line it prints what the terminal shows
-// and the HUD's text; the log prints as it is written.
+// presses the on-screen button with that text; "text Rex" types into the focused field; "slide
+// Height 30" moves the first slider after the label "Height" to 30; "tick 50" runs 50 frames;
+// "land" pulls the ship's lever; "leave" pulls it again on the moon (the ship takes off and the
+// host saves); "reset" resets the ship as after a lost game; "deletefile" presses the main menu's
+// delete button for save file 1; "join" starts a client in its own load context and "client pets"
+// runs a line on it. After each line it prints what the terminal shows and the HUD's text; the
+// log prints as it is written.
 using System;
 using System.IO;
 using System.Reflection;
@@ -224,6 +225,7 @@ namespace CozyPet.Example
             else if (line.StartsWith("enemy ")) { var xz = line.Split(' '); Enemy(float.Parse(xz[1]), float.Parse(xz[2])); }
             else if (line.StartsWith("press ")) { GUI.ClickNext.Add(line.Substring(6)); Frames(1); }
             else if (line.StartsWith("text ")) { GUI.TypeNext = line.Substring(5); Frames(1); }
+            else if (line.StartsWith("slide ")) { int at = line.LastIndexOf(' '); GUI.SlideAfter = line.Substring(6, at - 6); GUI.SlideTo = float.Parse(line.Substring(at + 1)); Frames(1); }
             else if (line == "pets")
                 foreach (var p in CozyPet.PetWorld.Active.MyPetsList())
                     output.WriteLine($"[pet] #{p.Id} {p.DisplayName} {p.Species} Lv.{p.Level} HP {p.Hp}/{p.MaxHp} hunger {p.Hunger:0} at {p.Go.transform.position} fainted={p.Fainted} resting={p.Resting} carrying={p.Carried?.itemProperties.itemName} action={p.Action} target={p.Target?.name} command={p.Command} owner={p.Owner}; player at {Player.transform.position}");

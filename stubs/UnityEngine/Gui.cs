@@ -1,7 +1,8 @@
 // Stand-in for Unity's immediate-mode GUI, screen and legacy input (UnityEngine is not available
 // here): nothing is drawn; GUI.Drawn is cleared each frame, to hold the text drawn in it.
 // Buttons report false unless GUI.ClickNext names the text of the button to press this frame;
-// GUI.TypeNext is typed into the focused text field.
+// GUI.TypeNext is typed into the focused text field; the slider drawn right after the text
+// GUI.SlideAfter moves to GUI.SlideTo.
 // Also TextMeshPro's input field (TMPro), holding only its text.
 using System.Collections.Generic;
 
@@ -239,6 +240,15 @@ namespace UnityEngine
         public static string TextArea(Rect r, string text, GUIStyle style) { Consume(); return text; }
         static string Clip(string t, int max) => t != null && max > 0 && t.Length > max ? t.Substring(0, max) : t;
         static void Consume() { nextName = null; }
+        /// <summary>The slider drawn right after this text takes SlideTo (once, this frame).</summary>
+        public static string SlideAfter;
+        public static float SlideTo;
+        internal static float Slid(float value, float left, float right)
+        {
+            if (SlideAfter == null || !enabled || Drawn.Count == 0 || Drawn[Drawn.Count - 1] != SlideAfter) return value;
+            SlideAfter = null; changed = true;
+            return Mathf.Clamp(SlideTo, left, right);
+        }
         public static float HorizontalSlider(Rect r, float value, float left, float right) => value;
         public static float HorizontalSlider(Rect r, float value, float left, float right, GUIStyle slider, GUIStyle thumb) => value;
         public static float VerticalSlider(Rect r, float value, float top, float bottom) => value;
@@ -324,7 +334,7 @@ namespace UnityEngine
         public static string TextField(string text, params GUILayoutOption[] o) => text;
         public static string TextField(string text, int maxLength, params GUILayoutOption[] o) => text;
         public static string TextField(string text, GUIStyle style, params GUILayoutOption[] o) => text;
-        public static float HorizontalSlider(float value, float left, float right, params GUILayoutOption[] o) => value;
+        public static float HorizontalSlider(float value, float left, float right, params GUILayoutOption[] o) => GUI.Slid(value, left, right);
         public static float HorizontalSlider(float value, float left, float right, GUIStyle slider, GUIStyle thumb, params GUILayoutOption[] o) => value;
     }
 

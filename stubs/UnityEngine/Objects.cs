@@ -369,6 +369,7 @@ namespace UnityEngine
             Event.current = new Event { type = EventType.Repaint };
             foreach (var b in Live()) if (b.Alive) Send(b, "OnGUI");
             GUI.TypeNext = "";
+            GUI.SlideAfter = null;
             Input.EndFrame();
             FlushDestroys();
         }
