@@ -10,7 +10,8 @@
 // host saves); "reset" resets the ship as after a lost game; "deletefile" presses the main menu's
 // delete button for save file 1; "join" starts a client in its own load context and "client pets"
 // runs a line on it. After each line it prints what the terminal shows and the HUD's text; the
-// log prints as it is written.
+// log prints as it is written. The local player has a body and a first-person arms model, each
+// with its arm bones.
 using System;
 using System.IO;
 using System.Reflection;
@@ -62,6 +63,8 @@ namespace CozyPet.Example
             host.Player.quickMenuManager = menu;
             host.Player.gameplayCamera = body.AddComponent<Camera>();
             host.Player.actualClientId = network.LocalClientId;
+            host.Player.thisPlayerModel = Model(body, "Body");
+            host.Player.thisPlayerModelArms = Model(body, "Arms");
             host.Round.allPlayerScripts = new[] { host.Player };
             GameNetworkManager.Instance.localPlayerController = host.Player;
 
@@ -81,6 +84,30 @@ namespace CozyPet.Example
             screen.SetActive(true);
             host.Frames(1);
             return host;
+        }
+
+        /// <summary>
+        /// A model of the player prefab (body or first-person arms): a skinned mesh whose root bone
+        /// holds each side's upper arm, lower arm and hand.
+        /// </summary>
+        static SkinnedMeshRenderer Model(GameObject player, string name)
+        {
+            var model = new GameObject(name);
+            model.transform.SetParent(player.transform, false);
+            var mesh = model.AddComponent<SkinnedMeshRenderer>();
+            mesh.rootBone = new GameObject(name + "Root").transform;
+            mesh.rootBone.SetParent(model.transform, false);
+            foreach (string side in new[] { "l", "r" })
+            {
+                Transform bone = mesh.rootBone;
+                foreach (string part in new[] { "upperarm.", "lowerarm.", "hand." })
+                {
+                    var next = new GameObject(part + side).transform;
+                    next.SetParent(bone, false);
+                    bone = next;
+                }
+            }
+            return mesh;
         }
 
         static TerminalKeyword Word(string word, bool isVerb, TerminalNode result = null)
