@@ -250,8 +250,8 @@ public class PetWorldTests
         Assert.True(dog.Resting);
     }
 
-    [Fact]
-    public void PetFollowsItsOwnerThroughTheEntranceAndOpensADoorOnTheWay()
+    /// <summary>A dog follows its owner in through the main entrance.</summary>
+    Pet DogInside()
     {
         host.Key("F9");
         var dog = PetWorld.Active.MyPetsList()[0];
@@ -259,7 +259,13 @@ public class PetWorldTests
         host.Key("E");
         Assert.True(host.Player.isInsideFactory);
         Assert.True(Until(() => dog.Inside));
+        return dog;
+    }
 
+    [Fact]
+    public void PetFollowsItsOwnerThroughTheEntranceAndOpensADoorOnTheWay()
+    {
+        var dog = DogInside();
         var door = Object.FindObjectOfType<DoorLock>();
         Vector3 beyond = door.transform.position + new Vector3(0f, 0f, 4f);
         host.Walk(beyond.x, beyond.z);
@@ -275,12 +281,7 @@ public class PetWorldTests
     [Fact]
     public void PetFollowingItsOwnerStaysBehindAClosedSteelDoor()
     {
-        host.Key("F9");
-        var dog = PetWorld.Active.MyPetsList()[0];
-        host.Walk(0f, 14.5f);
-        host.Key("E");
-        Assert.True(Until(() => dog.Inside));
-
+        var dog = DogInside();
         var door = Object.FindObjectOfType<TerminalAccessibleObject>();
         host.Walk(door.transform.position.x + 4f, door.transform.position.z);
         host.Frames(1000);
