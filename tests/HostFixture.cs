@@ -18,7 +18,7 @@ public sealed class HostFixture
 
     /// <summary>
     /// The ship lands with the test keys on, the player at the origin, the host's pets removed and
-    /// nothing left lying about from earlier tests.
+    /// nothing left lying about or in the player's hands from earlier tests.
     /// </summary>
     public void Land()
     {
@@ -26,6 +26,8 @@ public sealed class HostFixture
         Host.Player.transform.position = Vector3.zero;
         Host.Round.StartGame();
         Host.Key("F11");
+        Host.Player.currentlyHeldObjectServer = null;
+        System.Array.Clear(Host.Player.ItemSlots, 0, Host.Player.ItemSlots.Length);
         foreach (var loose in Object.FindObjectsOfType<PetSupplyItem>()) Object.Destroy(loose.gameObject);
         foreach (var monster in Object.FindObjectsOfType<EnemyAI>()) Object.Destroy(monster.gameObject);
         foreach (var cushion in Object.FindObjectsOfType<PetCushionFurniture>()) Object.Destroy(cushion.gameObject);
