@@ -340,7 +340,7 @@ public class PetWorldTests
     }
 
     [Fact]
-    public void PoseEditorReadsTheCarryPoseFileAndSavesItBackWhileCarrying()
+    public void PoseEditorReadsTheCarryPoseFileAndItsSliderBendsTheArmAndIsSavedWhileCarrying()
     {
         string file = System.IO.Path.Combine(fixture.ConfigFolder, "CozyPet_CarryPose.json");
         CozyPetPlugin.PoseEditorEnabled.Value = true;
@@ -358,33 +358,6 @@ public class PetWorldTests
             host.Frames(2);
             Assert.True(dog.Fainted);
             Assert.Equal(host.Player.actualClientId, dog.CarriedBy);
-            System.IO.File.Delete(file);
-            GUI.ClickNext.Add("Save");
-            host.Frames(2);
-            var saved = Newtonsoft.Json.Linq.JObject.Parse(System.IO.File.ReadAllText(file));
-            Assert.Equal(12f, (float)saved["Dog"]["RightRaise"]);
-            Assert.Equal(CarryPose.DefaultFor(PetSpecies.Dog, true).RightRaise, (float)saved["DogFp"]["RightRaise"]);
-            GUI.ClickNext.Add("Close");
-            host.Frames(2);
-        }
-        finally
-        {
-            CozyPetPlugin.PoseEditorEnabled.Value = false;
-            System.IO.File.Delete(file);
-            CarryPoses.Reset(PetSpecies.Dog, false);
-        }
-    }
-
-    [Fact]
-    public void PoseEditorSliderChangesTheSavedPoseAndBendsTheCarriersArm()
-    {
-        string file = System.IO.Path.Combine(fixture.ConfigFolder, "CozyPet_CarryPose.json");
-        CozyPetPlugin.PoseEditorEnabled.Value = true;
-        try
-        {
-            host.Key("F9");
-            host.Key("F5");
-            host.Run("press Test: faint my nearest pet and pick it up");
             host.Run("slide Height 30");
             var arm = host.Player.thisPlayerModel.rootBone.Find("upperarm.l");
             arm.rotation = Quaternion.identity;   // the bend adds to the frame's pose (no animator sets one here)
@@ -392,10 +365,15 @@ public class PetWorldTests
             // Raised 30 degrees about the player's right, with the left arm's default -10 spread mirrored.
             var raised = Quaternion.AngleAxis(-30f, host.Player.transform.right) * Quaternion.AngleAxis(10f, host.Player.transform.up);
             Assert.InRange(Quaternion.Angle(raised, arm.rotation), 0f, 0.1f);
-            host.Run("press Save");
+            System.IO.File.Delete(file);
+            GUI.ClickNext.Add("Save");
+            host.Frames(2);
             var saved = Newtonsoft.Json.Linq.JObject.Parse(System.IO.File.ReadAllText(file));
+            Assert.Equal(12f, (float)saved["Dog"]["RightRaise"]);
             Assert.Equal(30f, (float)saved["Dog"]["LeftRaise"]);
-            host.Run("press Close");
+            Assert.Equal(CarryPose.DefaultFor(PetSpecies.Dog, true).RightRaise, (float)saved["DogFp"]["RightRaise"]);
+            GUI.ClickNext.Add("Close");
+            host.Frames(2);
         }
         finally
         {
