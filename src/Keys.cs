@@ -153,7 +153,8 @@ namespace CozyPet
                 if (kb == null) return false;
                 // Names are trimmed and lowercased before Key is appended, so " Space " becomes
                 // spaceKey and "A" becomes aKey. A single digit gets a digit prefix, so "5"
-                // becomes digit5Key.
+                // becomes digit5Key. The property is looked up ignoring case, so "LeftShift"
+                // finds leftShiftKey.
                 string name = key.Trim().ToLowerInvariant();
                 if (name.Length == 1 && char.IsDigit(name[0])) name = "digit" + name;
                 name += "Key";
@@ -161,7 +162,7 @@ namespace CozyPet
                 // once.
                 if (!cache.TryGetValue(name, out PropertyInfo prop))
                 {
-                    prop = keyboardType.GetProperty(name, BindingFlags.Public | BindingFlags.Instance);
+                    prop = keyboardType.GetProperty(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
                     cache[name] = prop;
                     if (prop == null)
                         CozyPetPlugin.Log.LogWarning("[CozyPet] Unknown key name: " + key);

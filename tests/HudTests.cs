@@ -54,6 +54,14 @@ public class HudTests
         host.Key("2");
         Assert.Equal(PetCommand.Stay, dog.Command);
         host.Player.DespawnHeldObject();
+
+        // A key whose name has inner capitals serves as the command key too.
+        CozyPetPlugin.CommandKey.Value = "LeftShift";
+        host.Key("LeftShift");
+        bool opened = PetWorld.MenuOpen;
+        host.Key("LeftShift");
+        CozyPetPlugin.CommandKey.Value = "T";
+        Assert.True(opened);
     }
 
     void Rename(string typed, string key)
