@@ -352,14 +352,14 @@ namespace CozyPet
                     // off screen: a red arrow on the screen edge pointing the way it's lying, nothing is hidden
                     var rel = cam.transform.InverseTransformPoint(pos);
                     var dx = rel.x;
-                    var dy = rel.y;
-                    // For a point behind the camera both components are negated, and a small x is
-                    // replaced by 0.001 so the direction is never exactly vertical.
+                    // Camera-space y grows upward while GUI y grows downward, so it is flipped.
+                    var dy = -rel.y;
+                    // The local offset already points the way to turn for a point behind the
+                    // camera; there a small x is replaced by 0.001 so the direction is never
+                    // exactly vertical.
                     if (vp.z < 0f)
                     {
                         // behind the camera: the arrow pins to the nearest edge, pointing the short way; name by the arrow
-                        dx = -dx;
-                        dy = -dy;
                         if (Mathf.Abs(dx) < 0.05f) dx = 0.001f;
                     }
                     var dir = new Vector2(dx, dy);

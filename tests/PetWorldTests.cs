@@ -189,6 +189,18 @@ public class PetWorldTests
         Vector3 where = dog.Go.transform.position;
         host.Frames(100);
         Assert.Equal(where, dog.Go.transform.position);
+
+        // Off screen, its marker's name sits at the screen edge on the pet's side: at the top
+        // when the pet is a floor above, on the right when it lies behind the player to the right.
+        var me = host.Player.transform;
+        Rect Marker(Vector3 playerAt)
+        {
+            me.position = playerAt;
+            host.Frames(1);
+            return GUI.DrawnAt[GUI.Drawn.FindIndex(t => t.StartsWith(dog.DisplayName + " ") && t.EndsWith("m"))];
+        }
+        Assert.InRange(Marker(where - me.up * 20f - me.forward * 3f).center.y, 0f, Screen.height / 2f);
+        Assert.InRange(Marker(where - me.right * 3f + me.forward * 3f).center.x, Screen.width / 2f, Screen.width);
     }
 
     // Walks to the fainted pet and picks it up (E).

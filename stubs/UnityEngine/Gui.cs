@@ -1,5 +1,5 @@
 // Stand-in for Unity's immediate-mode GUI, screen and legacy input (UnityEngine is not available
-// here): nothing is drawn; GUI.Drawn is cleared each frame, to hold the text drawn in it.
+// here): nothing is drawn; GUI.Drawn is cleared each frame, to hold the text drawn in it (GUI.DrawnAt, where).
 // Buttons report false unless GUI.ClickNext names the text of the button to press this frame;
 // GUI.TypeNext is typed into the focused text field; the slider drawn right after the text
 // GUI.SlideAfter moves to GUI.SlideTo.
@@ -174,7 +174,9 @@ namespace UnityEngine
         public static readonly List<string> Drawn = new List<string>();
         /// <summary>Button, toggle and slider texts that report a press; each is used once.</summary>
         public static readonly List<string> ClickNext = new List<string>();
-        internal static void BeginFrame() => Drawn.Clear();
+        /// <summary>Where each text in Drawn was drawn (an empty rect for a text field's).</summary>
+        public static readonly List<Rect> DrawnAt = new List<Rect>();
+        internal static void BeginFrame() { Drawn.Clear(); DrawnAt.Clear(); }
         static string nextName, focused;
 
         public static GUISkin skin { get; set; } = ScriptableObject.CreateInstance<GUISkin>();
@@ -187,7 +189,7 @@ namespace UnityEngine
         public static bool changed { get; set; }
         public static string tooltip { get; set; } = "";
 
-        internal static void Record(string text) { if (!string.IsNullOrEmpty(text)) Drawn.Add(text); }
+        internal static void Record(string text, Rect r = default) { if (!string.IsNullOrEmpty(text)) { Drawn.Add(text); DrawnAt.Add(r); } }
         internal static bool Clicked(string text)
         {
             if (text == null || !enabled) return false;
@@ -196,27 +198,27 @@ namespace UnityEngine
             ClickNext.RemoveAt(i); changed = true; return true;
         }
 
-        public static void Label(Rect r, string text) => Record(text);
-        public static void Label(Rect r, string text, GUIStyle style) => Record(text);
-        public static void Label(Rect r, GUIContent c) => Record(c?.text);
-        public static void Label(Rect r, GUIContent c, GUIStyle style) => Record(c?.text);
+        public static void Label(Rect r, string text) => Record(text, r);
+        public static void Label(Rect r, string text, GUIStyle style) => Record(text, r);
+        public static void Label(Rect r, GUIContent c) => Record(c?.text, r);
+        public static void Label(Rect r, GUIContent c, GUIStyle style) => Record(c?.text, r);
         public static void Label(Rect r, Texture image) { }
         public static void Label(Rect r, Texture image, GUIStyle style) { }
-        public static void Box(Rect r, string text) => Record(text);
-        public static void Box(Rect r, string text, GUIStyle style) => Record(text);
-        public static void Box(Rect r, GUIContent c) => Record(c?.text);
-        public static void Box(Rect r, GUIContent c, GUIStyle style) => Record(c?.text);
+        public static void Box(Rect r, string text) => Record(text, r);
+        public static void Box(Rect r, string text, GUIStyle style) => Record(text, r);
+        public static void Box(Rect r, GUIContent c) => Record(c?.text, r);
+        public static void Box(Rect r, GUIContent c, GUIStyle style) => Record(c?.text, r);
         public static void Box(Rect r, Texture image) { }
         public static void Box(Rect r, Texture image, GUIStyle style) { }
-        public static bool Button(Rect r, string text) { Record(text); return Clicked(text); }
-        public static bool Button(Rect r, string text, GUIStyle style) { Record(text); return Clicked(text); }
-        public static bool Button(Rect r, GUIContent c) { Record(c?.text); return Clicked(c?.text); }
-        public static bool Button(Rect r, GUIContent c, GUIStyle style) { Record(c?.text); return Clicked(c?.text); }
+        public static bool Button(Rect r, string text) { Record(text, r); return Clicked(text); }
+        public static bool Button(Rect r, string text, GUIStyle style) { Record(text, r); return Clicked(text); }
+        public static bool Button(Rect r, GUIContent c) { Record(c?.text, r); return Clicked(c?.text); }
+        public static bool Button(Rect r, GUIContent c, GUIStyle style) { Record(c?.text, r); return Clicked(c?.text); }
         public static bool Button(Rect r, Texture image) => false;
         public static bool Button(Rect r, Texture image, GUIStyle style) => false;
-        public static bool Toggle(Rect r, bool value, string text) { Record(text); return Clicked(text) ? !value : value; }
-        public static bool Toggle(Rect r, bool value, string text, GUIStyle style) { Record(text); return Clicked(text) ? !value : value; }
-        public static bool Toggle(Rect r, bool value, GUIContent c, GUIStyle style) { Record(c?.text); return Clicked(c?.text) ? !value : value; }
+        public static bool Toggle(Rect r, bool value, string text) { Record(text, r); return Clicked(text) ? !value : value; }
+        public static bool Toggle(Rect r, bool value, string text, GUIStyle style) { Record(text, r); return Clicked(text) ? !value : value; }
+        public static bool Toggle(Rect r, bool value, GUIContent c, GUIStyle style) { Record(c?.text, r); return Clicked(c?.text) ? !value : value; }
         /// <summary>Text typed this frame; it goes into the focused text field ('\b' deletes a character).</summary>
         public static string TypeNext = "";
         static string Field(string text, int maxLength)
