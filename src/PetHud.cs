@@ -29,9 +29,9 @@ namespace CozyPet
         static Texture2D xpBack, xpFill, foodBack, foodFill;
         static GUIStyle nameStyle, levelStyle, hpStyle, statusStyle, heartStyle, xpStyle;
         /// <summary>
-        /// Screen height the styles were last built for. The value -1 forces the first Build.
+        /// Scale the styles were last built for. The value -1 forces the first Build.
         /// </summary>
-        static int builtFor = -1;
+        static float builtFor = -1f;
         static readonly Color Brown = new Color(0.36f, 0.22f, 0.13f);
         static readonly Color Orange = new Color(0.95f, 0.58f, 0.27f);
         static readonly Color Cream = new Color(1f, 0.973f, 0.93f, 0.95f);
@@ -226,11 +226,11 @@ namespace CozyPet
         static void Build(Font font)
         {
             EnsureTextures();
-            // Font sizes depend on Scale, so the styles are rebuilt whenever the screen height
-            // differs from the last build.
-            if (builtFor == Screen.height && nameStyle != null) return;
-            builtFor = Screen.height;
+            // Font sizes depend on Scale, so the styles are rebuilt whenever it (the screen height
+            // or the HUD scale setting) differs from the last build.
             float s = Scale;
+            if (builtFor == s && nameStyle != null) return;
+            builtFor = s;
             // Each size scales from a 1080-pixel base and has a floor. At Scale 0.72 the name is
             // round(15.12) = 15.
             nameStyle = new GUIStyle(GUI.skin.label) { fontSize = Mathf.Max(12, Mathf.RoundToInt(21 * s)), fontStyle = FontStyle.Bold, alignment = TextAnchor.MiddleLeft, clipping = TextClipping.Clip };

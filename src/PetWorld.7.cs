@@ -319,11 +319,10 @@ namespace CozyPet
                 return;
             }
 
-            // poseInputBlock is set 0.5 s ahead, so the toggle key closes the editor only more
-            // than 0.2 s after that stamp; this keeps the press that opened it from also closing
-            // it.
+            // The toggle key closes the editor only more than 0.2 s after it opened; this keeps
+            // the press that opened it from also closing it.
             if (local == null || local.isPlayerDead || Keys.Pressed("escape") ||
-                (Keys.Pressed(CozyPetPlugin.PoseEditorKey.Value) && Time.unscaledTime > poseInputBlock - 0.3f))
+                (Keys.Pressed(CozyPetPlugin.PoseEditorKey.Value) && Time.unscaledTime > poseOpenedAt + 0.2f))
             {
                 ClosePoseEditor();
                 return;
@@ -346,6 +345,7 @@ namespace CozyPet
             PoseOpen = true;
             // The editor opens in third-person preview mode.
             poseTp = true;
+            poseOpenedAt = Time.unscaledTime;
             poseInputBlock = Time.unscaledTime + 0.5f;
             SetGameInput(false, local);
             CozyPetPlugin.Log.LogInfo("[CozyPet] Carry arm editor opened.");

@@ -138,6 +138,7 @@ namespace CozyPet
         ShadowCastingMode bodyShadowWas;
         bool bodyTouched;
         float poseInputBlock;
+        float poseOpenedAt;
         static GUIStyle peBox;
         static GUIStyle peLabel;
         static GUIStyle peButton;

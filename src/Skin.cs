@@ -10,6 +10,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 
@@ -299,6 +300,10 @@ namespace CozyPet
                         Values = r.Floats((int)sampler["output"]),
                         Arity = path == "rotation" ? 4 : 3,
                     };
+                    // A cubic-spline sampler holds an in-tangent, a value and an out-tangent per
+                    // key; only the values are kept, so key k starts at k * Arity here too.
+                    if ((string)sampler["interpolation"] == "CUBICSPLINE")
+                        track.Values = track.Values.Where((f, i) => i / track.Arity % 3 == 1).ToArray();
                     // A track whose output holds fewer than Arity values per key is dropped, so
                     // sampling never reads past the end of Values.
                     if (track.Values.Length < track.Times.Length * track.Arity) continue;
