@@ -376,8 +376,8 @@ namespace CozyPet
         private static void AfterTextPostProcess(ref string __result)
         {
             // A null result means nothing changed, so the game's text stays as it was produced.
-            string added = AddCushionLines(__result);
-            if (added != null) __result = added;
+            string fixedText = AddCushionLines(__result);
+            if (fixedText != null) __result = fixedText;
         }
 
         /// <summary>
@@ -397,8 +397,8 @@ namespace CozyPet
                 if (currentText != null) currentText.SetValue(__instance, fixedText);
                 SetInputText(input, fixedText);
                 if (currentText != null) currentText.SetValue(__instance, fixedText);
-                var added = AccessTools.Field(typeof(Terminal), "textAdded");
-                if (added != null) added.SetValue(__instance, 0);
+                var fTextAdded = AccessTools.Field(typeof(Terminal), "textAdded");
+                if (fTextAdded != null) fTextAdded.SetValue(__instance, 0);
             }
             catch (Exception ex)
             {
