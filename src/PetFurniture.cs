@@ -688,8 +688,8 @@ namespace CozyPet
             if (pl.gameObject.layer != 26) bad.Add("layer " + pl.gameObject.layer + " (need 26)");
             // a cushion with the wrong id never registers or restores; the
             // entry is searched by NAME
-            object idObj = UnlockableOf(c);
-            if (idObj == null) bad.Add("unlockable not found");
+            object entry = UnlockableOf(c);
+            if (entry == null) bad.Add("unlockable not found");
             else
             {
                 object idv = Get(pl, "unlockableID");
@@ -699,7 +699,7 @@ namespace CozyPet
                     // The stored id is correct only if it indexes the very entry that UnlockableOf
                     // found by name.
                     if (id < 0 || id >= StartOfRound.Instance.unlockablesList.unlockables.Count
-                        || StartOfRound.Instance.unlockablesList.unlockables[id] != idObj)
+                        || StartOfRound.Instance.unlockablesList.unlockables[id] != entry)
                         bad.Add("unlockableID " + id + " wrong");
                 }
             }
