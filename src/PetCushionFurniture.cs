@@ -66,7 +66,7 @@ namespace CozyPet
         /// <summary>
         /// The top sits 0.09 x 1.3, which is 0.117, above the pivot.
         /// </summary>
-        internal Vector3 Top { get { return transform.position + Vector3.up * 0.09f * 1.3f; } }
+        internal Vector3 Top { get { return transform.position + Vector3.up * 0.09f * PetFurniture.Scale; } }
         internal bool Stored { get { return PetFurniture.IsStored(this); } }
 
         private void Update()
@@ -125,7 +125,7 @@ namespace CozyPet
                 bc.isTrigger = true;
                 // The square footprint is 0.84 x 1.3 = 1.092 for a dog cushion and 0.72 x 1.3 =
                 // 0.936 for any other kind.
-                float footprint = (Kind == SupplyKind.DogCushion ? 0.84f : 0.72f) * 1.3f;
+                float footprint = (Kind == SupplyKind.DogCushion ? 0.84f : 0.72f) * PetFurniture.Scale;
                 bc.size = new Vector3(footprint, 0.416f, footprint);
 
                 InteractTrigger tr = t.AddComponent<InteractTrigger>();
