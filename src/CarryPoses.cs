@@ -178,7 +178,7 @@ namespace CozyPet
                 return "HoldLung";
             holdLooked = true;
 
-            Item v = null;
+            Item nameMatch = null;
             Item anyTwoHanded = null;
             foreach (var it in ss.allItemsList.itemsList)
             {
@@ -187,13 +187,13 @@ namespace CozyPet
                 // A name match wins at once and ends the scan. Otherwise the first two-handed
                 // scrap item with a grab animation is kept, so list order decides between
                 // candidates.
-                if (n.Contains("v-type") || n.Contains("engine")) { v = it; break; }
+                if (n.Contains("v-type") || n.Contains("engine")) { nameMatch = it; break; }
                 if (anyTwoHanded == null && it.twoHanded && it.twoHandedAnimation
                     && it.isScrap && !string.IsNullOrEmpty(it.grabAnim))
                     anyTwoHanded = it;
             }
 
-            Item picked = v ?? anyTwoHanded;
+            Item picked = nameMatch ?? anyTwoHanded;
             engineItem = picked;
             // With no pick, or a pick without grabAnim, the fallback name is used. engineItem
             // stays null when nothing was picked.
