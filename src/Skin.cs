@@ -398,9 +398,8 @@ namespace CozyPet
             // 16-bit indices can address only 65536 vertices, so larger meshes switch to 32-bit
             // indices before any triangles are set.
             if (vertexCount > 65535) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
-            Vector3[] rawPositions = r.Vectors3((int)attr["POSITION"], true);
             int subMeshCount = prims.Count;
-            mesh.vertices = rawPositions;
+            mesh.vertices = r.Vectors3((int)attr["POSITION"], true);
             // Normals get the same Z mirror as positions.
             if (attr["NORMAL"] != null) mesh.normals = r.Vectors3((int)attr["NORMAL"], true);
             if (attr["TEXCOORD_0"] != null) mesh.uv = r.Vectors2((int)attr["TEXCOORD_0"]);
