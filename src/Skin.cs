@@ -468,13 +468,13 @@ namespace CozyPet
             /// Absolute offset in _bytes where the binary chunk's data begins; every buffer view
             /// offset is added to it.
             /// </summary>
-            readonly int _binary;
+            readonly int _binaryStart;
 
             public Reader(JObject json, byte[] b, int bin)
             {
                 Json = json;
                 _bytes = b;
-                _binary = bin;
+                _binaryStart = bin;
             }
 
             public float[] FloatJson(JToken arr)
@@ -488,11 +488,11 @@ namespace CozyPet
                 return outv;
             }
 
-            public Vector3 Vec3Json(JToken t, bool coord)
+            public Vector3 Vec3Json(JToken t, bool flipZ)
             {
-                // coord selects the Z mirror for positions; scale values pass through unchanged.
+                // flipZ selects the Z mirror for positions; scale values pass through unchanged.
                 float[] v = FloatJson(t);
-                return new Vector3(v[0], v[1], coord ? -v[2] : v[2]);
+                return new Vector3(v[0], v[1], flipZ ? -v[2] : v[2]);
             }
 
             public Quaternion QuaternionJson(JToken t)
@@ -508,7 +508,7 @@ namespace CozyPet
                 var view = (JObject)((JArray)Json["bufferViews"])[idx];
                 // byteOffset defaults to 0 when absent, and the view's bytes are returned as a new
                 // array.
-                int start = _binary + ((int?)view["byteOffset"] ?? 0);
+                int start = _binaryStart + ((int?)view["byteOffset"] ?? 0);
                 int len = (int)view["byteLength"];
                 var outv = new byte[len];
                 Buffer.BlockCopy(_bytes, start, outv, 0, len);
@@ -534,7 +534,7 @@ namespace CozyPet
                 len = count * n;
                 // Offsets stack: binary chunk start, then the view's offset, then the accessor's
                 // offset within the view.
-                start = _binary + ((int?)view["byteOffset"] ?? 0) + ((int?)acc["byteOffset"] ?? 0);
+                start = _binaryStart + ((int?)view["byteOffset"] ?? 0) + ((int?)acc["byteOffset"] ?? 0);
             }
 
             public float[] Floats(int idx)
