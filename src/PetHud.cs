@@ -44,17 +44,17 @@ namespace CozyPet
             // the opposite side.
             var t = new Texture2D(size, size, TextureFormat.RGBA32, false);
             t.wrapMode = TextureWrapMode.Clamp; t.filterMode = FilterMode.Bilinear;
-            var px = new Color[size * size];
+            var pixels = new Color[size * size];
             for (int y = 0; y < size; y++)
                 for (int x = 0; x < size; x++)
                 {
                     // Each pixel is measured from its center to the nearest point of the inner
                     // rectangle inset by radius. Inside that rectangle d is 0, and in the corners
                     // d is the distance to the arc's center.
-                    float px_ = x + 0.5f, py = y + 0.5f;
-                    float cx = Mathf.Clamp(px_, radius, size - radius);
+                    float px = x + 0.5f, py = y + 0.5f;
+                    float cx = Mathf.Clamp(px, radius, size - radius);
                     float cy = Mathf.Clamp(py, radius, size - radius);
-                    float d = Mathf.Sqrt((px_ - cx) * (px_ - cx) + (py - cy) * (py - cy));
+                    float d = Mathf.Sqrt((px - cx) * (px - cx) + (py - cy) * (py - cy));
                     // This gives a one-pixel soft edge. With size 64 and radius 18, pixel (0,0)
                     // has d≈24.7, so its alpha is 0. A pixel on a straight edge has d=17.5 and
                     // alpha 1.
@@ -68,9 +68,9 @@ namespace CozyPet
                     if (borderW > 0 && (radius - d) >= borderW - 1f && (radius - d) < borderW)
                         c = Color.Lerp(border, fill, ((radius - d) - (borderW - 1f)));
                     c.a *= alpha;
-                    px[y * size + x] = c;
+                    pixels[y * size + x] = c;
                 }
-            t.SetPixels(px); t.Apply();
+            t.SetPixels(pixels); t.Apply();
             return t;
         }
 
@@ -324,7 +324,7 @@ namespace CozyPet
         {
             // For example, affection 55 gives per-heart values 55, 35, 15, -5 and -25. That makes
             // two full hearts, one half-tone heart and two faded hearts.
-            int owner = Mathf.Clamp(p.LocalAffection, 0, 100);
+            int affection = Mathf.Clamp(p.LocalAffection, 0, 100);
             float since = Time.unscaledTime - p.AffectionChangedAt;
             // The pop grows to 1.35 at 0.35 s after a change and returns to 1 at 0.7 s, using a
             // half sine wave.
@@ -341,7 +341,7 @@ namespace CozyPet
             Color restore = GUI.color;
             for (int i = 0; i < 5; i++)
             {
-                int value = owner - i * 20;
+                int value = affection - i * 20;
                 Color col = value >= 20 ? new Color(1f, 0.38f, 0.52f)
                           : value >= 10 ? new Color(1f, 0.62f, 0.72f) : new Color(0.74f, 0.52f, 0.58f, 0.75f);
                 float s = size * pop;
@@ -436,9 +436,9 @@ namespace CozyPet
             float hpH = Mathf.Max(18 * k, hpStyle.fontSize * 1.35f);
             float gap = 3 * k;
             float xpH = Mathf.Max(11 * k, xpStyle.fontSize * 1.05f);
-            float barH = nameH + hpH + statusH + xpH + gap * 3;
+            float rowsH = nameH + hpH + statusH + xpH + gap * 3;
             // The four rows and their three gaps are centered vertically in the card.
-            float y = r.y + (r.height - barH) / 2f;
+            float y = r.y + (r.height - rowsH) / 2f;
 
             var nameC = new GUIContent(p.DisplayName);
             // 140k of the text width is held back for the level pill and hearts, with at least 40k
@@ -507,13 +507,13 @@ namespace CozyPet
             statusStyle.fontSize = savedSize;
             if (where.Length > 0)
             {
-                var a = statusStyle.alignment; var bcol = statusStyle.normal.textColor;
+                var a = statusStyle.alignment; var savedColor = statusStyle.normal.textColor;
                 statusStyle.alignment = TextAnchor.MiddleRight;
                 statusStyle.normal.textColor = new Color(0.62f, 0.45f, 0.32f);
                 // The tag spans the full text width but is right-aligned, so it lands in the space
                 // reserved beside the status text.
                 GUI.Label(new Rect(tx, y3, tw, statusH), where, statusStyle);
-                statusStyle.alignment = a; statusStyle.normal.textColor = bcol;
+                statusStyle.alignment = a; statusStyle.normal.textColor = savedColor;
             }
             statusStyle.wordWrap = savedWrap;
 
