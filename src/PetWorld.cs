@@ -229,9 +229,9 @@ namespace CozyPet
         {
             // Clears an expired bubble and zeroes nextSend, as every state change in this part
             // does.
-            if (p.Bubble != 0 && Time.time > p.BubbleUntil)
+            if (p.Bubble != (byte)PetBubble.None && Time.time > p.BubbleUntil)
             {
-                p.SetBubbleLocal(0);
+                p.SetBubbleLocal((byte)PetBubble.None);
                 nextSend = 0f;
             }
             // Hurt means below half of MaxHp. With MaxHp 100, Hp 49 is hurt and Hp 50 is not. A
@@ -239,7 +239,7 @@ namespace CozyPet
             bool hurt = p.MaxHp > 0 && p.Hp < p.MaxHp * 0.5f;
             // A hurt bubble only replaces an empty one and is throttled to one every 12 s, shown
             // for 3.5 s.
-            if (p.Bubble == 0 && hurt && Time.time >= p.NextHurtBubble)
+            if (p.Bubble == (byte)PetBubble.None && hurt && Time.time >= p.NextHurtBubble)
             {
                 p.NextHurtBubble = Time.time + 12f;
                 SetBubble(p, PetBubble.Hurt, 3.5f);
@@ -324,7 +324,7 @@ namespace CozyPet
 
             foreach (var p in pets.Values)
             {
-                if (p.Bubble == 0 || p.Go == null) continue;
+                if (p.Bubble == (byte)PetBubble.None || p.Go == null) continue;
                 // The local carrier's own pet sits in their arms, so its bubble is skipped unless
                 // PreviewOutside is set.
                 if (CarriedByMe(p) && !PreviewOutside) continue;
