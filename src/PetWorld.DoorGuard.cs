@@ -463,7 +463,7 @@ internal sealed partial class PetWorld : MonoBehaviour
         {
             // Each sample is lifted by WakeAt before the point check, which uses zero radius.
             Vector3 at = Vector3.Lerp(from, to, (float)i / steps) + Vector3.up * WakeAt;
-            if (ClosedDoorobstacleAt(at, 0f, out string found, out _)) return true;
+            if (ClosedDoorObstacleAt(at, 0f, out string found, out _)) return true;
         }
         // Directly through a wall counts as well: a ray at knee height and at shoulder height.
         foreach (float h in new float[] { 0.5f, 1.1f })
@@ -562,7 +562,7 @@ internal sealed partial class PetWorld : MonoBehaviour
         float see = 0.35f * sc + Mathf.Min(1f, nav.velocity.magnitude * CarryWeight);
 
         // Inside a closed door already (a flee or a jump landed it there): stop at once.
-        bool inside = ClosedDoorobstacleAt(pos, 0.05f, out string here, out DoorLock hereDoor);
+        bool inside = ClosedDoorObstacleAt(pos, 0.05f, out string here, out DoorLock hereDoor);
         // Logged once per pet and door description.
         if (inside && guardLogged.Add(p.Id + ":in:" + here))
         {
@@ -575,7 +575,7 @@ internal sealed partial class PetWorld : MonoBehaviour
         // The agent's own path: sample every 0.10 m; thin parts are caught in the swept check below.
         for (float f = 0.1f; f <= see + 0.001f; f += 0.1f)
         {
-            if (ClosedDoorobstacleAt(pos + dir * f, 0.15f * sc, out string found, out DoorLock foundDoor))
+            if (ClosedDoorObstacleAt(pos + dir * f, 0.15f * sc, out string found, out DoorLock foundDoor))
                 return StopAtDoor(p, nav, found, foundDoor);
         }
         NearDoorReport(p, pos);

@@ -6,7 +6,7 @@
  * takes the pet. On the host, CushionSyncTick writes every live cushion's ship-relative pose into
  * one named message each second; on a client, ReceiveCushions matches the entries by kind and
  * snaps the local cushion into place. ObstaclesOf keeps a per-door cache of obstacle arrays that
- * ClosedDoorobstacleAt and NearDoorReport share, and the guardLogged and cushSyncLogged sets keep
+ * ClosedDoorObstacleAt and NearDoorReport share, and the guardLogged and cushSyncLogged sets keep
  * one-time log lines from repeating.
  */
 using System;
@@ -823,7 +823,7 @@ namespace CozyPet
         /// returns the first hit. door is set only for a DoorLock hit and stays null for a steel
         /// door.
         /// </summary>
-        private bool ClosedDoorobstacleAt(Vector3 point, float margin, out string what, out DoorLock door)
+        private bool ClosedDoorObstacleAt(Vector3 point, float margin, out string what, out DoorLock door)
         {
             what = null;
             door = null;
