@@ -265,8 +265,8 @@ namespace CozyPet
                 if (NavMesh.SamplePosition(fpos + side, out var hit, 1.5f, NavMesh.AllAreas))
                     spot = hit.position;
                 else if (NavMesh.SamplePosition(fpos + away.normalized * 3.4f,
-                    out var hit2, 2f, NavMesh.AllAreas))
-                    spot = hit2.position;
+                    out var backHit, 2f, NavMesh.AllAreas))
+                    spot = backHit.position;
                 p.RetreatTarget = spot;
                 p.DogPhase = 1;
                 // The retreat lasts 0.5 s plus 0.9 to 1.6 s scaled by level plus up to 0.5 s at

@@ -109,7 +109,7 @@ internal sealed partial class PetWorld : MonoBehaviour
 
             if (t.boolValue) continue; // already open
             // Each trigger is fired at most once every 3 s, even when several pets stand near it.
-            if (animDoorCooldown.TryGetValue(t, out float together) && Time.time < together) continue;
+            if (animDoorCooldown.TryGetValue(t, out float readyAt) && Time.time < readyAt) continue;
             animDoorCooldown[t] = Time.time + 3f;
             // Only the first attempt is recorded, so the 1.5 s slip-through delay counts from that
             // first try and not from later retries.

@@ -596,9 +596,9 @@ namespace CozyPet
                 // cancels out. For example, a cat with Scale 3 and lossy scale 1.5 gets clamp 2 ×
                 // 0.85 / 1.5 ≈ 1.13 locally, about 1.7 in the world. Max(0.01) guards against
                 // dividing by zero.
-                float pet = Mathf.Max(0.01f, p.Go.transform.lossyScale.x);
+                float lossy = Mathf.Max(0.01f, p.Go.transform.lossyScale.x);
                 g.transform.localScale = Vector3.one * Mathf.Clamp(p.Scale, 0.6f, 2f) *
-                                         (dog ? 1f : 0.85f) / pet;
+                                         (dog ? 1f : 0.85f) / lossy;
                 return g;
             }
             catch (Exception e)
