@@ -75,7 +75,7 @@ namespace CozyPet
             // DogFleeAt fraction of MaxHp. The MaxHp > 0 check keeps a pet with no max from ever
             // counting as hurt this way.
             bool woundedDog = !cat && (notKillable || (p.MaxHp > 0 && p.Hp < p.MaxHp * DogFleeAt));
-            float hitRange = cat ? 1f : (woundedDog ? DogFleeHitRange : DogHitRange);
+            float hitRange = cat ? CatHitRange : (woundedDog ? DogFleeHitRange : DogHitRange);
             // The foe hurts the pet only inside hitRange and only after a cooldown of 1.2 s for
             // cats and 1.0 s for dogs. A dodge roll can skip the hit.
             if (fd < hitRange && Time.time >= p.NextDamage)
@@ -87,7 +87,7 @@ namespace CozyPet
                 else
                 {
                     FoeAttackFx(foe, p);
-                    DamagePet(p, cat ? 8 : 8, FoeName(foe));
+                    DamagePet(p, cat ? CatDamage : DogDamage, FoeName(foe));
                     // If that hit made the pet faint, stop here and report the step as handled.
                     if (p.Fainted) return true;
                 }
@@ -98,8 +98,8 @@ namespace CozyPet
             if (!(cat || woundedDog)) p.Afraid = false;
             if (wantsFlight)
             {
-                float notice = cat ? CatNotice : 6f;
-                float safeFar = cat ? 18f : DogSafeFar;
+                float notice = cat ? CatNotice : DogFleeNotice;
+                float safeFar = cat ? CatSafeFar : DogSafeFar;
                 // Fear starts only inside the notice range (CatNotice for cats, 6 for dogs). Once
                 // afraid, the pet keeps fleeing until it is past safeFar, which is wider, so it
                 // does not flip between states at one distance.
