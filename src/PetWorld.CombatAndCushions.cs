@@ -675,7 +675,7 @@ namespace CozyPet
             foreach (var p in pets.Values)
             {
                 if (p == null || p.Go == null || p.Species != species || p.Resting) continue;
-                if (p.CarriedBy != ulong.MaxValue) continue;
+                if (p.CarriedBy != Pet.NoCarrier) continue;
                 if (p.Owner != sender && p.Leader != sender) continue;
                 var pos = p.Go.transform.position;
                 float d = Vector3.Distance(pos, cushion.transform.position);
@@ -730,7 +730,7 @@ namespace CozyPet
             if (!backAtHq)
             { p.RestedThisOrbit = false; p.NeedCushionTold = false; return; }
             if (p.Resting || p.RestedThisOrbit) return;
-            if (p.CarriedBy != ulong.MaxValue) return;
+            if (p.CarriedBy != Pet.NoCarrier) return;
             if (p.Fainted)
             {
                 if (p.Go == null || !IsInShipRoom(p.Go.transform.position)) return;

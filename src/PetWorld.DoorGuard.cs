@@ -251,7 +251,7 @@ internal sealed partial class PetWorld : MonoBehaviour
     {
         // Any of these states also resets the accumulated wait, so a pet that is carried or
         // resting starts counting from zero afterwards.
-        if (!p.Inside || p.Resting || p.Fainted || p.CarriedBy != ulong.MaxValue || p.Action != 0 || Time.time < p.BackoffUntil)
+        if (!p.Inside || p.Resting || p.Fainted || p.CarriedBy != Pet.NoCarrier || p.Action != 0 || Time.time < p.BackoffUntil)
         {
             p.LockedWait = 0f;
             return;
@@ -540,7 +540,7 @@ internal sealed partial class PetWorld : MonoBehaviour
         // the method returns false.
         if (nav == null || !nav.enabled || !nav.isOnNavMesh) return false;
         // Resting, fainted or carried pets are not walking on their own.
-        if (p.Resting || p.Fainted || p.CarriedBy != ulong.MaxValue) return false;
+        if (p.Resting || p.Fainted || p.CarriedBy != Pet.NoCarrier) return false;
         DoorReflection();
         GuardScan();
 

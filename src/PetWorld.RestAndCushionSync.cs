@@ -495,7 +495,7 @@ namespace CozyPet
 
         /// <summary>
         /// Shows the bowl only while the Eat clip plays, the pet is not fainted, and CarriedBy
-        /// equals ulong.MaxValue. The bowl is created the first time it is needed and is then kept
+        /// equals Pet.NoCarrier. The bowl is created the first time it is needed and is then kept
         /// and only toggled.
         /// </summary>
         private void UpdateBowl(Pet p)
@@ -504,7 +504,7 @@ namespace CozyPet
             {
                 return;
             }
-            bool food = p.Clip == "Eat" && !p.Fainted && p.CarriedBy == ulong.MaxValue;
+            bool food = p.Clip == "Eat" && !p.Fainted && p.CarriedBy == Pet.NoCarrier;
             if (p.Bowl == null)
             {
                 if (!food)
