@@ -45,13 +45,13 @@ namespace CozyPet
 
             // The foe search is throttled to four times a second. While afraid, the radius widens
             // to 26 for cats and 21 for dogs, so a fleeing pet keeps tracking what it runs from;
-            // otherwise the radius is CatSafe.
+            // otherwise the radius is 14.
             if (Time.time >= p.NextCombatScan)
             {
                 p.NextCombatScan = Time.time + 0.25f;
                 p.Foe = NearestFoe(p, p.Afraid
                     ? (cat ? 26f : 21f)
-                    : (cat ? CatSafe : CatSafe));
+                    : (cat ? 14f : 14f));
             }
             var foe = p.Foe;
             // A missing or dead foe ends fear and frees any lured enemy.
@@ -218,21 +218,21 @@ namespace CozyPet
                             p.RetreatTarget = rhit.position;
                     }
                     speed = Walk(p, p.RetreatTarget, cruise * 0.8f, owner, dt);
-                    if (fd < ToastTime) Face(p, fpos - myPos, dt, 6f);
+                    if (fd < 2.6f) Face(p, fpos - myPos, dt, 6f);
                     return true;
                 }
                 p.DogPhase = 0;
             }
-            // Beyond the CatFleeMul distance the dog closes in at cruise speed; nearer, it stops
+            // Beyond 1.45 m the dog closes in at cruise speed; nearer, it stops
             // and bites.
-            if (fd > CatFleeMul)
+            if (fd > 1.45f)
             {
                 speed = Walk(p, fpos, cruise, owner, dt);
                 return true;
             }
 
             Stop(p);
-            Face(p, fpos - myPos, dt, CatSafe);
+            Face(p, fpos - myPos, dt, 14f);
             // Bites come every 1.4 s, and the forced Attack clip is capped at 0.5 s.
             if (Time.time >= p.NextAttack)
             {
@@ -244,9 +244,9 @@ namespace CozyPet
 
                 p.BiteCount++;
                 // Only every hitEvery-th bite calls HitEnemy. That is every bite at level
-                // HitDamage or above, every second bite from level 5, and every third bite
+                // 10 or above, every second bite from level 5, and every third bite
                 // otherwise. Example: a level 3 dog lands a real hit on bites 3, 6 and 9.
-                int hitEvery = p.Level >= HitDamage ? 1 : p.Level >= 5 ? 2 : 3;
+                int hitEvery = p.Level >= 10 ? 1 : p.Level >= 5 ? 2 : 3;
                 bool bigHit = (p.BiteCount % hitEvery) == 0;
                 bool hurt = bigHit && HitEnemy(foe, fpos - myPos);
                 CozyPetPlugin.Log.LogInfo("[CozyPet] Dog #" + p.Id + " bites " + FoeName(foe)

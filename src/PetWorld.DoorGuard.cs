@@ -261,8 +261,8 @@ internal sealed partial class PetWorld : MonoBehaviour
         Vector3 pos = p.Go.transform.position;
         Vector3 door;
         // Counts only when the pet is slow (speed below 0.35) or has been stuck longer than
-        // WakeAt, and a locked door is within 2 m.
-        if ((p.Speed < 0.35f || p.StuckFor > WakeAt) && LockedDoorNear(pos, 2f, out door))
+        // 0.3 s, and a locked door is within 2 m.
+        if ((p.Speed < 0.35f || p.StuckFor > 0.3f) && LockedDoorNear(pos, 2f, out door))
         {
             p.LockedWait += dt;
             // The pet gives up only after 2.5 s of accumulated waiting.
@@ -461,8 +461,8 @@ internal sealed partial class PetWorld : MonoBehaviour
         int steps = Mathf.Clamp(Mathf.CeilToInt(Vector3.Distance(from, to) / 0.1f), 1, 600);
         for (int i = 1; i < steps; i++)
         {
-            // Each sample is lifted by WakeAt before the point check, which uses zero radius.
-            Vector3 at = Vector3.Lerp(from, to, (float)i / steps) + Vector3.up * WakeAt;
+            // Each sample is lifted by 0.3 before the point check, which uses zero radius.
+            Vector3 at = Vector3.Lerp(from, to, (float)i / steps) + Vector3.up * 0.3f;
             if (ClosedDoorObstacleAt(at, 0f, out string found, out _)) return true;
         }
         // Directly through a wall counts as well: a ray at knee height and at shoulder height.
@@ -494,10 +494,10 @@ internal sealed partial class PetWorld : MonoBehaviour
         // stretch the cast beyond those limits.
         float sc = Mathf.Clamp(p.Scale, 0.5f, 2f);
         Vector3 dir = step / dist;
-        // The cast starts at height DogFleeAt×sc with radius 0.15×sc and reaches CarryWeight×sc
+        // The cast starts at height 0.4×sc with radius 0.15×sc and reaches 0.25×sc
         // past the step.
-        int n = Physics.SphereCastNonAlloc(p.Go.transform.position + Vector3.up * (DogFleeAt * sc), 0.15f * sc, dir,
-            guardHits, dist + CarryWeight * sc, ~0, QueryTriggerInteraction.Ignore);
+        int n = Physics.SphereCastNonAlloc(p.Go.transform.position + Vector3.up * (0.4f * sc), 0.15f * sc, dir,
+            guardHits, dist + 0.25f * sc, ~0, QueryTriggerInteraction.Ignore);
         for (int i = 0; i < n; i++)
         {
             Collider c = guardHits[i].collider;
@@ -559,7 +559,7 @@ internal sealed partial class PetWorld : MonoBehaviour
         Vector3 dir = heading.normalized;
         float sc = Mathf.Clamp(p.Scale, 0.5f, 2f);
         // Its own next stride only, never the metres ahead.
-        float see = 0.35f * sc + Mathf.Min(1f, nav.velocity.magnitude * CarryWeight);
+        float see = 0.35f * sc + Mathf.Min(1f, nav.velocity.magnitude * 0.25f);
 
         // Inside a closed door already (a flee or a jump landed it there): stop at once.
         bool inside = ClosedDoorObstacleAt(pos, 0.05f, out string here, out DoorLock hereDoor);
@@ -581,10 +581,10 @@ internal sealed partial class PetWorld : MonoBehaviour
         NearDoorReport(p, pos);
 
         // Sphere cast from knee height, started a little behind the pet.
-        float radius = DogDodge * sc;
+        float radius = 0.2f * sc;
         // The origin is moved back by one radius so the sphere also covers the pet's front edge.
         Vector3 castOrigin = pos + Vector3.up * (0.35f * sc) - dir * radius;
-        float castDist = 0.6f * sc + Mathf.Min(1.2f, nav.velocity.magnitude * CarryWeight);
+        float castDist = 0.6f * sc + Mathf.Min(1.2f, nav.velocity.magnitude * 0.25f);
         int hits = Physics.SphereCastNonAlloc(castOrigin, radius, dir, guardHits, castDist, ~0, QueryTriggerInteraction.Ignore);
         for (int i = 0; i < hits; i++)
         {
@@ -648,7 +648,7 @@ internal sealed partial class PetWorld : MonoBehaviour
 
         Transform part = DoorTop(door);
         float gap = 0.15f * sc;   // cast origin behind the pet, so overlaps at the origin do not count
-        float range = CatDodge * sc + Mathf.Min(1f, nav.velocity.magnitude * CarryWeight);
+        float range = 0.45f * sc + Mathf.Min(1f, nav.velocity.magnitude * 0.25f);
         Collider hit = null;
         foreach (float h in PanelHeights)
         {
@@ -698,9 +698,9 @@ internal sealed partial class PetWorld : MonoBehaviour
     {
         nav.isStopped = true;
         nav.velocity = Vector3.zero;
-        // The wait is extended to at least WakeAt from now and never shortened here; a successful
+        // The wait is extended to at least 0.3 s from now and never shortened here; a successful
         // open below replaces it with now + 0.9 s.
-        p.DoorWaitUntil = Mathf.Max(p.DoorWaitUntil, Time.time + WakeAt);
+        p.DoorWaitUntil = Mathf.Max(p.DoorWaitUntil, Time.time + 0.3f);
         // Blocked status lasts 1 s and must be renewed by further stops.
         doorBlocked[p] = Time.time + 1f;
 

@@ -65,7 +65,7 @@ namespace CozyPet
 
             // Each pet that comes earlier in pets.Values and rests on the same cushion pushes this
             // pet one slot sideways. For example, with two earlier sharers the rank is 2 and the
-            // pet lies 2 × CarryWeight along the cushion's right axis. The slots therefore follow
+            // pet lies 2 × 0.25 along the cushion's right axis. The slots therefore follow
             // the order of pets.Values.
             int rank = 0;
             foreach (Pet other in pets.Values)
@@ -79,7 +79,7 @@ namespace CozyPet
                     rank++;
                 }
             }
-            Vector3 restPos = c.Top + c.transform.right * (rank * CarryWeight);
+            Vector3 restPos = c.Top + c.transform.right * (rank * 0.25f);
 
             Transform tr = p.Go.transform;
 
@@ -109,10 +109,10 @@ namespace CozyPet
                     Vector3 dir = to / d;
                     Vector3 step = at + dir * Mathf.Min(d, walk * dt);
                     // Height moves at most 1.5 units per second: toward the cushion top once the
-                    // pet is within CatDodge of its slot, and otherwise to 0.02 above the
+                    // pet is within 0.45 of its slot, and otherwise to 0.02 above the
                     // cushion's origin, so the pet does not climb until it is close.
                     step.y = Mathf.MoveTowards(at.y,
-                        d < CatDodge ? restPos.y : c.transform.position.y + 0.02f,
+                        d < 0.45f ? restPos.y : c.transform.position.y + 0.02f,
                         1.5f * dt);
                     tr.position = step;
                     // The factor 1 - exp(-k·dt) makes turning independent of frame rate; with k =
@@ -237,7 +237,7 @@ namespace CozyPet
 
         /// <summary>
         /// Maps affection to a chance in three bands: below 20 gives 0.5, 20 to 39 gives
-        /// CarryWeight, and 40 or more gives 0. For example, 10 gives 0.5, 30 gives CarryWeight and
+        /// 0.25, and 40 or more gives 0. For example, 10 gives 0.5, 30 gives 0.25 and
         /// 45 gives 0.
         /// </summary>
         internal static float CatIgnoreChance(int affection)
@@ -246,7 +246,7 @@ namespace CozyPet
             {
                 return 0.5f;
             }
-            return affection >= 40 ? 0f : CarryWeight;
+            return affection >= 40 ? 0f : 0.25f;
         }
 
         //  Every live cushion furniture this game instance has, including ones nobody called Spawn() on.
