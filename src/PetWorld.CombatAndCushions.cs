@@ -45,13 +45,13 @@ namespace CozyPet
 
             // The foe search is throttled to four times a second. While afraid, the radius widens
             // to 26 for cats and 21 for dogs, so a fleeing pet keeps tracking what it runs from;
-            // otherwise the radius is CatSafe.
+            // otherwise the radius is 14.
             if (Time.time >= p.NextCombatScan)
             {
                 p.NextCombatScan = Time.time + 0.25f;
                 p.Foe = NearestFoe(p, p.Afraid
                     ? (cat ? 26f : 21f)
-                    : (cat ? CatSafe : CatSafe));
+                    : (cat ? 14f : 14f));
             }
             var foe = p.Foe;
             // A missing or dead foe ends fear and frees any lured enemy.
@@ -75,7 +75,7 @@ namespace CozyPet
             // DogFleeAt fraction of MaxHp. The MaxHp > 0 check keeps a pet with no max from ever
             // counting as hurt this way.
             bool woundedDog = !cat && (notKillable || (p.MaxHp > 0 && p.Hp < p.MaxHp * DogFleeAt));
-            float hitRange = cat ? 1f : (woundedDog ? DogFleeHitRange : DogHitRange);
+            float hitRange = cat ? CatHitRange : (woundedDog ? DogFleeHitRange : DogHitRange);
             // The foe hurts the pet only inside hitRange and only after a cooldown of 1.2 s for
             // cats and 1.0 s for dogs. A dodge roll can skip the hit.
             if (fd < hitRange && Time.time >= p.NextDamage)
@@ -87,7 +87,7 @@ namespace CozyPet
                 else
                 {
                     FoeAttackFx(foe, p);
-                    DamagePet(p, cat ? 8 : 8, FoeName(foe));
+                    DamagePet(p, cat ? CatDamage : DogDamage, FoeName(foe));
                     // If that hit made the pet faint, stop here and report the step as handled.
                     if (p.Fainted) return true;
                 }
@@ -98,8 +98,8 @@ namespace CozyPet
             if (!(cat || woundedDog)) p.Afraid = false;
             if (wantsFlight)
             {
-                float notice = cat ? CatNotice : 6f;
-                float safeFar = cat ? 18f : DogSafeFar;
+                float notice = cat ? CatNotice : DogFleeNotice;
+                float safeFar = cat ? CatSafeFar : DogSafeFar;
                 // Fear starts only inside the notice range (CatNotice for cats, 6 for dogs). Once
                 // afraid, the pet keeps fleeing until it is past safeFar, which is wider, so it
                 // does not flip between states at one distance.
@@ -218,21 +218,21 @@ namespace CozyPet
                             p.RetreatTarget = rhit.position;
                     }
                     speed = Walk(p, p.RetreatTarget, cruise * 0.8f, owner, dt);
-                    if (fd < ToastTime) Face(p, fpos - myPos, dt, 6f);
+                    if (fd < 2.6f) Face(p, fpos - myPos, dt, 6f);
                     return true;
                 }
                 p.DogPhase = 0;
             }
-            // Beyond the CatFleeMul distance the dog closes in at cruise speed; nearer, it stops
+            // Beyond 1.45 m the dog closes in at cruise speed; nearer, it stops
             // and bites.
-            if (fd > CatFleeMul)
+            if (fd > 1.45f)
             {
                 speed = Walk(p, fpos, cruise, owner, dt);
                 return true;
             }
 
             Stop(p);
-            Face(p, fpos - myPos, dt, CatSafe);
+            Face(p, fpos - myPos, dt, 14f);
             // Bites come every 1.4 s, and the forced Attack clip is capped at 0.5 s.
             if (Time.time >= p.NextAttack)
             {
@@ -244,9 +244,9 @@ namespace CozyPet
 
                 p.BiteCount++;
                 // Only every hitEvery-th bite calls HitEnemy. That is every bite at level
-                // HitDamage or above, every second bite from level 5, and every third bite
+                // 10 or above, every second bite from level 5, and every third bite
                 // otherwise. Example: a level 3 dog lands a real hit on bites 3, 6 and 9.
-                int hitEvery = p.Level >= HitDamage ? 1 : p.Level >= 5 ? 2 : 3;
+                int hitEvery = p.Level >= 10 ? 1 : p.Level >= 5 ? 2 : 3;
                 bool bigHit = (p.BiteCount % hitEvery) == 0;
                 bool hurt = bigHit && HitEnemy(foe, fpos - myPos);
                 CozyPetPlugin.Log.LogInfo("[CozyPet] Dog #" + p.Id + " bites " + FoeName(foe)
@@ -265,8 +265,8 @@ namespace CozyPet
                 if (NavMesh.SamplePosition(fpos + side, out var hit, 1.5f, NavMesh.AllAreas))
                     spot = hit.position;
                 else if (NavMesh.SamplePosition(fpos + away.normalized * 3.4f,
-                    out var hit2, 2f, NavMesh.AllAreas))
-                    spot = hit2.position;
+                    out var backHit, 2f, NavMesh.AllAreas))
+                    spot = backHit.position;
                 p.RetreatTarget = spot;
                 p.DogPhase = 1;
                 // The retreat lasts 0.5 s plus 0.9 to 1.6 s scaled by level plus up to 0.5 s at
@@ -675,7 +675,7 @@ namespace CozyPet
             foreach (var p in pets.Values)
             {
                 if (p == null || p.Go == null || p.Species != species || p.Resting) continue;
-                if (p.CarriedBy != ulong.MaxValue) continue;
+                if (p.CarriedBy != Pet.NoCarrier) continue;
                 if (p.Owner != sender && p.Leader != sender) continue;
                 var pos = p.Go.transform.position;
                 float d = Vector3.Distance(pos, cushion.transform.position);
@@ -730,7 +730,7 @@ namespace CozyPet
             if (!backAtHq)
             { p.RestedThisOrbit = false; p.NeedCushionTold = false; return; }
             if (p.Resting || p.RestedThisOrbit) return;
-            if (p.CarriedBy != ulong.MaxValue) return;
+            if (p.CarriedBy != Pet.NoCarrier) return;
             if (p.Fainted)
             {
                 if (p.Go == null || !IsInShipRoom(p.Go.transform.position)) return;

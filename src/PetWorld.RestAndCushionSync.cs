@@ -6,7 +6,7 @@
  * takes the pet. On the host, CushionSyncTick writes every live cushion's ship-relative pose into
  * one named message each second; on a client, ReceiveCushions matches the entries by kind and
  * snaps the local cushion into place. ObstaclesOf keeps a per-door cache of obstacle arrays that
- * ClosedDoorobstacleAt and NearDoorReport share, and the guardLogged and cushSyncLogged sets keep
+ * ClosedDoorObstacleAt and NearDoorReport share, and the guardLogged and cushSyncLogged sets keep
  * one-time log lines from repeating.
  */
 using System;
@@ -65,7 +65,7 @@ namespace CozyPet
 
             // Each pet that comes earlier in pets.Values and rests on the same cushion pushes this
             // pet one slot sideways. For example, with two earlier sharers the rank is 2 and the
-            // pet lies 2 × CarryWeight along the cushion's right axis. The slots therefore follow
+            // pet lies 2 × 0.25 along the cushion's right axis. The slots therefore follow
             // the order of pets.Values.
             int rank = 0;
             foreach (Pet other in pets.Values)
@@ -79,7 +79,7 @@ namespace CozyPet
                     rank++;
                 }
             }
-            Vector3 restPos = c.Top + c.transform.right * (rank * CarryWeight);
+            Vector3 restPos = c.Top + c.transform.right * (rank * 0.25f);
 
             Transform tr = p.Go.transform;
 
@@ -109,10 +109,10 @@ namespace CozyPet
                     Vector3 dir = to / d;
                     Vector3 step = at + dir * Mathf.Min(d, walk * dt);
                     // Height moves at most 1.5 units per second: toward the cushion top once the
-                    // pet is within CatDodge of its slot, and otherwise to 0.02 above the
+                    // pet is within 0.45 of its slot, and otherwise to 0.02 above the
                     // cushion's origin, so the pet does not climb until it is close.
                     step.y = Mathf.MoveTowards(at.y,
-                        d < CatDodge ? restPos.y : c.transform.position.y + 0.02f,
+                        d < 0.45f ? restPos.y : c.transform.position.y + 0.02f,
                         1.5f * dt);
                     tr.position = step;
                     // The factor 1 - exp(-k·dt) makes turning independent of frame rate; with k =
@@ -237,7 +237,7 @@ namespace CozyPet
 
         /// <summary>
         /// Maps affection to a chance in three bands: below 20 gives 0.5, 20 to 39 gives
-        /// CarryWeight, and 40 or more gives 0. For example, 10 gives 0.5, 30 gives CarryWeight and
+        /// 0.25, and 40 or more gives 0. For example, 10 gives 0.5, 30 gives 0.25 and
         /// 45 gives 0.
         /// </summary>
         internal static float CatIgnoreChance(int affection)
@@ -246,7 +246,7 @@ namespace CozyPet
             {
                 return 0.5f;
             }
-            return affection >= 40 ? 0f : CarryWeight;
+            return affection >= 40 ? 0f : 0.25f;
         }
 
         //  Every live cushion furniture this game instance has, including ones nobody called Spawn() on.
@@ -495,7 +495,7 @@ namespace CozyPet
 
         /// <summary>
         /// Shows the bowl only while the Eat clip plays, the pet is not fainted, and CarriedBy
-        /// equals ulong.MaxValue. The bowl is created the first time it is needed and is then kept
+        /// equals Pet.NoCarrier. The bowl is created the first time it is needed and is then kept
         /// and only toggled.
         /// </summary>
         private void UpdateBowl(Pet p)
@@ -504,7 +504,7 @@ namespace CozyPet
             {
                 return;
             }
-            bool food = p.Clip == "Eat" && !p.Fainted && p.CarriedBy == ulong.MaxValue;
+            bool food = p.Clip == "Eat" && !p.Fainted && p.CarriedBy == Pet.NoCarrier;
             if (p.Bowl == null)
             {
                 if (!food)
@@ -596,9 +596,9 @@ namespace CozyPet
                 // cancels out. For example, a cat with Scale 3 and lossy scale 1.5 gets clamp 2 ×
                 // 0.85 / 1.5 ≈ 1.13 locally, about 1.7 in the world. Max(0.01) guards against
                 // dividing by zero.
-                float pet = Mathf.Max(0.01f, p.Go.transform.lossyScale.x);
+                float lossy = Mathf.Max(0.01f, p.Go.transform.lossyScale.x);
                 g.transform.localScale = Vector3.one * Mathf.Clamp(p.Scale, 0.6f, 2f) *
-                                         (dog ? 1f : 0.85f) / pet;
+                                         (dog ? 1f : 0.85f) / lossy;
                 return g;
             }
             catch (Exception e)
@@ -823,7 +823,7 @@ namespace CozyPet
         /// returns the first hit. door is set only for a DoorLock hit and stays null for a steel
         /// door.
         /// </summary>
-        private bool ClosedDoorobstacleAt(Vector3 point, float margin, out string what, out DoorLock door)
+        private bool ClosedDoorObstacleAt(Vector3 point, float margin, out string what, out DoorLock door)
         {
             what = null;
             door = null;
