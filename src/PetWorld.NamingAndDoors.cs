@@ -301,9 +301,9 @@ namespace CozyPet
             GUI.skin.settings.cursorColor = text;
             for (int i = 0; i < count; i++)
             {
-                NameEdit e2 = nameEdits[i];
+                NameEdit edit = nameEdits[i];
                 float thumb = 62f * k;
-                Texture2D face = PetHud.Face(e2.Species, "Happy");
+                Texture2D face = PetHud.Face(edit.Species, "Happy");
                 Rect tr = new Rect(panel.x + pad, y + (rowH - thumb) / 2f, thumb, thumb);
                 PetHud.Ring(new Rect(tr.x - 3f * k, tr.y - 3f * k, thumb + 6f * k, thumb + 6f * k));
                 if (face != null) GUI.DrawTexture(tr, face);
@@ -313,9 +313,9 @@ namespace CozyPet
                 // tested and set. TextField caps input at 10 characters, and the species' default
                 // name is drawn as a placeholder when the field is empty and not focused.
                 GUI.SetNextControlName("cozypet_name" + i);
-                e2.Text = GUI.TextField(fr, e2.Text ?? "", 10, fieldStyle);
-                if (string.IsNullOrEmpty(e2.Text) && GUI.GetNameOfFocusedControl() != "cozypet_name" + i)
-                    Txt(fr.x + 16f * k, fr.center.y, DefaultName((byte)e2.Species), 24f * k, new Color(0.75f, 0.66f, 0.58f));
+                edit.Text = GUI.TextField(fr, edit.Text ?? "", 10, fieldStyle);
+                if (string.IsNullOrEmpty(edit.Text) && GUI.GetNameOfFocusedControl() != "cozypet_name" + i)
+                    Txt(fr.x + 16f * k, fr.center.y, DefaultName((byte)edit.Species), 24f * k, new Color(0.75f, 0.66f, 0.58f));
                 y += rowH;
             }
             GUI.skin.settings.cursorColor = prevCursor;
