@@ -164,7 +164,7 @@ namespace CozyPet
             {
                 w.WriteValueSafe(petId);
                 w.WriteValueSafe(name ?? "");
-                network.CustomMessagingManager.SendNamedMessage(MsgName, 0uL, w, Unity.Netcode.NetworkDelivery.ReliableSequenced);
+                network.CustomMessagingManager.SendNamedMessage(MsgName, Unity.Netcode.NetworkManager.ServerClientId, w, Unity.Netcode.NetworkDelivery.ReliableSequenced);
             }
         }
 
