@@ -201,7 +201,7 @@ namespace CozyPet
             {
                 p.ForcedClip = "Happy";
                 p.ForcedUntil = Time.time + 2.2f;
-                p.Anim = (byte)255;
+                p.Anim = 255;
                 p.SetAnim("Happy");
             }
             MarkDirty(true);
