@@ -124,7 +124,7 @@ namespace CozyPet
         {
             // Counts removed cushions; done keeps each root from being handled twice when several
             // of its children match.
-            var fixedCount = 0;
+            var removedCount = 0;
             var done = new HashSet<GameObject>();
             var found = new System.Text.StringBuilder();
             // FindObjectsOfTypeAll also returns inactive objects and assets; the scene validity
@@ -161,7 +161,7 @@ namespace CozyPet
                     // Spawned objects are despawned with destroy so every client loses them;
                     // unspawned ones only exist locally and are destroyed here.
                     if (spawned) no.Despawn(true); else UnityEngine.Object.Destroy(root.gameObject);
-                    fixedCount++;
+                    removedCount++;
                 }
                 catch (Exception e) { found.Append(" (" + e.Message + ")"); }
             }
@@ -169,7 +169,7 @@ namespace CozyPet
             // cushion object was seen.
             if (found.Length > 0 || step == 0)
                 CozyPetPlugin.Log.LogInfo("[CozyPet] Cushion sweep #" + (step + 1) + ": " + (found.Length > 0 ? found.ToString() : "no cushion objects in the scene"));
-            return fixedCount;
+            return removedCount;
         }
 
         /// <summary>
