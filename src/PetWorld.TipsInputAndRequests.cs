@@ -19,7 +19,7 @@ namespace CozyPet
         {
             if (string.IsNullOrEmpty(name))
                 name = species == 255 ? "" : DefaultName(species);
-            string face = species == 1 ? "face_cat" : "face_dog";
+            string face = species == (byte)PetSpecies.Cat ? "face_cat" : "face_dog";
             switch (tip)
             {
                 case Tip.SpawnedDog:
@@ -83,7 +83,7 @@ namespace CozyPet
                 case Tip.LevelUpDog:
                 case Tip.LevelUpCat:
                     if (name.Length == 0)
-                        name = DefaultName(tip == Tip.LevelUpCat ? (byte)1 : (byte)0);
+                        name = DefaultName(tip == Tip.LevelUpCat ? (byte)PetSpecies.Cat : (byte)PetSpecies.Dog);
                     string n = arg.ToString();
                     PushToast(new ToastItem { Key = (tip == Tip.LevelUpCat ? "levelup_cat_" : "levelup_dog_") + arg, Text = CozyPetPlugin.T(BitmapText.Josa(name, "이", "가") + " Lv." + BitmapText.Josa(n, "이", "가") + " 됐어요!", name + " reached Lv." + n + "!"), Kind = tip == Tip.LevelUpCat ? "face_cat" : "face_dog", Dynamic = true, High = true });
                     return;
@@ -135,7 +135,7 @@ namespace CozyPet
                     PushToast(new ToastItem { Text = CozyPetPlugin.T(BitmapText.Josa(name, "이", "가") + " 쿠션에서 쉬고 있어요. 내일 [E]로 데려가요", name + " is resting on its cushion. Press [E] tomorrow to take it"), Kind = face, Dynamic = true });
                     return;
                 case Tip.NoPetToRest:
-                    PushToast(new ToastItem { Text = arg == 1 ? CozyPetPlugin.T("함선 안에 쉬게 할 내 고양이가 없어요", "None of your cats is in the ship") : CozyPetPlugin.T("함선 안에 쉬게 할 내 강아지가 없어요", "None of your dogs is in the ship"), Kind = "info", Dynamic = true });
+                    PushToast(new ToastItem { Text = arg == (byte)PetSpecies.Cat ? CozyPetPlugin.T("함선 안에 쉬게 할 내 고양이가 없어요", "None of your cats is in the ship") : CozyPetPlugin.T("함선 안에 쉬게 할 내 강아지가 없어요", "None of your dogs is in the ship"), Kind = "info", Dynamic = true });
                     return;
                 case Tip.PutToRest:
                     PushToast(new ToastItem { Text = CozyPetPlugin.T(BitmapText.Josa(name, "이", "가") + " 쿠션에서 쉬어요. 쉬는 동안 체력이 차요", name + " rests on the cushion and heals"), Kind = face, Dynamic = true });
@@ -203,7 +203,7 @@ namespace CozyPet
             else if (MenuOpen)
             {
                 int choice = -1;
-                for (int i = 0; i < 5; i++)
+                for (int i = 0; i < MenuRows; i++)
                 {
                     if (Keys.Pressed(CozyPetPlugin.MenuKeys[i].Value))
                     {
@@ -215,12 +215,12 @@ namespace CozyPet
                 float scroll = Keys.Scroll();
                 if (scroll > 0.01f)
                 {
-                    menuHighlight = (menuHighlight + 5 - 1) % 5;
+                    menuHighlight = (menuHighlight + MenuRows - 1) % MenuRows;
                     menuUntil = Time.unscaledTime + 8f;
                 }
                 else if (scroll < -0.01f)
                 {
-                    menuHighlight = (menuHighlight + 1) % 5;
+                    menuHighlight = (menuHighlight + 1) % MenuRows;
                     menuUntil = Time.unscaledTime + 8f;
                 }
 
@@ -506,7 +506,7 @@ namespace CozyPet
                     return;
                 }
                 case Req.Rest:
-                    if (arg == 4 || arg == 5)
+                    if (arg == (byte)SupplyKind.DogCushion || arg == (byte)SupplyKind.CatCushion)
                         RestRequest(sender, (SupplyKind)arg, pos);
                     return;
                 case Req.Revive:
