@@ -72,9 +72,9 @@ internal sealed partial class PetWorld : MonoBehaviour
 
         // Position logic gets disabled while the ship moves.
         bool stable = round != null && round.shipHasLanded && !round.shipIsLeaving && !round.inShipPhase;
-        // moved is true only when the pet can path on the NavMesh this frame, and every GoTo call
+        // nav is true only when the pet can path on the NavMesh this frame, and every GoTo call
         // below is guarded by it.
-        bool moved = p.Resting ? NoNav(p) : UpdateNavMode(p, stable);
+        bool nav = p.Resting ? NoNav(p) : UpdateNavMode(p, stable);
 
         // This is the target speed for this frame; p.Speed eases toward it further down.
         float speed = 0f;
@@ -118,7 +118,7 @@ internal sealed partial class PetWorld : MonoBehaviour
         }
 
         // Fetch and Collect go scavenging while the pet isn't starving.
-        bool seeking = moved && (p.Command == PetCommand.Fetch || p.Command == PetCommand.Collect)
+        bool seeking = nav && (p.Command == PetCommand.Fetch || p.Command == PetCommand.Collect)
             && p.Hunger > 0;
 
 
@@ -132,10 +132,10 @@ internal sealed partial class PetWorld : MonoBehaviour
             // First match wins: combat, then backing off, then a test target, a running grab or
             // drop action, scavenging, returning a catch to the collect point, following, and
             // finally standing still.
-            if (CombatStep(p, owner, moved, dt, out float fight)) { speed = fight; }
-            else if (Time.time < p.BackoffUntil & moved)
+            if (CombatStep(p, owner, nav, dt, out float fight)) { speed = fight; }
+            else if (Time.time < p.BackoffUntil & nav)
             { speed = GoTo(p, p.BackoffPoint, 0.5f, dt); }
-            else if (p.TestTarget.HasValue & moved)
+            else if (p.TestTarget.HasValue & nav)
             { speed = GoTo(p, p.TestTarget.Value, DogFleeAt, dt); }
             else if (p.Action != 0)
             {
@@ -158,7 +158,7 @@ internal sealed partial class PetWorld : MonoBehaviour
             else if (owner != null && p.Command != PetCommand.Stay)
             {
                 // Carrying means close.
-                speed = FollowOwner(p, owner, moved, dt, p.Carried != null ? DogFleeHitRange : CozyPetPlugin.FollowDistance.Value);
+                speed = FollowOwner(p, owner, nav, dt, p.Carried != null ? DogFleeHitRange : CozyPetPlugin.FollowDistance.Value);
             }
             else { Stop(p); }
         }
@@ -218,11 +218,11 @@ internal sealed partial class PetWorld : MonoBehaviour
                 if (indoors && ClosedDoorBetween(from, at)) { WaitBehindDoor(p); return 0f; }
                 // No teleporting to an owner away from the ship while it is launching or landing.
                 StartOfRound round = StartOfRound.Instance;
-                Transform here = Elevator;
+                Transform elevator = Elevator;
                 // Checked only when a teleport is due: during the ship phase or before landing, an
                 // owner farther than CatSafe from the elevator is not followed.
                 if (round != null && (round.inShipPhase || !round.shipHasLanded)
-                    && here != null && Vector3.Distance(at, here.position) > CatSafe)
+                    && elevator != null && Vector3.Distance(at, elevator.position) > CatSafe)
                 { Stop(p); return 0f; }
                 // Inside is taken from the owner, and a carried item's isInFactory is synced to it
                 // on the next line.
@@ -282,7 +282,7 @@ internal sealed partial class PetWorld : MonoBehaviour
         // Beyond 7 m the pet uses the run speed; nearer, the walk speed scaled by DogFleeHitRange.
         float wish = (hurried ? CozyPetPlugin.RunSpeed.Value : CozyPetPlugin.WalkSpeed.Value * DogFleeHitRange) * SpeedMul(p);
 
-        // The agent is used without a null check; every caller reaches here only when moved is
+        // The agent is used without a null check; every caller reaches here only when nav is
         // true.
         NavMeshAgent agent = p.Agent;
         if (Time.time < p.DoorWaitUntil)
@@ -350,7 +350,7 @@ internal sealed partial class PetWorld : MonoBehaviour
         {
             // Nothing reachable: keep the owner company instead of sniffing in a corner.
             if (owner == null) { return 0f; }
-            // Called with nav true because reaching this point requires moved.
+            // Called with nav true because reaching this point requires nav.
             return FollowOwner(p, owner, true, dt, CozyPetPlugin.FollowDistance.Value);
         }
 
@@ -358,10 +358,10 @@ internal sealed partial class PetWorld : MonoBehaviour
         Vector3 at = p.Target.transform.position;
         // With Scale 1 the reach is 0.9 m; with Scale 2 it is 1.45 m.
         float reach = 0.55f * p.Scale + 0.35f;
-        float probe = FlatDistance(p.Go.transform.position, at);
+        float distance = FlatDistance(p.Go.transform.position, at);
         // The item must also be within 1.2 m vertically, so scrap on a floor above or below is not
         // grabbed.
-        if (probe <= reach && Mathf.Abs(p.Go.transform.position.y - at.y) < 1.2f)
+        if (distance <= reach && Mathf.Abs(p.Go.transform.position.y - at.y) < 1.2f)
         {
             Stop(p);
             // dt 1 with sharpness 50 gives a slerp factor of about 1, so the pet snaps to face the
@@ -533,8 +533,7 @@ internal sealed partial class PetWorld : MonoBehaviour
         {
             if (round.shipInnerRoomBounds != null)
             {
-                Bounds bounds = round.shipInnerRoomBounds.bounds;
-                return bounds.Contains(pos);
+                return round.shipInnerRoomBounds.bounds.Contains(pos);
             }
         }
         catch
