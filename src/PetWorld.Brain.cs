@@ -825,10 +825,10 @@ internal sealed partial class PetWorld : MonoBehaviour
             p.SetAnim("LevelUp");
         }
         // Species value 0 selects the dog tip and any other value the cat tip.
-        SendTip(p.Owner, (byte)p.Species == 0 ? Tip.LevelUpDog : Tip.LevelUpCat,
+        SendTip(p.Owner, p.Species == PetSpecies.Dog ? Tip.LevelUpDog : Tip.LevelUpCat,
             (byte)p.Level, p);
         if (p.Leader != p.Owner)
-        { SendTip(p.Leader, (byte)p.Species == 0 ? Tip.LevelUpDog : Tip.LevelUpCat, (byte)p.Level, p); }
+        { SendTip(p.Leader, p.Species == PetSpecies.Dog ? Tip.LevelUpDog : Tip.LevelUpCat, (byte)p.Level, p); }
         nextSend = 0f;
     }
 
