@@ -301,22 +301,22 @@ namespace CozyPet
             Transform t = p.Go.transform;
             // Passing true to SetParent keeps the world pose, so switching between ship and world
             // parent causes no visible jump.
-            bool want = p.NetInShip && e != null;
-            if (want && t.parent != e) t.SetParent(e, true);
-            if (!want && t.parent != transform) t.SetParent(transform, true);
+            bool aboard = p.NetInShip && e != null;
+            if (aboard && t.parent != e) t.SetParent(e, true);
+            if (!aboard && t.parent != transform) t.SetParent(transform, true);
 
             // aboard the ship, follow in ship-local space so takeoff does not shake it;
             // damped interpolation, snapping when far off.
-            Vector3 cur = want ? t.localPosition : t.position;
+            Vector3 cur = aboard ? t.localPosition : t.position;
             // The blend factor depends on frame time, which makes the damping frame-rate
-            // independent. At 60 fps, dt is about 0.0167 and exp(-0.2) is about 0.82, so tau is
+            // independent. At 60 fps, dt is about 0.0167 and exp(-0.2) is about 0.82, so blend is
             // about 0.18 and the pet closes roughly 18% of the gap each frame.
-            float tau = 1f - Mathf.Exp(-12f * dt);
+            float blend = 1f - Mathf.Exp(-12f * dt);
             // A gap of more than 4 units is treated as a teleport and snaps straight to NetPos.
-            Vector3 nextPos = Vector3.Distance(cur, p.NetPos) > 4f ? p.NetPos : Vector3.Lerp(cur, p.NetPos, tau);
-            Quaternion nextRot = Quaternion.Slerp(want ? t.localRotation : t.rotation,
-                Quaternion.Euler(0f, p.NetYaw, 0f), tau);
-            if (want) { t.localPosition = nextPos; t.localRotation = nextRot; }
+            Vector3 nextPos = Vector3.Distance(cur, p.NetPos) > 4f ? p.NetPos : Vector3.Lerp(cur, p.NetPos, blend);
+            Quaternion nextRot = Quaternion.Slerp(aboard ? t.localRotation : t.rotation,
+                Quaternion.Euler(0f, p.NetYaw, 0f), blend);
+            if (aboard) { t.localPosition = nextPos; t.localRotation = nextRot; }
             else { t.position = nextPos; t.rotation = nextRot; }
             if (p.Carried != null) p.Carried.isInFactory = p.Inside;   // the carried object changes scene with it
         }
