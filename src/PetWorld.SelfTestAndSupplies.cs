@@ -94,10 +94,10 @@ namespace CozyPet
                 // With no pets, or with a pet busy, the pet tests are skipped as one SKIP. The
                 // summary is printed here because Finish, which normally prints it, is never
                 // reached on this path.
-                string busyKey = pets.Count == 0 ? "no pets yet (F9 / F10 spawn one)" : PetsBusyForTest();
-                if (busyKey != null)
+                string skipReason = pets.Count == 0 ? "no pets yet (F9 / F10 spawn one)" : PetsBusyForTest();
+                if (skipReason != null)
                 {
-                    TestLog(-1, "pet tests", busyKey);
+                    TestLog(-1, "pet tests", skipReason);
                     CozyPetPlugin.Log.LogInfo(
                         "[CozyPet][TEST] ===== self test done: pass=" + stPass + " fail=" + stFail + " skip=" + stSkip + " =====");
                     return;
@@ -348,14 +348,14 @@ namespace CozyPet
 
             // the bite goes through the game's own local hit method, so check
             // that it is still there
-            System.Reflection.MethodInfo biteLine = typeof(EnemyAI).GetMethod(
+            System.Reflection.MethodInfo biteMethod = typeof(EnemyAI).GetMethod(
                 "HitEnemyOnLocalClient",
                 System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
             // Only checks that the method is found with these flags. The detail reports its
             // parameter count.
-            TestLog((biteLine != null) ? 1 : 0,
+            TestLog((biteMethod != null) ? 1 : 0,
                 "dog bite method",
-                biteLine != null ? ("" + biteLine.GetParameters().Length + " parameters") : "HitEnemyOnLocalClient not found");
+                biteMethod != null ? ("" + biteMethod.GetParameters().Length + " parameters") : "HitEnemyOnLocalClient not found");
 
             //------------------------------------------------ faint + wake up
             if (first != null && first.Go != null)
@@ -376,17 +376,17 @@ namespace CozyPet
                 TestLog(first.Fainted ? 1 : 0, "no waking up in place",
                     first.Fainted ? "[E] does not wake a fainted pet" : "it woke up on the spot");
 
-                PlayerControllerB meP = PlayerById(me);
+                PlayerControllerB hostPlayer = PlayerById(me);
                 // The carry checks run only when the local player exists and is alive. Otherwise
                 // they are skipped without a log line.
-                if (meP != null && !meP.isPlayerDead)
+                if (hostPlayer != null && !hostPlayer.isPlayerDead)
                 {
                     // CarriedBy is set directly, and the pet is given 0.6 s to move.
                     // CarryPoses.Place then gives the position it should hold, and it passes
                     // within 0.6 m.
                     first.CarriedBy = me;
                     yield return new WaitForSeconds(0.6f);
-                    CarryPoses.Place(first, meP, true, out Vector3 want, out _);
+                    CarryPoses.Place(first, hostPlayer, true, out Vector3 want, out _);
                     float gap = Vector3.Distance(first.Go.transform.position, want);
                     TestLog(gap < 0.6f ? 1 : 0, "carry a fainted pet", "pet is " + gap.ToString("0.00") + "m from the arms");
                     // Putting the pet down must clear CarriedBy. The detail tells cushion from
@@ -411,12 +411,12 @@ namespace CozyPet
                 first.Command = cmd0;
 
                 //----------------------------------- take along a sleeping pet
-                ulong me2 = network != null ? network.LocalClientId : 0UL;
+                ulong claimer = network != null ? network.LocalClientId : 0UL;
                 ulong owner0 = first.Owner;
                 string key0 = first.OwnerKey;
                 first.Resting = true;
-                HandleRequest(me2, Req.Claim, 0, Vector3.zero, 0f, first.Id);
-                bool claimed = (!first.Resting && first.Owner == me2);
+                HandleRequest(claimer, Req.Claim, 0, Vector3.zero, 0f, first.Id);
+                bool claimed = (!first.Resting && first.Owner == claimer);
                 TestLog(claimed ? 1 : 0, "take along with [E]",
                     claimed ? "sleeping pet woke up and follows the player" : "still sleeping or wrong owner");
                 first.Resting = false;
