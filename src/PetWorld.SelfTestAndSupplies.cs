@@ -935,7 +935,7 @@ namespace CozyPet
                 // The timer only advances while landed and is not reset in orbit, so a partial
                 // count carries over to the next landing.
                 p.HungerTimer += dt;
-                if (p.HungerTimer >= 18f)
+                if (p.HungerTimer >= HungerTick)
                 {
                     p.HungerTimer = 0f;
                     p.Hunger = Mathf.Max(0f, p.Hunger - 1f);
