@@ -567,8 +567,8 @@ namespace CozyPet
             float W2 = 470 * u;
             string[] labels = { CozyPetPlugin.T("날 따라와", "Follow me"), CozyPetPlugin.T("멈춰서 기다려", "Stay"), CozyPetPlugin.T("나에게 주워와", "Fetch to me"), CozyPetPlugin.T("이곳에 모아 (바라보는 곳)", "Collect here (where you look)"), CozyPetPlugin.T("이름 지어주기", "Name your pets") };
             float titleH2 = 44 * u;
-            // Height covers the title, one row per label, the CatSafe margin and the footer hint.
-            float H2 = titleH2 + rowH * labels.Length + CatSafe * u + 34 * u;
+            // Height covers the title, one row per label, a margin and the footer hint.
+            float H2 = titleH2 + rowH * labels.Length + 14 * u + 34 * u;
             var box = new Rect(Screen.width * 0.62f, (Screen.height - H2) / 2f, W2, H2);
             PetHud.Panel(box);
             string key = CozyPetPlugin.CommandKey.Value;

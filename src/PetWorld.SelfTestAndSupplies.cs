@@ -303,12 +303,12 @@ namespace CozyPet
                 Pet a = targets[0];
                 Pet b = targets[1];
                 // The second pet is placed exactly on the first. After 2 s, their distance with
-                // height ignored must be at least CatDodge.
+                // height ignored must be at least 0.45.
                 PlaceAt(b, a.Go.transform.position, a.Inside);
                 yield return new WaitForSeconds(2f);
                 Vector3 flat = b.Go.transform.position - a.Go.transform.position;
                 flat.y = 0f;
-                TestLog((flat.magnitude >= CatDodge) ? 1 : 0, "pets do not overlap",
+                TestLog((flat.magnitude >= 0.45f) ? 1 : 0, "pets do not overlap",
                     "distance after 2s = " + flat.magnitude.ToString("0.00") + "m (need 0.45+)");
             }
             else
@@ -319,8 +319,8 @@ namespace CozyPet
             // Always a PASS. It only records which language the setting resolved to.
             TestLog(1, "language", "setting '" + CozyPetPlugin.Language.Value + "' -> " + (CozyPetPlugin.IsKorean ? "Korean" : "English"));
 
-            // The expected curve is 0.5 at affection 0, CarryWeight at 30 and 0 at 60.
-            bool ignore = CatIgnoreChance(0) == 0.5f && CatIgnoreChance(30) == CarryWeight && CatIgnoreChance(60) == 0f;
+            // The expected curve is 0.5 at affection 0, 0.25 at 30 and 0 at 60.
+            bool ignore = CatIgnoreChance(0) == 0.5f && CatIgnoreChance(30) == 0.25f && CatIgnoreChance(60) == 0f;
             TestLog(ignore ? 1 : 0, "cat ignore chance",
                 "affection 0/30/60 -> " + CatIgnoreChance(0).ToString() + "/" +
                 CatIgnoreChance(30).ToString() + "/" + CatIgnoreChance(60).ToString());
