@@ -333,7 +333,7 @@ internal sealed partial class PetWorld : MonoBehaviour
                 if (pc != null && pc.isPlayerControlled && list.Count < 16)
                     list.Add((pc.actualClientId, (byte)Mathf.Clamp(p.AffectionOf(KeyOf(pc)), 0, 100)));
         w.WriteValueSafe((byte)list.Count);
-        foreach ((ulong cid, byte bond) in list) { (ulong c, byte b) e = (cid, bond); w.WriteValueSafe(e.c); w.WriteValueSafe(e.b); }
+        foreach ((ulong cid, byte bond) in list) { w.WriteValueSafe(cid); w.WriteValueSafe(bond); }
         // Host's own bond.
         PlayerControllerB me = LocalPlayer;
         // The host receives no state message of its own, so its local bond is set here while
@@ -509,8 +509,7 @@ internal sealed partial class PetWorld : MonoBehaviour
         // order by ReceiveRequest.
         using (FastBufferWriter w = new FastBufferWriter(32, Allocator.Temp))
         {
-            byte k = (byte)kind;
-            w.WriteValueSafe(k);
+            w.WriteValueSafe((byte)kind);
             w.WriteValueSafe(arg);
             w.WriteValueSafe(pos.x); w.WriteValueSafe(pos.y); w.WriteValueSafe(pos.z);
             w.WriteValueSafe(yaw);
@@ -551,9 +550,8 @@ internal sealed partial class PetWorld : MonoBehaviour
         }
         using (FastBufferWriter w = new FastBufferWriter(128, Allocator.Temp))
         {
-            byte t = (byte)tip;
             // The field order must match ReceiveTip.
-            w.WriteValueSafe(t);
+            w.WriteValueSafe((byte)tip);
             w.WriteValueSafe(arg);
             w.WriteValueSafe(species);
             w.WriteValueSafe(pname);
