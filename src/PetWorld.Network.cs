@@ -349,7 +349,7 @@ internal sealed partial class PetWorld : MonoBehaviour
     {
         r.ReadValueSafe(out byte count);
         int mine = 0;
-        ulong me = network != null ? network.LocalClientId : 0xFFFFFFFFFFFFFFFFUL;
+        ulong me = network != null ? network.LocalClientId : ulong.MaxValue;
         for (int i = 0; i < count; i++)
         {
             r.ReadValueSafe(out ulong cid); r.ReadValueSafe(out byte bond);
