@@ -30,9 +30,9 @@ namespace CozyPet
             // Only clients act on this message, and only when the server sent it, because the host
             // has already applied the drop itself.
             if (IsHost || sender != NetworkManager.ServerClientId) return;
-            // Fields must be read in the same order they were written: player id, item network id,
+            // Fields must be read in the same order they were written: pet id, item network id,
             // floor x/y/z, then the ship flag.
-            r.ReadValueSafe(out int playerId);
+            r.ReadValueSafe(out int petId);
             r.ReadValueSafe(out ulong netId);
             r.ReadValueSafe(out float dx);
             r.ReadValueSafe(out float dy);
@@ -42,7 +42,7 @@ namespace CozyPet
             var item = FindItem(netId);
             // A missing pet leaves p null, and DropLocal still lands the item without touching any
             // pet state.
-            pets.TryGetValue(playerId, out Pet p);
+            pets.TryGetValue(petId, out Pet p);
             if (item != null)
                 DropLocal(p, item, new Vector3(dx, dy, dz), inShip);
         }
@@ -513,20 +513,20 @@ namespace CozyPet
             float rowH = 52 * u;
 
             int curId = -1;
-            var mbMe = LocalPlayer;
-            if (mbMe != null) curId = CurrentCommand(mbMe);
+            var local = LocalPlayer;
+            if (local != null) curId = CurrentCommand(local);
 
-            var img = Ui("menu_title");
-            var img2 = Ui("menu_footer");
+            var titleImg = Ui("menu_title");
+            var footerImg = Ui("menu_footer");
             var rows = new Texture2D[5];
-            bool art = img != null && img2 != null && DefaultMenuKeys();
+            bool art = titleImg != null && footerImg != null && DefaultMenuKeys();
             // If any row image is missing, the whole menu falls back to text.
             for (int i = 0; i < rows.Length && art; i++) { rows[i] = Ui("menu_row" + i); if (rows[i] == null) art = false; }
             if (art)
             {
                 float sc = 0.6f * u, pad = 22f * u, rowH2 = 50f * u;
-                float titleH = img.height * sc + 6 * u, footH = img2.height * sc;
-                float w = Mathf.Max(img.width, img2.width) * sc;
+                float titleH = titleImg.height * sc + 6 * u, footH = footerImg.height * sc;
+                float w = Mathf.Max(titleImg.width, footerImg.width) * sc;
                 foreach (var r in rows) w = Mathf.Max(w, r.width * sc + 70 * u);
                 float gap = 10 * u;
                 float W = w + pad * 2;
@@ -535,7 +535,7 @@ namespace CozyPet
                 float H = pad + titleH + rowH2 * 5 + gap + 8 * u + footH + pad * 0.8f;
                 var b = new Rect(Screen.width * 0.6f, (Screen.height - H) / 2f, W, H);
                 PetHud.Panel(b);
-                GUI.DrawTexture(new Rect(b.x + pad, b.y + pad * 0.8f, img.width * sc, img.height * sc), img);
+                GUI.DrawTexture(new Rect(b.x + pad, b.y + pad * 0.8f, titleImg.width * sc, titleImg.height * sc), titleImg);
                 for (int i = 0; i < 5; i++)
                 {
                     // The fifth row is pushed down by the gap, with a thin divider drawn above it.
@@ -560,7 +560,7 @@ namespace CozyPet
                         GUI.color = col;
                     }
                 }
-                GUI.DrawTexture(new Rect(b.x + pad, b.yMax - pad * 0.7f - footH, img2.width * sc, footH), img2);
+                GUI.DrawTexture(new Rect(b.x + pad, b.yMax - pad * 0.7f - footH, footerImg.width * sc, footH), footerImg);
                 return;
             }
 
