@@ -586,7 +586,7 @@ namespace CozyPet
         private static string DefaultName(byte species)
         {
             // Species 1 is named as a cat and every other value as a dog, in the current language.
-            if (species != 1) return CozyPetPlugin.T("강아지", "Doggy");
+            if (species != (byte)PetSpecies.Cat) return CozyPetPlugin.T("강아지", "Doggy");
             return CozyPetPlugin.T("고양이", "Kitty");
         }
     }
