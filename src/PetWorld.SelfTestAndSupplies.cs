@@ -772,7 +772,7 @@ namespace CozyPet
                 return;
             }
 
-            Pet target = LookedPet(local);
+            Pet target = LookedAtPet(local);
             if (target == null)
             {
                 ShowTip(Tip.LookAtPet, 0, 255, "");
@@ -794,7 +794,7 @@ namespace CozyPet
         }
 
         // The nearest pet within reach in front of the player's camera.
-        private Pet LookedPet(PlayerControllerB local)
+        private Pet LookedAtPet(PlayerControllerB local)
         {
             // Without a gameplay camera, the player's own transform is used for position and
             // facing.
