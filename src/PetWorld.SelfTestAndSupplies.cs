@@ -94,10 +94,10 @@ namespace CozyPet
                 // With no pets, or with a pet busy, the pet tests are skipped as one SKIP. The
                 // summary is printed here because Finish, which normally prints it, is never
                 // reached on this path.
-                string busyKey = pets.Count == 0 ? "no pets yet (F9 / F10 spawn one)" : PetsBusyForTest();
-                if (busyKey != null)
+                string skipReason = pets.Count == 0 ? "no pets yet (F9 / F10 spawn one)" : PetsBusyForTest();
+                if (skipReason != null)
                 {
-                    TestLog(-1, "pet tests", busyKey);
+                    TestLog(-1, "pet tests", skipReason);
                     CozyPetPlugin.Log.LogInfo(
                         "[CozyPet][TEST] ===== self test done: pass=" + stPass + " fail=" + stFail + " skip=" + stSkip + " =====");
                     return;
@@ -303,12 +303,12 @@ namespace CozyPet
                 Pet a = targets[0];
                 Pet b = targets[1];
                 // The second pet is placed exactly on the first. After 2 s, their distance with
-                // height ignored must be at least CatDodge.
+                // height ignored must be at least 0.45.
                 PlaceAt(b, a.Go.transform.position, a.Inside);
                 yield return new WaitForSeconds(2f);
                 Vector3 flat = b.Go.transform.position - a.Go.transform.position;
                 flat.y = 0f;
-                TestLog((flat.magnitude >= CatDodge) ? 1 : 0, "pets do not overlap",
+                TestLog((flat.magnitude >= 0.45f) ? 1 : 0, "pets do not overlap",
                     "distance after 2s = " + flat.magnitude.ToString("0.00") + "m (need 0.45+)");
             }
             else
@@ -319,8 +319,8 @@ namespace CozyPet
             // Always a PASS. It only records which language the setting resolved to.
             TestLog(1, "language", "setting '" + CozyPetPlugin.Language.Value + "' -> " + (CozyPetPlugin.IsKorean ? "Korean" : "English"));
 
-            // The expected curve is 0.5 at affection 0, CarryWeight at 30 and 0 at 60.
-            bool ignore = CatIgnoreChance(0) == 0.5f && CatIgnoreChance(30) == CarryWeight && CatIgnoreChance(60) == 0f;
+            // The expected curve is 0.5 at affection 0, 0.25 at 30 and 0 at 60.
+            bool ignore = CatIgnoreChance(0) == 0.5f && CatIgnoreChance(30) == 0.25f && CatIgnoreChance(60) == 0f;
             TestLog(ignore ? 1 : 0, "cat ignore chance",
                 "affection 0/30/60 -> " + CatIgnoreChance(0).ToString() + "/" +
                 CatIgnoreChance(30).ToString() + "/" + CatIgnoreChance(60).ToString());
@@ -348,14 +348,14 @@ namespace CozyPet
 
             // the bite goes through the game's own local hit method, so check
             // that it is still there
-            System.Reflection.MethodInfo biteLine = typeof(EnemyAI).GetMethod(
+            System.Reflection.MethodInfo biteMethod = typeof(EnemyAI).GetMethod(
                 "HitEnemyOnLocalClient",
                 System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic);
             // Only checks that the method is found with these flags. The detail reports its
             // parameter count.
-            TestLog((biteLine != null) ? 1 : 0,
+            TestLog((biteMethod != null) ? 1 : 0,
                 "dog bite method",
-                biteLine != null ? ("" + biteLine.GetParameters().Length + " parameters") : "HitEnemyOnLocalClient not found");
+                biteMethod != null ? ("" + biteMethod.GetParameters().Length + " parameters") : "HitEnemyOnLocalClient not found");
 
             //------------------------------------------------ faint + wake up
             if (first != null && first.Go != null)
@@ -376,17 +376,17 @@ namespace CozyPet
                 TestLog(first.Fainted ? 1 : 0, "no waking up in place",
                     first.Fainted ? "[E] does not wake a fainted pet" : "it woke up on the spot");
 
-                PlayerControllerB meP = PlayerById(me);
+                PlayerControllerB hostPlayer = PlayerById(me);
                 // The carry checks run only when the local player exists and is alive. Otherwise
                 // they are skipped without a log line.
-                if (meP != null && !meP.isPlayerDead)
+                if (hostPlayer != null && !hostPlayer.isPlayerDead)
                 {
                     // CarriedBy is set directly, and the pet is given 0.6 s to move.
                     // CarryPoses.Place then gives the position it should hold, and it passes
                     // within 0.6 m.
                     first.CarriedBy = me;
                     yield return new WaitForSeconds(0.6f);
-                    CarryPoses.Place(first, meP, true, out Vector3 want, out _);
+                    CarryPoses.Place(first, hostPlayer, true, out Vector3 want, out _);
                     float gap = Vector3.Distance(first.Go.transform.position, want);
                     TestLog(gap < 0.6f ? 1 : 0, "carry a fainted pet", "pet is " + gap.ToString("0.00") + "m from the arms");
                     // Putting the pet down must clear CarriedBy. The detail tells cushion from
@@ -411,12 +411,12 @@ namespace CozyPet
                 first.Command = cmd0;
 
                 //----------------------------------- take along a sleeping pet
-                ulong me2 = network != null ? network.LocalClientId : 0UL;
+                ulong claimer = network != null ? network.LocalClientId : 0UL;
                 ulong owner0 = first.Owner;
                 string key0 = first.OwnerKey;
                 first.Resting = true;
-                HandleRequest(me2, Req.Claim, 0, Vector3.zero, 0f, first.Id);
-                bool claimed = (!first.Resting && first.Owner == me2);
+                HandleRequest(claimer, Req.Claim, 0, Vector3.zero, 0f, first.Id);
+                bool claimed = (!first.Resting && first.Owner == claimer);
                 TestLog(claimed ? 1 : 0, "take along with [E]",
                     claimed ? "sleeping pet woke up and follows the player" : "still sleeping or wrong owner");
                 first.Resting = false;
@@ -772,7 +772,7 @@ namespace CozyPet
                 return;
             }
 
-            Pet target = LookedPet(local);
+            Pet target = LookedAtPet(local);
             if (target == null)
             {
                 ShowTip(Tip.LookAtPet, 0, 255, "");
@@ -794,7 +794,7 @@ namespace CozyPet
         }
 
         // The nearest pet within reach in front of the player's camera.
-        private Pet LookedPet(PlayerControllerB local)
+        private Pet LookedAtPet(PlayerControllerB local)
         {
             // Without a gameplay camera, the player's own transform is used for position and
             // facing.
@@ -935,7 +935,7 @@ namespace CozyPet
                 // The timer only advances while landed and is not reset in orbit, so a partial
                 // count carries over to the next landing.
                 p.HungerTimer += dt;
-                if (p.HungerTimer >= 18f)
+                if (p.HungerTimer >= HungerTick)
                 {
                     p.HungerTimer = 0f;
                     p.Hunger = Mathf.Max(0f, p.Hunger - 1f);
