@@ -287,8 +287,8 @@ namespace CozyPet
             if (p.Fainted)
             {
                 color = new Color(0.9f, 0.3f, 0.28f); mood = "Sleep";
-                // ulong.MaxValue in CarriedBy marks a fainted pet that nobody is carrying.
-                if (p.CarriedBy == ulong.MaxValue)
+                // Pet.NoCarrier in CarriedBy marks a fainted pet that nobody is carrying.
+                if (p.CarriedBy == Pet.NoCarrier)
                     return p.Resting ? CozyPetPlugin.T("기절 · 회복 중", "Fainted · healing") : CozyPetPlugin.T("기절! 쿠션으로", "Fainted! To cushion");
                 return CozyPetPlugin.T("기절 · 안겨 가는 중", "Fainted · carried");
             }

@@ -36,7 +36,7 @@ internal sealed partial class PetWorld : MonoBehaviour
         // Runs after ResolveOwner so it works with the owner id as just re-resolved.
         TransferIfOwnerDied(p);
         // Riding in a carrier: the pet decides nothing while it does.
-        if (p.CarriedBy != ulong.MaxValue)
+        if (p.CarriedBy != Pet.NoCarrier)
         {
             NoNav(p);
             // When CarryStep returns true the pet is still being carried, so only the carry pose
@@ -173,7 +173,7 @@ internal sealed partial class PetWorld : MonoBehaviour
             // Stuck for a while: report it.
             if (p.StuckFor > 2f && !p.Resting && !p.Fainted) { StuckReport(p); }
         }
-        if (p.Inside && !p.Resting && !p.Fainted && p.CarriedBy == ulong.MaxValue)
+        if (p.Inside && !p.Resting && !p.Fainted && p.CarriedBy == Pet.NoCarrier)
         { TryOpenAnimatedDoor(p, owner); }
 
         // Exponential easing that does not depend on frame rate; at dt = 1/60 the factor is about
@@ -558,7 +558,7 @@ internal sealed partial class PetWorld : MonoBehaviour
     {
         // Clips are chosen in this order: carried, fainted, resting, forced, running action,
         // moving, carrying, staying, held gesture, idle.
-        if (p.CarriedBy != ulong.MaxValue)
+        if (p.CarriedBy != Pet.NoCarrier)
         {
             p.SetAnim(CarryPoses.For(p.Species).ClipFor(p.Species));
             return;

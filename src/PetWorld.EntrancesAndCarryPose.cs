@@ -206,12 +206,12 @@ namespace CozyPet
 
         private void UpdateCarryHold(PlayerControllerB local, Pet carriedByMe)
         {
-            // Collects the living carriers for this frame; a CarriedBy of ulong.MaxValue marks a
+            // Collects the living carriers for this frame; a CarriedBy of Pet.NoCarrier marks a
             // pet no one carries.
             var now = new HashSet<PlayerControllerB>();
             foreach (Pet p in pets.Values)
             {
-                if (p == null || p.CarriedBy == ulong.MaxValue) continue;
+                if (p == null || p.CarriedBy == Pet.NoCarrier) continue;
                 PlayerControllerB carrier = PlayerById(p.CarriedBy);
                 if (carrier != null && !carrier.isPlayerDead) now.Add(carrier);
             }
@@ -244,7 +244,7 @@ namespace CozyPet
             {
                 foreach (Pet p in pets.Values)
                 {
-                    if (p == null || p.Go == null || p.CarriedBy == ulong.MaxValue) continue;
+                    if (p == null || p.Go == null || p.CarriedBy == Pet.NoCarrier) continue;
                     PlayerControllerB carrier = PlayerById(p.CarriedBy);
                     if (carrier == null) continue;
                     PlaceInArms(p, carrier);

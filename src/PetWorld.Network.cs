@@ -41,11 +41,11 @@ internal sealed partial class PetWorld : MonoBehaviour
             PlayerControllerB local = LocalPlayer;
             if (pet == null || local == null)
                 return;
-            // A fainted pet produces a pickup request only when its CarriedBy holds ulong.MaxValue
+            // A fainted pet produces a pickup request only when its CarriedBy holds Pet.NoCarrier
             // and CanPickUpPet allows it; otherwise the touch sends nothing.
             if (pet.Fainted)
             {
-                if (pet.CarriedBy == ulong.MaxValue && CanPickUpPet())
+                if (pet.CarriedBy == Pet.NoCarrier && CanPickUpPet())
                     SendRequest(Req.Carry, petId: pet.Id);
             }
             else if (pet.Resting)
@@ -212,7 +212,7 @@ internal sealed partial class PetWorld : MonoBehaviour
         foreach (Pet p in pets.Values)
         {
             p.UpdateHoverTip();
-            if (p.CarriedBy != ulong.MaxValue) p.SetAnim(CarryPoses.For(p.Species).ClipFor(p.Species));
+            if (p.CarriedBy != Pet.NoCarrier) p.SetAnim(CarryPoses.For(p.Species).ClipFor(p.Species));
             p.UpdateVisual(dt);
             PetSounds.Tick(p, dt);
             UpdateBowl(p);

@@ -308,9 +308,9 @@ namespace CozyPet
             var pulse = 0.75f + 0.25f * Mathf.Sin(Time.unscaledTime * 6f);
             foreach (var p in pets.Values)
             {
-                // Only fainted pets that are not resting and whose CarriedBy equals ulong.MaxValue
+                // Only fainted pets that are not resting and whose CarriedBy equals Pet.NoCarrier
                 // get a marker.
-                if (p == null || p.Go == null || !p.Fainted || p.Resting || p.CarriedBy != ulong.MaxValue) continue;
+                if (p == null || p.Go == null || !p.Fainted || p.Resting || p.CarriedBy != Pet.NoCarrier) continue;
                 var pos = p.Go.transform.position + Vector3.up * 0.35f;
                 var dist = Vector3.Distance(me.transform.position, p.Go.transform.position);
                 // The place hint appears only when the pet and the local player are on different

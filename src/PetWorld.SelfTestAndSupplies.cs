@@ -34,8 +34,8 @@ namespace CozyPet
             foreach (Pet p in pets.Values)
             {
                 if (p == null || p.Go == null) continue;
-                // ulong.MaxValue is the "not carried" marker throughout this file.
-                if (p.CarriedBy != ulong.MaxValue) continue;
+                // Pet.NoCarrier is the "not carried" marker throughout this file.
+                if (p.CarriedBy != Pet.NoCarrier) continue;
                 float d = Vector3.Distance(p.Go.transform.position, local.transform.position);
                 if (d >= best) continue;
                 best = d;
@@ -166,7 +166,7 @@ namespace CozyPet
             foreach (Pet p in pets.Values)
             {
                 if (p == null) continue;
-                if (p.Fainted || p.CarriedBy != ulong.MaxValue)
+                if (p.Fainted || p.CarriedBy != Pet.NoCarrier)
                 {
                     return "a pet is really fainted or being carried right now";
                 }
@@ -271,7 +271,7 @@ namespace CozyPet
             // Fainted and carried pets are left out, so later steps never disturb them.
             foreach (Pet p in pets.Values)
             {
-                if (p == null || p.Go == null || p.Fainted || p.CarriedBy != ulong.MaxValue) continue;
+                if (p == null || p.Go == null || p.Fainted || p.CarriedBy != Pet.NoCarrier) continue;
                 targets.Add(p);
             }
             // sleepers get up for the run and lie down again at the end
@@ -393,7 +393,7 @@ namespace CozyPet
                     // floor, and rest is cleared afterwards so the pet stays up for the next
                     // steps.
                     PutDownCarried(first, me, false);
-                    TestLog(first.CarriedBy == ulong.MaxValue ? 1 : 0, "put the pet down",
+                    TestLog(first.CarriedBy == Pet.NoCarrier ? 1 : 0, "put the pet down",
                         first.Resting ? "laid on its cushion" : "put on the floor");
                     first.Resting = false;
                     first.RestCushion = null;
@@ -481,7 +481,7 @@ namespace CozyPet
             {
                 if (p == null || p.Go == null) continue;
                 p.TestTarget = null;
-                if (p.Fainted || p.CarriedBy != ulong.MaxValue || p.Resting) continue;
+                if (p.Fainted || p.CarriedBy != Pet.NoCarrier || p.Resting) continue;
                 PlayerControllerB o = PlayerById(p.Owner);
                 if (o == null || o.isPlayerDead) continue;
                 PlaceAt(p, SpotNearOwner(o), o.isInsideFactory);

@@ -4,7 +4,7 @@
  * behind at takeoff, recovery on a cushion, and the nearest hostile monster for a pet. Clients
  * send requests through SendRequest, and host handlers such as HandleHit, CarryRequest and
  * PutDownCarried change the shared pets, then call MarkDirty and reset nextSend to 0. A pet's
- * CarriedBy holds the carrier's client id, and ulong.MaxValue means nobody carries it. LeftToDie
+ * CarriedBy holds the carrier's client id, and Pet.NoCarrier means nobody carries it. LeftToDie
  * only collects lost pets into lostPets, and RemoveLostPets later destroys them and clears the
  * list. UpdateSurvivorLatch must run while the ship is landed, because LeftToDie reads
  * survivorAtTakeoff only once the ship phase has begun.
@@ -411,8 +411,8 @@ namespace CozyPet
 
         bool CarriedByMe(Pet p)
         {
-            // ulong.MaxValue is the "not carried" marker, so it never matches a real local id.
-            return p.CarriedBy != ulong.MaxValue && network != null && p.CarriedBy == network.LocalClientId;
+            // Pet.NoCarrier is the "not carried" marker, so it never matches a real local id.
+            return p.CarriedBy != Pet.NoCarrier && network != null && p.CarriedBy == network.LocalClientId;
         }
 
         // ---- held-pet weight ------------------------------------------------
@@ -558,7 +558,7 @@ namespace CozyPet
         {
             // False means nothing was placed: the pet is not carried, or its carrier cannot be
             // found.
-            if (p.CarriedBy == ulong.MaxValue) return false;
+            if (p.CarriedBy == Pet.NoCarrier) return false;
             var carrier = PlayerById(p.CarriedBy);
             if (carrier == null) return false;
             PlaceInArms(p, carrier);
@@ -593,7 +593,7 @@ namespace CozyPet
         void CarryRequest(Pet p, ulong sender)
         {
             // Only a fainted pet that nobody carries can be picked up.
-            if (!p.Fainted || p.CarriedBy != ulong.MaxValue) return;
+            if (!p.Fainted || p.CarriedBy != Pet.NoCarrier) return;
             var pl = PlayerById(sender);
             if (pl == null || pl.isPlayerDead) return;
             // Only one pet per player.
@@ -619,7 +619,7 @@ namespace CozyPet
         // there is one, otherwise on the floor.
         void PutDownCarried(Pet p, ulong sender, bool died)
         {
-            if (p.CarriedBy == ulong.MaxValue) return;
+            if (p.CarriedBy == Pet.NoCarrier) return;
             // died skips the sender check, so CarryStep can drop the pet for a carrier who is
             // gone.
             if (!died && p.CarriedBy != sender) return;
@@ -627,7 +627,7 @@ namespace CozyPet
             var carrier = PlayerById(p.CarriedBy);
             // The marker is cleared before placing, so the pet is no longer treated as carried
             // from this point.
-            p.CarriedBy = ulong.MaxValue;
+            p.CarriedBy = Pet.NoCarrier;
 
             var from = p.Go.transform.position;
             bool inside = p.Inside;
@@ -700,7 +700,7 @@ namespace CozyPet
             var elevator = Elevator;
             // Only a fainted pet, during the ship phase, that is neither carried nor resting can
             // be lost.
-            if (sor == null || !sor.inShipPhase || !p.Fainted || p.CarriedBy != ulong.MaxValue || p.Resting) return false;
+            if (sor == null || !sor.inShipPhase || !p.Fainted || p.CarriedBy != Pet.NoCarrier || p.Resting) return false;
             // Within CatSafe (14 m) of the elevator, the pet counts as aboard.
             if (elevator != null && Vector3.Distance(p.Go.transform.position, elevator.position) <= CatSafe) return false;
 
