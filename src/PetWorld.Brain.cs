@@ -80,10 +80,10 @@ internal sealed partial class PetWorld : MonoBehaviour
         float speed = 0f;
 
         Transform elevator = Elevator;
-        // This fires during the ship phase for any pet farther than CatSafe from the elevator, so
+        // This fires during the ship phase for any pet farther than ShipSafeRadius from the elevator, so
         // no pet is left behind.
         if (round != null && round.inShipPhase && elevator != null
-            && Vector3.Distance(p.Go.transform.position, elevator.position) > CatSafe)
+            && Vector3.Distance(p.Go.transform.position, elevator.position) > ShipSafeRadius)
         {
             // Launching: anything further away is brought to the ship.
             if (p.Carried != null) { BroadcastDrop(p, p.Carried, FloorUnder(p), false); }
@@ -136,7 +136,7 @@ internal sealed partial class PetWorld : MonoBehaviour
             else if (Time.time < p.BackoffUntil & nav)
             { speed = GoTo(p, p.BackoffPoint, 0.5f, dt); }
             else if (p.TestTarget.HasValue & nav)
-            { speed = GoTo(p, p.TestTarget.Value, DogFleeAt, dt); }
+            { speed = GoTo(p, p.TestTarget.Value, 0.4f, dt); }
             else if (p.Action != 0)
             {
                 // The pet stands still while DoAction times the grab or drop against ActionAt and
@@ -158,7 +158,7 @@ internal sealed partial class PetWorld : MonoBehaviour
             else if (owner != null && p.Command != PetCommand.Stay)
             {
                 // Carrying means close.
-                speed = FollowOwner(p, owner, nav, dt, p.Carried != null ? DogFleeHitRange : CozyPetPlugin.FollowDistance.Value);
+                speed = FollowOwner(p, owner, nav, dt, p.Carried != null ? 1.3f : CozyPetPlugin.FollowDistance.Value);
             }
             else { Stop(p); }
         }
@@ -220,9 +220,9 @@ internal sealed partial class PetWorld : MonoBehaviour
                 StartOfRound round = StartOfRound.Instance;
                 Transform elevator = Elevator;
                 // Checked only when a teleport is due: during the ship phase or before landing, an
-                // owner farther than CatSafe from the elevator is not followed.
+                // owner farther than ShipSafeRadius from the elevator is not followed.
                 if (round != null && (round.inShipPhase || !round.shipHasLanded)
-                    && elevator != null && Vector3.Distance(at, elevator.position) > CatSafe)
+                    && elevator != null && Vector3.Distance(at, elevator.position) > ShipSafeRadius)
                 { Stop(p); return 0f; }
                 // Inside is taken from the owner, and a carried item's isInFactory is synced to it
                 // on the next line.
@@ -264,7 +264,7 @@ internal sealed partial class PetWorld : MonoBehaviour
 
         // A slow or stopped pet still turns gently toward the owner, at a sharpness of 3 against
         // the 10 used while stepping.
-        if (speed < DogDodge) { Face(p, at - p.Go.transform.position, dt, 3f); }
+        if (speed < 0.2f) { Face(p, at - p.Go.transform.position, dt, 3f); }
         return speed;
     }
 
@@ -279,8 +279,8 @@ internal sealed partial class PetWorld : MonoBehaviour
         if (left <= keep) { Stop(p); p.StuckFor = 0; return 0f; }
 
         bool hurried = left > 7f;
-        // Beyond 7 m the pet uses the run speed; nearer, the walk speed scaled by DogFleeHitRange.
-        float wish = (hurried ? CozyPetPlugin.RunSpeed.Value : CozyPetPlugin.WalkSpeed.Value * DogFleeHitRange) * SpeedMul(p);
+        // Beyond 7 m the pet uses the run speed; nearer, the walk speed scaled by 1.3.
+        float wish = (hurried ? CozyPetPlugin.RunSpeed.Value : CozyPetPlugin.WalkSpeed.Value * 1.3f) * SpeedMul(p);
 
         // The agent is used without a null check; every caller reaches here only when nav is
         // true.
@@ -310,9 +310,8 @@ internal sealed partial class PetWorld : MonoBehaviour
     /// <summary>From level ten a pet moves a quarter faster.</summary>
     private static float SpeedMul(Pet p)
     {
-        // The threshold here is HitDamage rather than a literal, and FindTarget's value sort uses
-        // the same threshold.
-        if (p.Level < HitDamage) { return 1f; }
+        // FindTarget's value sort uses the same threshold.
+        if (p.Level < 10) { return 1f; }
         return 1.25f;
     }
 
@@ -320,12 +319,12 @@ internal sealed partial class PetWorld : MonoBehaviour
     private float SeekItem(Pet p, PlayerControllerB owner, float dt)
     {
         // A target that has become unusable is dropped; the next check blacklists one chased for
-        // over 25 s for HungryAt seconds.
+        // over 25 s for 30 seconds.
         if (p.Target != null && !ItemUsable(p, p.Target)) { p.Target = null; }
 
         // Gave up stuck on one: blacklist it and look elsewhere.
         if (p.Target != null && Time.time - p.TargetSince > 25f)
-        { blacklist[p.Target] = Time.time + HungryAt; p.Target = null; }
+        { blacklist[p.Target] = Time.time + 30f; p.Target = null; }
 
         // Searches at most once a second, and only when no target is held.
         if (p.Target == null && Time.time >= p.NextSearch)
@@ -333,10 +332,10 @@ internal sealed partial class PetWorld : MonoBehaviour
             p.NextSearch = Time.time + 1f;
             p.Target = FindTarget(p);
             p.TargetSince = Time.time;
-            // The no-item tip is throttled by NoItemTipAt to once per HungryAt seconds.
+            // The no-item tip is throttled by NoItemTipAt to once per 30 seconds.
             if (p.Target == null && Time.time >= p.NoItemTipAt)
             {
-                p.NoItemTipAt = Time.time + HungryAt;
+                p.NoItemTipAt = Time.time + 30f;
                 // Collect mode summing up instead of lamenting.
                 Tip nothing = p.Command == PetCommand.Collect && p.CollectedCount > 0
                     ? Tip.AllCollected : Tip.NoItems;
@@ -459,7 +458,7 @@ internal sealed partial class PetWorld : MonoBehaviour
             candidates.Add(item);
         }
         // High-level pets go for value first; the rest take the nearest.
-        if (p.Level >= HitDamage)
+        if (p.Level >= 10)
         { candidates.Sort((a, b) => b.scrapValue.CompareTo(a.scrapValue)); }
         else
         {
@@ -548,7 +547,7 @@ internal sealed partial class PetWorld : MonoBehaviour
     /// <summary>Just ahead of the pet on its own ground: where it lays down what it carried.</summary>
     private static Vector3 FloorUnder(Pet p)
     {
-        Vector3 ahead = p.Go.transform.position + p.Go.transform.forward * DogFleeAt * p.Scale;
+        Vector3 ahead = p.Go.transform.position + p.Go.transform.forward * 0.4f * p.Scale;
         return Ground(ahead, p.Go.transform.position.y);
     }
 
@@ -585,10 +584,10 @@ internal sealed partial class PetWorld : MonoBehaviour
         if (p.Action != 0) { return; } // the action plays its own clip
 
         bool carrying = p.Carried != null;
-        // Running starts above 1.35 × the walk speed; walking starts above CarryWeight.
+        // Running starts above 1.35 × the walk speed; walking starts above 0.25.
         if (p.Speed > CozyPetPlugin.WalkSpeed.Value * 1.35f)
         { ResetIdle(p); p.SetAnim(carrying ? "CarryRun" : "Run"); return; }
-        if (p.Speed > CarryWeight)
+        if (p.Speed > 0.25f)
         { ResetIdle(p); p.SetAnim(carrying ? "CarryWalk" : "Walk"); return; }
 
         if (carrying)
@@ -762,7 +761,7 @@ internal sealed partial class PetWorld : MonoBehaviour
             if (Mathf.Abs(spot.y - at.position.y) > 1.5f) { continue; }   // not at the owner's level
             // Rejects spots the owner's eye point, 1.4 m up, cannot see because level geometry is
             // in the way.
-            if (Physics.Linecast(eye, spot + Vector3.up * WakeAt, ground, QueryTriggerInteraction.Ignore)) { continue; }
+            if (Physics.Linecast(eye, spot + Vector3.up * 0.3f, ground, QueryTriggerInteraction.Ignore)) { continue; }
             return spot;
         }
         // When no candidate passes, the pet goes 1.2 m straight ahead of the owner.
@@ -795,11 +794,11 @@ internal sealed partial class PetWorld : MonoBehaviour
     }
 
     /// <summary>
-    /// HitDamage plus half the scrap value, capped at 80: a scrap value of 40 gives HitDamage + 20,
+    /// 10 plus half the scrap value, capped at 80: a scrap value of 40 gives 10 + 20,
     /// and a null item gives 0.
     /// </summary>
     private static int ScrapXp(GrabbableObject item)
-    { return item == null ? 0 : Mathf.Clamp(HitDamage + item.scrapValue / 2, HitDamage, 80); }
+    { return item == null ? 0 : Mathf.Clamp(10 + item.scrapValue / 2, 10, 80); }
 
     /// <summary>Adds XP. On a level-up the pet plays its fanfare unless it is busy, and the owner
     /// and the leader (when that is someone else) hear about it.</summary>
@@ -819,8 +818,8 @@ internal sealed partial class PetWorld : MonoBehaviour
         if (p.Action == 0)
         {
             p.ForcedClip = "LevelUp";
-            // The forced clip lasts the LevelUp clip length (1.4 s without a model) plus DogDodge.
-            p.ForcedUntil = Time.time + (p.Model != null ? p.Model.ClipDuration("LevelUp") : 1.4f) + DogDodge;
+            // The forced clip lasts the LevelUp clip length (1.4 s without a model) plus 0.2 s.
+            p.ForcedUntil = Time.time + (p.Model != null ? p.Model.ClipDuration("LevelUp") : 1.4f) + 0.2f;
             p.Anim = byte.MaxValue;           // force a replication
             p.SetAnim("LevelUp");
         }

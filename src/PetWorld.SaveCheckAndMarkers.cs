@@ -497,11 +497,11 @@ namespace CozyPet
         {
             if (foe != null) { PlayAttack(foe); PlayAttackSound(foe); }
             if (p == null || p.Go == null) return;
-            // The pet flashes for 0.22 seconds and the thud plays at WakeAt height above it, at
+            // The pet flashes for 0.22 seconds and the thud plays 0.3 m above it, at
             // volume 0.9.
             p.Flash(0.22f);
             var clip = DamageThud();
-            if (clip != null) AudioSource.PlayClipAtPoint(clip, p.Go.transform.position + Vector3.up * WakeAt, 0.9f);
+            if (clip != null) AudioSource.PlayClipAtPoint(clip, p.Go.transform.position + Vector3.up * 0.3f, 0.9f);
         }
 
         /// <summary>

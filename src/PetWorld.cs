@@ -36,7 +36,7 @@ namespace CozyPet
         /// </summary>
         const float CarryWeight = 0.25f;
 
-        // Time after a pickup before the release key is accepted.
+        // Share of MaxHp at which a fainted pet resting on a cushion comes round.
         const float WakeAt = 0.3f;
 
         /// <summary>
@@ -58,7 +58,7 @@ namespace CozyPet
         float nextEnemyScan;
         static MethodInfo mHitEnemy;
         const float CatNotice = 11f;
-        const float CatSafe = 14f;          // metres from the ship where a fainted pet is safe
+        const float ShipSafeRadius = 14f;          // metres from the ship where a fainted pet is safe
         const float CatFleeMul = 1.45f;
         const float CatHitRange = 1.0f, CatDodge = 0.45f;
         const float DogDodge = 0.2f;
@@ -434,8 +434,8 @@ namespace CozyPet
             // Runs every frame, including with held null, so the hold state can also be cleared.
             UpdateCarryHold(pl, held);
 
-            // "G" asks the host to put the carried pet down.
-            if (on && !MenuOpen && !NamingOpen && Time.unscaledTime > carryStartedAt + WakeAt
+            // "G" asks the host to put the carried pet down, from 0.3 s after the pickup.
+            if (on && !MenuOpen && !NamingOpen && Time.unscaledTime > carryStartedAt + 0.3f
                 && Keys.Pressed("g") && !pl.isTypingChat && !pl.inTerminalMenu)
             {
                 SendRequest(Req.PutDown, 0, held.Id);
@@ -701,8 +701,8 @@ namespace CozyPet
             // Only a fainted pet, during the ship phase, that is neither carried nor resting can
             // be lost.
             if (sor == null || !sor.inShipPhase || !p.Fainted || p.CarriedBy != Pet.NoCarrier || p.Resting) return false;
-            // Within CatSafe (14 m) of the elevator, the pet counts as aboard.
-            if (elevator != null && Vector3.Distance(p.Go.transform.position, elevator.position) <= CatSafe) return false;
+            // Within ShipSafeRadius (14 m) of the elevator, the pet counts as aboard.
+            if (elevator != null && Vector3.Distance(p.Go.transform.position, elevator.position) <= ShipSafeRadius) return false;
 
             // If nobody survived, the pet is brought back instead of lost: it is placed 1.5 m
             // behind the elevator, with any item it holds dropped first.
@@ -749,8 +749,7 @@ namespace CozyPet
         void ComeRoundOnCushion(Pet p)
         {
             if (!p.Fainted || !p.Resting || p.RestCushion == null) return;
-            // WakeAt doubles here as an HP fraction. With MaxHp 50 the pet wakes at 15 HP, and
-            // with MaxHp 0 the threshold is 1.
+            // With MaxHp 50 the pet wakes at 15 HP, and with MaxHp 0 the threshold is 1.
             if (p.Hp < Mathf.Max(1, Mathf.CeilToInt(p.MaxHp * WakeAt))) return;
 
             p.Fainted = false;
