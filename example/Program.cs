@@ -254,7 +254,7 @@ namespace CozyPet.Example
             else if (line.StartsWith("text ")) { GUI.TypeNext = line.Substring(5); Frames(1); }
             else if (line.StartsWith("slide ")) { int at = line.LastIndexOf(' '); GUI.SlideAfter = line.Substring(6, at - 6); GUI.SlideTo = float.Parse(line.Substring(at + 1)); Frames(1); }
             else if (line == "pets")
-                foreach (var p in CozyPet.PetWorld.Active.MyPetsList())
+                foreach (var p in CozyPet.PetWorld.Active.AllPetsList())
                     output.WriteLine($"[pet] #{p.Id} {p.DisplayName} {p.Species} Lv.{p.Level} HP {p.Hp}/{p.MaxHp} hunger {p.Hunger:0} at {p.Go.transform.position} fainted={p.Fainted} resting={p.Resting} carrying={p.Carried?.itemProperties.itemName} action={p.Action} target={p.Target?.name} command={p.Command} owner={p.Owner}; player at {Player.transform.position}");
             else if (line.StartsWith("scroll ")) { Mouse.Scroll(float.Parse(line.Substring(7))); Frames(1); }
             else if (line == "click") { Mouse.PressLeft(); Frames(1); }

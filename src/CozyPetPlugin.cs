@@ -676,7 +676,7 @@ namespace CozyPet
                 if (key == "confirm" || key == "c" || key == "확인" || key == "ㅇ" || key == "예" || key == "네")
                 {
                     Pet target = null;
-                    foreach (var p in world.MyPetsList()) if (p.Id == id) target = p;
+                    foreach (var p in world.AllPetsList()) if (p.Id == id) target = p;
                     if (target == null) return TextNode(T("그 펫이 이제 없어요.", "That pet is not here any more."));
                     world.RequestRelease(target);
                     return TextNode(T(target.DisplayName + "을(를) 삭제했어요.", target.DisplayName + " was deleted."));
@@ -693,7 +693,7 @@ namespace CozyPet
                 // A line that is neither a listed pet nor a cancel word falls through and is read
                 // as a new command, or handed on.
                 choosing = false;
-                var picked = PickPet(world.MyPetsList(), key);
+                var picked = PickPet(world.AllPetsList(), key);
                 if (picked != null) return AskDelete(picked);
                 if (key == "deny" || key == "d" || key == "취소") return TextNode(T("취소했어요.", "Cancelled."));
             }
@@ -709,7 +709,7 @@ namespace CozyPet
             // Lines that do not start with a delete word are not pet commands.
             if (rest == null) return null;
             if (rest.StartsWith("pet")) rest = rest.Substring(3);
-            var mine = world.MyPetsList();
+            var mine = world.AllPetsList();
             if (mine.Count == 0) return TextNode(T("함선에 펫이 없어요.", "There are no pets on the ship."));
             // A matching number or name goes straight to confirmation; an empty or unmatched rest
             // shows the numbered list.

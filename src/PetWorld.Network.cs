@@ -462,7 +462,7 @@ internal sealed partial class PetWorld : MonoBehaviour
     /// Returns every pet, not only the local player's, sorted by id. The list is empty until the
     /// local player and the network exist.
     /// </summary>
-    internal List<Pet> MyPetsList()
+    internal List<Pet> AllPetsList()
     {
         List<Pet> l = new List<Pet>();
         PlayerControllerB me = LocalPlayer;     // empty until the local player spawns

@@ -21,7 +21,7 @@ public class HudTests
     public void CommandMenuPicksWithWheelAndClickAndHoldsBackTheGamesInput()
     {
         host.Key("F9");
-        var dog = PetWorld.Active.MyPetsList()[0];
+        var dog = PetWorld.Active.AllPetsList()[0];
         host.Type("buy dog food");
         host.Type("confirm");
         host.Round.StartGame();
@@ -81,7 +81,7 @@ public class HudTests
     public void NamingPanelCleansTheTypedNameCancelsOnEscapeAndEmptyMeansTheDefault()
     {
         host.Key("F9");
-        var dog = PetWorld.Active.MyPetsList()[0];
+        var dog = PetWorld.Active.AllPetsList()[0];
         Rename("Mr Fluffy Pants", "enter");
         Assert.Equal("Mr Fluffy", dog.Name);
         Rename(new string('\b', 10), "escape");

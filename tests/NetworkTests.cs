@@ -39,7 +39,7 @@ public class NetworkTests
             Client("key E");
             Client("click");
             Assert.Contains("A dog joined you!", Client("tick 5"));
-            var dog = Assert.Single(PetWorld.Active.MyPetsList());
+            var dog = Assert.Single(PetWorld.Active.AllPetsList());
             Assert.Equal(1UL, dog.Owner);
             Assert.Contains($"#{dog.Id} Doggy Dog Lv.1 HP 30/30", Client("pets"));
 
@@ -52,7 +52,7 @@ public class NetworkTests
             Client("delete pet 1");
             Client("confirm");
             Client("tick 5");
-            Assert.Empty(PetWorld.Active.MyPetsList());
+            Assert.Empty(PetWorld.Active.AllPetsList());
             Assert.DoesNotContain("[pet]", Client("pets"));
         }
         finally { host.Quit(); }

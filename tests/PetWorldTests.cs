@@ -45,7 +45,7 @@ public class PetWorldTests
         var carrier = BuyAndGrab("cat carrier");
         Assert.Equal(SupplyKind.CatCarrier, carrier.Kind);
         Use();
-        var pet = Assert.Single(PetWorld.Active.MyPetsList());
+        var pet = Assert.Single(PetWorld.Active.AllPetsList());
         Assert.Equal(PetSpecies.Cat, pet.Species);
         Assert.Null(host.Player.currentlyHeldObjectServer);
         Assert.True(carrier == null);
@@ -64,10 +64,10 @@ public class PetWorldTests
     {
         host.Key("F9");
         host.Key("F10");
-        Assert.Equal(2, PetWorld.Active.MyPetsList().Count);
+        Assert.Equal(2, PetWorld.Active.AllPetsList().Count);
         var carrier = BuyAndGrab("dog carrier");
         Use();
-        Assert.Equal(2, PetWorld.Active.MyPetsList().Count);
+        Assert.Equal(2, PetWorld.Active.AllPetsList().Count);
         Assert.Same(carrier, host.Player.currentlyHeldObjectServer);
     }
 
@@ -75,7 +75,7 @@ public class PetWorldTests
     public void PetFollowsItsWalkingOwnerAndIsBroughtAboardInTheShipPhase()
     {
         host.Key("F9");
-        var dog = PetWorld.Active.MyPetsList()[0];
+        var dog = PetWorld.Active.AllPetsList()[0];
         host.Walk(20f, 0f);
         host.Frames(200);
         float gap = Vector3.Distance(dog.Go.transform.position, host.Player.transform.position);
@@ -91,7 +91,7 @@ public class PetWorldTests
     public void FetchingPetBringsLightScrapBackAndLeavesWhatIsTooHeavyForItsLevel()
     {
         host.Key("F9");
-        var dog = PetWorld.Active.MyPetsList()[0];
+        var dog = PetWorld.Active.AllPetsList()[0];
         host.Key("T");
         host.Key("3");
         Assert.Equal(PetCommand.Fetch, dog.Command);
@@ -114,7 +114,7 @@ public class PetWorldTests
     public void FeedingTheRightFoodFillsHungerWithAffectionOnceAndXpTwiceADay()
     {
         host.Key("F9");
-        var dog = PetWorld.Active.MyPetsList()[0];
+        var dog = PetWorld.Active.AllPetsList()[0];
         string me = PetWorld.KeyOf(host.Player);
         int affection = dog.AffectionOf(me);
         var xp = new int[3];
@@ -135,7 +135,7 @@ public class PetWorldTests
     public void WrongFoodUpsetsThePetAndStaysInHand()
     {
         host.Key("F9");
-        var dog = PetWorld.Active.MyPetsList()[0];
+        var dog = PetWorld.Active.AllPetsList()[0];
         string me = PetWorld.KeyOf(host.Player);
         dog.AddAffection(me, 50);
         dog.Hunger = 10f;
@@ -158,7 +158,7 @@ public class PetWorldTests
     public void DogBitesAMonsterNearItsOwnerUntilItDies()
     {
         host.Key("F9");
-        var dog = PetWorld.Active.MyPetsList()[0];
+        var dog = PetWorld.Active.AllPetsList()[0];
         dog.Level = 10;
         var monster = host.Enemy(3f, 3f);
         monster.enemyHP = 2;
@@ -170,7 +170,7 @@ public class PetWorldTests
     Pet FaintedDog()
     {
         host.Key("F9");
-        var dog = PetWorld.Active.MyPetsList()[0];
+        var dog = PetWorld.Active.AllPetsList()[0];
         dog.Hp = 8;
         var monster = host.Enemy(2f, 2f);
         monster.enemyType.canDie = false;
@@ -232,7 +232,7 @@ public class PetWorldTests
         PutDownAt(dog, 0f, -3f);
         Assert.True(dog.Fainted);
         Assert.False(dog.Resting);
-        Assert.Single(PetWorld.Active.MyPetsList());
+        Assert.Single(PetWorld.Active.AllPetsList());
     }
 
     [Fact]
@@ -266,7 +266,7 @@ public class PetWorldTests
     Pet DogInside()
     {
         host.Key("F9");
-        var dog = PetWorld.Active.MyPetsList()[0];
+        var dog = PetWorld.Active.AllPetsList()[0];
         host.Walk(0f, 14.5f);
         host.Key("E");
         Assert.True(host.Player.isInsideFactory);
@@ -308,11 +308,11 @@ public class PetWorldTests
     {
         CozyPetPlugin.TestKeys.Value = false;
         host.Key("F9");
-        Assert.Empty(PetWorld.Active.MyPetsList());
+        Assert.Empty(PetWorld.Active.AllPetsList());
 
         CozyPetPlugin.TestKeys.Value = true;
         host.Key("F9");
-        var dog = Assert.Single(PetWorld.Active.MyPetsList());
+        var dog = Assert.Single(PetWorld.Active.AllPetsList());
         Assert.Equal(PetSpecies.Dog, dog.Species);
         host.Key("F7");
         Assert.Equal((2, 35, 100), (dog.Level, dog.MaxHp, dog.Xp));
@@ -321,9 +321,9 @@ public class PetWorldTests
         host.Key("F8");
         Assert.Equal("Walk", dog.ForcedClip);
         host.Key("F10");
-        Assert.Equal(2, PetWorld.Active.MyPetsList().Count);
+        Assert.Equal(2, PetWorld.Active.AllPetsList().Count);
         host.Key("F11");
-        Assert.Empty(PetWorld.Active.MyPetsList());
+        Assert.Empty(PetWorld.Active.AllPetsList());
     }
 
     [Fact]
@@ -364,7 +364,7 @@ public class PetWorldTests
             Assert.Equal(CarryPose.DefaultFor(PetSpecies.Cat, false).RightRaise, CarryPoses.For(PetSpecies.Cat).RightRaise);
 
             host.Key("F9");
-            var dog = PetWorld.Active.MyPetsList()[0];
+            var dog = PetWorld.Active.AllPetsList()[0];
             host.Key("F5");
             GUI.ClickNext.Add("Test: faint my nearest pet and pick it up");
             host.Frames(2);
@@ -404,6 +404,6 @@ public class PetWorldTests
         host.Walk(0f, 0f);
         host.Round.ShipLeave();
         host.Frames(300);
-        Assert.Empty(PetWorld.Active.MyPetsList());
+        Assert.Empty(PetWorld.Active.AllPetsList());
     }
 }

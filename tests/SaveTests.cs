@@ -25,7 +25,7 @@ public class SaveTests
     public void TakeoffGivesTheDayBonusAndTheHostSavesTheRosterInOrbit()
     {
         host.Key("F9");
-        var dog = PetWorld.Active.MyPetsList()[0];
+        var dog = PetWorld.Active.AllPetsList()[0];
         string me = PetWorld.KeyOf(host.Player);
         host.Round.ShipLeave();
         host.Frames(300);
@@ -48,7 +48,7 @@ public class SaveTests
         try
         {
             host.Frames(2);
-            var cat = Assert.Single(PetWorld.Active.MyPetsList());
+            var cat = Assert.Single(PetWorld.Active.AllPetsList());
             Assert.Equal((PetSpecies.Cat, "Mimi the G", 3, 40, 40, 250, 80f), (cat.Species, cat.Name, cat.Level, cat.Hp, cat.MaxHp, cat.Xp, cat.Hunger));
         }
         finally
@@ -66,7 +66,7 @@ public class SaveTests
         GameNetworkManager.Instance.SaveGame();
         Assert.Single(Saved("LCSaveFile1")["Pets"]);
         host.Round.ResetShip();
-        Assert.Empty(PetWorld.Active.MyPetsList());
+        Assert.Empty(PetWorld.Active.AllPetsList());
         Assert.False(File.Exists(Path.Combine(folder, "LCSaveFile1.json")));
 
         File.WriteAllText(Path.Combine(folder, "LCSaveFile2.json"), "{\"Pets\": []}");

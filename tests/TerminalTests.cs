@@ -88,15 +88,15 @@ public class TerminalTests
     {
         CozyPetPlugin.TestKeys.Value = true;
         host.Key("F9");
-        int pets = PetWorld.Active.MyPetsList().Count;
+        int pets = PetWorld.Active.AllPetsList().Count;
         host.Type("delete 1");
         Assert.Contains("Cancelled.", host.Type("deny"));
-        Assert.Equal(pets, PetWorld.Active.MyPetsList().Count);
+        Assert.Equal(pets, PetWorld.Active.AllPetsList().Count);
 
         host.Type("delete");
         Assert.Contains("Really delete", host.Type("1"));
         host.Type("confirm");
-        Assert.Equal(pets - 1, PetWorld.Active.MyPetsList().Count);
+        Assert.Equal(pets - 1, PetWorld.Active.AllPetsList().Count);
         host.Frames(5);
         string save = File.ReadAllText(Path.Combine(fixture.ConfigFolder, "CozyPet", "LCSaveFile1.json"));
         Assert.Equal(pets - 1, save.Split("\"Name\"").Length - 1);
