@@ -5,7 +5,7 @@
  * through DrawCard. DrawCard calls Status for the text, color and mood, Face for the portrait, and
  * WhereTag and DrawHearts for their rows. Every panel and bar is a generated rounded texture drawn
  * with nine-slice scaling. Textures are made once, and the GUIStyles are rebuilt only when the
- * screen height changes. Drawing happens only in Repaint events, and the shared styles are changed
+ * screen height or the HUD scale setting changes. Drawing happens only in Repaint events, and the shared styles are changed
  * during a card and restored afterwards.
  */
 using System;

@@ -70,7 +70,7 @@ namespace CozyPet
         /// Scans every loaded assembly for a type named ES3 and caches the first match; while none
         /// is found, es3 stays null and each call scans again.
         /// </summary>
-        private static Type ES3Type()
+        private static Type Es3Type()
         {
             if (es3 != null) return es3;
             foreach (var a in AppDomain.CurrentDomain.GetAssemblies())
@@ -87,7 +87,7 @@ namespace CozyPet
         /// </summary>
         private static bool Es3Has(string key, string file)
         {
-            var t = ES3Type();
+            var t = Es3Type();
             var m = t == null ? null : t.GetMethods(BindingFlags.Public | BindingFlags.Static)
                 .FirstOrDefault(x => x.Name == "KeyExists" && x.GetParameters().Length == 2 && x.GetParameters()[1].ParameterType == typeof(string));
             return m != null && (bool)m.Invoke(null, new object[] { key, file });
@@ -99,7 +99,7 @@ namespace CozyPet
         /// </summary>
         private static T Es3Load<T>(string key, string file, T def)
         {
-            var t = ES3Type();
+            var t = Es3Type();
             var m = t == null ? null : t.GetMethods(BindingFlags.Public | BindingFlags.Static)
                 .FirstOrDefault(x => x.Name == "Load" && x.IsGenericMethodDefinition && x.GetParameters().Length == 3
                     && x.GetParameters()[0].ParameterType == typeof(string) && x.GetParameters()[1].ParameterType == typeof(string)
