@@ -51,7 +51,7 @@ namespace CozyPet
                 p.NextCombatScan = Time.time + 0.25f;
                 p.Foe = NearestFoe(p, p.Afraid
                     ? (cat ? 26f : 21f)
-                    : (cat ? 14f : 14f));
+                    : 14f);
             }
             var foe = p.Foe;
             // A missing or dead foe ends fear and frees any lured enemy.
